@@ -1,0 +1,1 @@
+using UnityEngine; using Landfall.TABS; namespace Mothra1961.Flight { public sealed class AirAttackEvent{public Unit Attacker,Target;public int Sequence;public Vector3 Origin,LeftClaw,RightClaw;public float Time;} }

@@ -1,0 +1,1 @@
+using System; using UnityEngine; namespace Mothra1961.Flight { public sealed class MothraFlightOrder { public bool Active,DirectVelocity;public Vector3 Velocity,Facing;public float Altitude,Pitch,FloorMargin=35,Acceleration=10,ClimbSpeed=16,TurnSpeed=48,AnimationRate=1;public Action AfterPose;} }
