@@ -86,7 +86,7 @@ namespace KaijuProject
             // value.
             if(owner==null||owner.dead||owner.data==null||owner.data.Dead||owner.data.health<=0f)return native;
             var state=ServiceLocator.GetService<GameStateManager>();
-            if(state==null||state.GameState!=GameState.LevelPlaying)return native;
+            if(state==null||state.GameState!=GameState.BattleState)return native;
             volumes.NativeMeleeContacts++;
             // SoftContactsAccepted counts contacts that were raised from below 1.
             if(native<1f)volumes.SoftContactsAccepted++;

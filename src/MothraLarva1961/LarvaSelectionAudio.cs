@@ -50,7 +50,7 @@ namespace MothraLarva1961 {
     /// </summary>
     static bool TryPlay(SoundPlayer player){if(Source==null||!Placement())return false;int index;AudioClip clip=Choose(out index);if(clip==null)return false;if(player!=null&&Source.outputAudioMixerGroup==null&&players!=null&&nativeSource!=null&&players.GetValue(player) is System.Collections.IEnumerable nativeList){foreach(object o in nativeList){AudioPlayer p=o as AudioPlayer;AudioSource s=p==null?null:nativeSource.GetValue(p) as AudioSource;if(s!=null&&s.outputAudioMixerGroup!=null){Source.outputAudioMixerGroup=s.outputAudioMixerGroup;break;}}}Source.Stop();Source.clip=clip;Source.Play();LastIndex=index;PlayCount++;return true;}
     static AudioClip Choose(out int index){index=LarvaCallBank.LoadedIndex(random.Next(Math.Max(1,LarvaCallBank.ReadyCount)));return index<0?null:LarvaCallBank.Clips[index];}
-    static bool Placement(){try{var m=ServiceLocator.GetService<GameStateManager>();return m!=null&&m.GameState==GameState.Placement;}catch(System.Collections.Generic.KeyNotFoundException){return false;}}
+    static bool Placement(){try{var m=ServiceLocator.GetService<GameStateManager>();return m!=null&&m.GameState==GameState.PlacementState;}catch(System.Collections.Generic.KeyNotFoundException){return false;}}
     public static void Stop(){if(Source!=null&&Source.isPlaying)Source.Stop();}
     /// <summary>
     /// The call stops when placement ends or the brush moves to another unit.

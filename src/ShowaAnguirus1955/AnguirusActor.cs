@@ -495,7 +495,7 @@ namespace ShowaAnguirus1955
         {
             if (!Ready) return;
             GameStateManager state = ServiceLocator.GetService<GameStateManager>();
-            bool inBattle = state != null && state.GameState == GameState.Battle;
+            bool inBattle = state != null && state.GameState == GameState.BattleState;
             if (battle != inBattle)
             {
                 battle = inBattle;

@@ -482,7 +482,7 @@ namespace ShowaAnguirus1955
             {
                 GameStateManager state=ServiceLocator.GetService<GameStateManager>();
                 // A KeyNotFoundException from the lookup counts as not placing.
-                return state!=null && state.GameState==Landfall.TABS.GameState.GameState.Placement;
+                return state!=null && state.GameState==Landfall.TABS.GameState.GameState.PlacementState;
             }
             catch(System.Collections.Generic.KeyNotFoundException) { return false; }
         }

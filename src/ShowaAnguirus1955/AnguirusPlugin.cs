@@ -33,6 +33,7 @@ namespace ShowaAnguirus1955
         private Harmony hooks;
 
         public static AnguirusPlugin Instance { get; private set; }
+        internal static BepInEx.Logging.ManualLogSource Log { get; private set; }
         public static UnitBlueprint Blueprint { get; private set; }
         public static Faction Faction { get; private set; }
         public static AnguirusAssets Assets { get; private set; }
@@ -263,6 +264,7 @@ namespace ShowaAnguirus1955
 
         private IEnumerator Start()
         {
+            Log = Logger;
             Instance = this;
             try {
                 // At the default of 6, the stated 58.8 m length corresponds to 9.8 model units.

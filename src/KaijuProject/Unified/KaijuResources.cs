@@ -20,14 +20,14 @@ namespace KaijuProject.Unified
         /// count, and an uppercase hex SHA-256.
         /// </summary>
         internal static readonly KaijuAsset[] Assets=new[]{
-            new KaijuAsset("Kaiju.Project.Asset.00.gz","Adult/Mothra1961.unitydata",147938860L,"3A43DA486C543E1587E2D7D4847E49080FDE99C48DCCDB73660200416C9B6476"),
-            new KaijuAsset("Kaiju.Project.Asset.01.gz","Larva/MothraLarva1961.unitydata",11492238L,"4518751794FD4A4500D673361AA5C70999E7764AA7DCFC1B1FD086A8083491EE"),
-            new KaijuAsset("Kaiju.Project.Asset.02.gz","Larva/LarvaSkin.png",1189030L,"2C862A68611CA01FF21538BC8BDC957B6B15D5B616833A3E06F31A72B5B81A5B"),
-            new KaijuAsset("Kaiju.Project.Asset.03.gz","Larva/LarvaIcon.png",233024L,"2D64A101029407C7B4DED6177BC210088B26B8A527C6052B32F31C3E5C078D31"),
-            new KaijuAsset("Kaiju.Project.Asset.04.gz","Larva/LarvaBodyImpact.wav",211724L,"5A5217ABF25AA5C9C01B95BD881CCF49823B0440A863BD1EAD1032C30B0DCD5D"),
-            new KaijuAsset("Kaiju.Project.Asset.05.gz","SharedAudio/Mothra_(1961)_Roar_01.ogg",56315L,"B310E8599A3EE0914096F7BB1A3744F70746D7F21C2BE051A811A86758036992"),
-            new KaijuAsset("Kaiju.Project.Asset.06.gz","SharedAudio/Mothra_Roars_Showa.ogg",21276L,"6A7005350C16B10AE39DFA73192B53FD495D492AF24A5B553AB5275D834C7399"),
-            new KaijuAsset("Kaiju.Project.Asset.07.gz","SharedAudio/Showa_Mothra_SFX.ogg",31436L,"613BF951F145F79539F82CF6F5CB5B35598A825089FBAA6392C1645670151732")
+            new KaijuAsset("Kaiju.Project.Asset.00.gz","Adult/Mothra1961.unitydata",90758L,"B7C1BB710A974386F55F0686D613749C14695BFA04A260061285AC0C1D8389D4"),
+            new KaijuAsset("Kaiju.Project.Asset.01.gz","Larva/MothraLarva1961.unitydata",3646655L,"AF306EBE16AABE51BBCCFEF8871A6932E52A7801A8482AF232CD32B524AC4EE9"),
+            new KaijuAsset("Kaiju.Project.Asset.02.gz","Larva/LarvaSkin.png",17956L,"7DEA1CE402E5CE42D70B415AD316A19E03C8E12220C42667A77BF931692F9A30"),
+            new KaijuAsset("Kaiju.Project.Asset.03.gz","Larva/LarvaIcon.png",562L,"2B0EC2F56A0A9B4C53E39B051C21EC80E209684D83EC240D6C1F62BCD0A6899E"),
+            new KaijuAsset("Kaiju.Project.Asset.04.gz","Larva/LarvaBodyImpact.wav",44144L,"CE7C9897B9DFD2E4DCAAB1E85EF68FFF88B919F06C3CA57D1F7667C06E1CAA51"),
+            new KaijuAsset("Kaiju.Project.Asset.05.gz","SharedAudio/Mothra_(1961)_Roar_01.ogg",3650L,"18065AE29B1532165EC272BED21109042C0D92CD0990EAE0D4677A6C248341BF"),
+            new KaijuAsset("Kaiju.Project.Asset.06.gz","SharedAudio/Mothra_Roars_Showa.ogg",3650L,"3D4162BBCC7E085AE2E6034B2E2FFAFA97D1C4A8A4F05AFD1D9EF68005C767AF"),
+            new KaijuAsset("Kaiju.Project.Asset.07.gz","SharedAudio/Showa_Mothra_SFX.ogg",3650L,"B0C52E387B5DE74F95E96C1F92CD19B410CE32561ABC0786D75D818C5ED1BAEC")
         };
     }
     internal sealed class KaijuAsset
@@ -41,6 +41,7 @@ namespace KaijuProject.Unified
         static readonly object Gate=new object();
         static string root;
         static string rodanRoot;
+        static string anguirusRoot;
         /// <summary>
         /// The first access verifies or extracts every asset and can throw. If it throws, root
         /// stays null and the next access tries again.
@@ -53,6 +54,11 @@ namespace KaijuProject.Unified
             // Rodan assets use their own tag and folder and are prepared on first use under the
             // same lock.
             lock(Gate){if(rodanRoot==null)rodanRoot=PrepareCache("0.3.0-rodan-d94e441745a38806",RodanResourceManifest.Assets);return Path.Combine(rodanRoot,"Rodan");}
+        }}
+        public static string AnguirusAssetFolder{get{
+            // Anguirus assets, like Rodan's, use their own tag and folder and are prepared on
+            // first use under the same lock.
+            lock(Gate){if(anguirusRoot==null)anguirusRoot=PrepareCache(AnguirusResourceManifest.CacheTag,AnguirusResourceManifest.Assets);return Path.Combine(anguirusRoot,"Anguirus");}
         }}
         static bool Valid(string path,KaijuAsset asset){
             // Checking the size first avoids hashing a file whose length is already wrong.

@@ -92,7 +92,7 @@ namespace Mothra1961.Flight
             var gsm = ServiceLocator.GetService<
                 Landfall.TABS.GameState.GameStateManager>();
             bool simulating = gsm != null &&
-                gsm.GameState == Landfall.TABS.GameState.GameState.Simulation;
+                gsm.GameState == Landfall.TABS.GameState.GameState.BattleState;
             if (!simulating)
             {
                 // Resetting while not simulating makes the call timing start fresh when the battle

@@ -5,7 +5,7 @@ namespace Mothra1961.Flight
     /// <summary>
     /// States are listed from placement through flight and landing to death.
     /// </summary>
-    public enum FlightState { Placement, Takeoff, Cruise, Hover, Attacking, Landing, Grounded, Dead }
+    public enum FlightState { Placement, Takeoff, Cruise, Combat, Hover, Attacking, Landing, Grounded, Dead }
 
     public enum MothraSkill
     {

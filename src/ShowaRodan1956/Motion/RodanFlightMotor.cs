@@ -1,7 +1,5 @@
 using System;
-using ShowaRodan1956.Data;
 using ShowaRodan1956.Rigging;
-using ShowaRodan1956.Solver;
 using UnityEngine;
 
 namespace ShowaRodan1956.Motion

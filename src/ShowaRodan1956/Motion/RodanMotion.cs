@@ -2,8 +2,6 @@ using BepInEx.Configuration;
 using UnityEngine;
 
 namespace ShowaRodan1956.Motion {
-public enum RodanState { Landed, TakeOff, Hover, Glide, PullUp, Cruise, Dive, Leave, Landing }
-public enum RodanAttackKind { None, Laser, Beam, Ram }
 
 public sealed class RodanClip {
 	public string Name; public float Duration, ReferenceSpeed; public bool Loop;

@@ -357,7 +357,7 @@ namespace ShowaRodan1956.Mvp
             if(Bridge==null||stopping)return;if(!RodanTabsBridge.Alive(Bridge.Owner)){Stop();State=RodanCombatState.Dead;return;}
             // Leaving battle clears cooldowns, specials, unreachable marks and gap timing, so each
             // battle starts fresh.
-            var game=ServiceLocator.GetService<GameStateManager>();if(game==null||game.GameState!=GameState.BattleInProgress){if(wasInBattle){ResetSpecials();Motor.CancelAttack();Change(RodanCombatState.Search);returningFromSpecial=false;approachSince=-1;recoverAgainAt=scan=0;brakingAfterPass=false;LastCompletedAt=0;System.Array.Clear(readyAt,0,readyAt.Length);unreachable.Clear();tacticsTarget=null;tacticsAt=contactScanAt=0;}wasInBattle=false;Motor.Order.Clear();return;}wasInBattle=true;
+            var game=ServiceLocator.GetService<GameStateManager>();if(game==null||game.GameState!=GameState.BattleState){if(wasInBattle){ResetSpecials();Motor.CancelAttack();Change(RodanCombatState.Search);returningFromSpecial=false;approachSince=-1;recoverAgainAt=scan=0;brakingAfterPass=false;LastCompletedAt=0;System.Array.Clear(readyAt,0,readyAt.Length);unreachable.Clear();tacticsTarget=null;tacticsAt=contactScanAt=0;}wasInBattle=false;Motor.Order.Clear();return;}wasInBattle=true;
             if(Awakening!=null)Awakening.Tick(Time.time,game);
             stateAge+=Time.fixedDeltaTime;
             // An active special owns the tick. Health is refreshed so damage taken during it

@@ -17,10 +17,6 @@ namespace ShowaRodan1956.Mvp
     public enum RodanTargetClass { Compact, Formation, GroundGiant, Airborne, FastGround }
 
     public enum RodanSpecialKind { Supersonic, Gale, LavaDive, Heatwave }
-    public enum RodanSupersonicPhase
-    {
-        Ready, LineUp, Acceleration, PressurePass, Exit
-    }
 
     /// <summary>
     /// The sound names mirror the RodanAttackKind values other than None, plus Supersonic, Gale and

@@ -44,7 +44,7 @@ public sealed class RodanGale {
 	bool CanFlyCast(){var s=Motor.State;
 		return s==RodanState.WingFlap||s==RodanState.Glide||s==RodanState.AirTurn||s==RodanState.Accelerate||s==RodanState.PullUp;
 	}
-	bool CanStandCast(){var s=Motor.State;return s==RodanState.Idle||s==RodanState.GroundTurn||s==RodanState.GroundWalk;}
+	bool CanStandCast(){var s=Motor.State;return s==RodanState.GroundIdle||s==RodanState.GroundTurn||s==RodanState.GroundWalk;}
 	internal bool TryStart(Unit candidate,float now){
 		if(!Enabled||Active||now<retryAfter||CooldownRemaining>0||Motor.AttackKind!=RodanAttackKind.None||!Enemy(candidate)||RodanReferences.Silenced(combat.Bridge.Owner))return false;
 		bool grounded=!Motor.Airborne;

@@ -63,7 +63,7 @@ namespace ShowaRodan1956.Mvp
         {
             if (ground)
             {
-                return Motor.State == RodanState.Idle || Motor.State == RodanState.GroundTurn || Motor.State == RodanState.GroundWalk;
+                return Motor.State == RodanState.GroundIdle || Motor.State == RodanState.GroundTurn || Motor.State == RodanState.GroundWalk;
             }
 
             return Motor.GroundAvailable && !Motor.AvoidingObstruction &&

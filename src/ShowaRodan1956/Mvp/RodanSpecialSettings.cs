@@ -4,7 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 using Landfall.TABS;
 using ShowaRodan1956.Rigging;
-using SLMAcore;
 
 namespace ShowaRodan1956.Mvp
 {

@@ -136,7 +136,7 @@ namespace ShowaRodan1956.Rigging
                         string name = Str(r), diffuse = Str(r), normal = Str(r), gloss = Str(r); float bump = r.ReadSingle();
                         if (stylized)
                         {
-                            rig.Materials[i] = ShowaRodan1956.Mvp.RodanPalette.Create(
+                            rig.Materials[i] = ShowaRodan1956.Rigging.RodanPalette.Create(
                                 i,
                                 (i + 1).ToString("D2") + " Rodan matte " + name,
                                 i == 4
@@ -161,14 +161,14 @@ namespace ShowaRodan1956.Rigging
                         var m = new Material(Shader.Find("Standard")) { name = name, color = Color.white, mainTexture = d };
                         m.SetFloat("_Metallic", 0f); m.SetTexture("_BumpMap", n); m.SetFloat("_BumpScale", bump); m.EnableKeyword("_NORMALMAP");
                         m.SetTexture("_MetallicGlossMap", g); m.SetFloat("_GlossMapScale", 1f); m.EnableKeyword("_METALLICGLOSSMAP");
-                        ShowaRodan1956.Mvp.RodanSuitMaterial.Apply(m, i, bump);
+                        ShowaRodan1956.Rigging.RodanSuitMaterial.Apply(m, i, bump);
                         rig.Materials[i] = m;
                     }
                     if (stylized)
                     {
-                        rig.Materials[materialCount] = ShowaRodan1956.Mvp.RodanPalette.Create(
+                        rig.Materials[materialCount] = ShowaRodan1956.Rigging.RodanPalette.Create(
                             6, "07 Rodan upper bill | dark brown horn", null);
-                        rig.Materials[materialCount + 1] = ShowaRodan1956.Mvp.RodanPalette.Create(
+                        rig.Materials[materialCount + 1] = ShowaRodan1956.Rigging.RodanPalette.Create(
                             7, "08 Rodan mandible | shaded horn", null);
                     }
                     int meshCount = Count(r, 64); rig.Renderers = new SkinnedMeshRenderer[meshCount]; rig.Meshes = new Mesh[meshCount];
@@ -206,7 +206,7 @@ namespace ShowaRodan1956.Rigging
                         var go = new GameObject(name); go.transform.SetParent(rig.Visual.transform, false);
                         var sr = go.AddComponent<SkinnedMeshRenderer>(); sr.sharedMesh = mesh;
                         sr.sharedMaterial = rig.Materials[stylized
-                            ? ShowaRodan1956.Mvp.RodanPalette.MaterialSlot(name, materialIndex, materialCount)
+                            ? ShowaRodan1956.Rigging.RodanPalette.MaterialSlot(name, materialIndex, materialCount)
                             : materialIndex];
                         // Bone weights index this array, so its order must match the file's bone
                         // order.
