@@ -62,14 +62,14 @@ namespace MothraLarva1961
         Vector3 visualScale;
         string poseClip;
         bool blendFrom;
-        float poseAt, wriggleClock, turnClock, turnRate, support;
+        float poseAt, wriggleClock, turnClock, turnRate, support, ceiling = float.MaxValue;
         SilkStreamFx silk;
         LarvaRushEffects rushFx;
         LarvaCallAudio voice;
         Collider[] sweep;
         KaijuGroundGravity gravity;
         Unit target;
-        Vector3 launch, rushStart, previousHead;
+        Vector3 launch, rushStart, previousHead, motor;
         float stateTime, chooseAt, silkRemaining, rushRemaining, basicDelay, nextStrand, drive, run, blocked, impactAt = -100f, impulseStep = -1f;
         Vector3 queuedImpulse;
         bool ready, dead, grounded, impacted;
@@ -293,7 +293,14 @@ namespace MothraLarva1961
             float h; Vector3 normal;
             bool found = TerrainAt(Body.position, out h, out normal);
             if (found) GroundHeight = h;
-            grounded = Body.isKinematic ? found : gravity.Step(Body, found, GroundHeight + support);
+            if (Body.isKinematic) { grounded = found; ceiling = float.MaxValue; return; }
+            grounded = gravity.Step(Body, found, GroundHeight + support);
+            // The larva rises only with the ground: a lift from bodies pressing under it is taken
+            // back at once, and the ceiling only ratchets down between rises of the floor.
+            Vector3 p = Body.position;
+            float limit = Mathf.Max(GroundHeight + support, ceiling);
+            if (found && p.y > limit + .08f) { p.y = limit; Body.position = p; grounded = true; }
+            ceiling = Mathf.Min(ceiling, Body.position.y);
         }
 
         /// <summary>
@@ -310,15 +317,18 @@ namespace MothraLarva1961
         }
 
         /// <summary>
-        /// The horizontal velocity eases toward goal at accel; vertical velocity is left to
-        /// gravity. Off the ground there is no steering.
+        /// The crawl motor eases toward goal at accel and sets the horizontal velocity; vertical
+        /// velocity is left to gravity. The press of small units is absorbed, but a change of more
+        /// than 0.4 m/s in one step (a blow, a wall) carries over into the motor, as for Anguirus.
+        /// Off the ground there is no steering.
         /// </summary>
         void Move(Vector3 goal, float accel, float dt)
         {
-            if (Body.isKinematic || !grounded) return;
-            Vector3 v = Body.velocity;
-            Vector3 flat = Vector3.MoveTowards(Flat(v), Flat(goal), accel * dt);
-            Body.velocity = new Vector3(flat.x, v.y, flat.z);
+            Vector3 v = Body.velocity, flat = Flat(v);
+            if (Body.isKinematic || !grounded) { motor = flat; return; }
+            if ((flat - motor).sqrMagnitude > .4f * .4f) motor = flat;
+            motor = Vector3.MoveTowards(motor, Flat(goal), accel * dt);
+            Body.velocity = new Vector3(motor.x, v.y, motor.z);
         }
 
         float YawTo(Vector3 direction) { direction = Flat(direction); return direction.sqrMagnitude < 1e-4f ? 0f : Vector3.SignedAngle(Flat(transform.forward), direction, Vector3.up); }
@@ -336,7 +346,7 @@ namespace MothraLarva1961
         float BiteReach { get { return LarvaAssets.Width * .25f + 2f; } }
         bool Enemy(Unit u) { return LarvaRules.Enemy(Owner, u) && LarvaRules.Finite(LarvaRules.Position(u)); }
         float Reach(Unit u) { return Vector3.Distance(Mouth, LarvaRoster.Surface(u, Mouth)); }
-        void Change(LarvaSkill skill) { Skill = skill; stateTime = 0f; }
+        void Change(LarvaSkill skill) { Skill = skill; stateTime = 0f; Debug.Log("TMPLARVA t=" + Time.time.ToString("F2") + " " + skill + " pos=" + Body.position + " v=" + ForwardSpeed.ToString("F1") + " tgt=" + (target != null ? target.name + "@" + Reach(target).ToString("F1") : "-")); }
         static bool Silk(LarvaSkill s) { return s == LarvaSkill.SilkWindup || s == LarvaSkill.SilkSpray || s == LarvaSkill.SilkRecover; }
         static bool Bite(LarvaSkill s) { return s == LarvaSkill.BasicWindup || s == LarvaSkill.BasicStrike || s == LarvaSkill.BasicRecover; }
         static bool Rushing(LarvaSkill s) { return s >= LarvaSkill.RushPrepare && s <= LarvaSkill.RushRecover; }
@@ -371,7 +381,7 @@ namespace MothraLarva1961
                 // Before the battle only the placement pose is shown and the body stays
                 // kinematic; nothing advances, cooldowns included.
                 if (Skill != LarvaSkill.None) Cancel();
-                Body.isKinematic = true; gravity.Reset(); drive = 0f;
+                Body.isKinematic = true; gravity.Reset(); drive = 0f; motor = Vector3.zero;
                 SolveGround(); Pose("Wriggle", 0f); SyncLiveHitVolumes(); SyncNative();
                 return;
             }
@@ -646,7 +656,7 @@ namespace MothraLarva1961
 
         internal void ResistProjectile(ProjectileHit projectile, Vector3 point, float multiplier)
         {
-            if (Body == null || Body.isKinematic) return;
+            Debug.Log("TMPLARVA RESIST force=" + projectile.force + " mult=" + multiplier); if (Body == null || Body.isKinematic) return;
             // Impulses are pooled per physics step, so several hits in one step share one 2 m/s
             // cap.
             if (impulseStep != Time.fixedTime) { impulseStep = Time.fixedTime; queuedImpulse = Vector3.zero; }

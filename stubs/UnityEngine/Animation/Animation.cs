@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: legacy animation (AnimationClip with Transform curves, Animation, AnimationState)
 // and the per-frame update that advances playing states and writes the sampled poses.
 using System;
-//REMOVED
+using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: AudioClip (sample data kept in memory; no decoding), AudioType, AudioRolloffMode,
 // UnityEngine.Audio.AudioMixerGroup, and the container-header reader used by audio loading (WAV, Ogg Vorbis, MPEG).
 using System;
-using System.IO;
 
 namespace UnityEngine.Audio
 {

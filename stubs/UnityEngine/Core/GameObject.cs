@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: UnityEngine.GameObject (components, activation, layers, scenes).
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine

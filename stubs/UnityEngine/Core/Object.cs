@@ -105,9 +105,17 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             (T)Instantiate((Object)original, position, rotation, parent);
 
-        /// <summary>Copy of an asset (not a scene object); the default copies every field and gives fresh arrays/lists.</summary>
+        /// <summary>Copy of an asset (not a scene object). Script assets (ScriptableObjects of other assemblies) get a fresh
+        /// instance with their serialized fields copied, as Unity's serializer does; engine assets copy every field and get
+        /// fresh arrays/lists.</summary>
         internal virtual Object CloneAsset()
         {
+            if (!ObjectCloner.IsEngineType(GetType()))
+            {
+                var fresh = (Object)Activator.CreateInstance(GetType(), true);
+                ObjectCloner.CopyFields(this, fresh, null);
+                return fresh;
+            }
             var copy = (Object)MemberwiseClone();
             copy.m_InstanceID = ++s_NextInstanceID;
             copy.m_Destroyed = false;

@@ -96,7 +96,7 @@ namespace UnityEngine
             return go;
         }
 
-        static bool IsEngineType(Type t) => t.Assembly == s_Engine;
+        internal static bool IsEngineType(Type t) => t.Assembly == s_Engine;
 
         static FieldInfo[] FieldsOf(Type type)
         {

@@ -90,9 +90,10 @@ namespace UnityEngine
                 float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
                 float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
                 float m20 = 2f * (q.x * q.z - q.w * q.y);
-                float ex = (float)Math.Asin(Mathf.Clamp(-m12, -1f, 1f));
+                float cx = (float)Math.Sqrt(m10 * m10 + m11 * m11);
+                float ex = (float)Math.Atan2(-m12, cx);
                 float ey, ez;
-                if (Math.Abs(m12) < 0.99999f)
+                if (cx > 1e-5f)
                 {
                     ey = (float)Math.Atan2(m02, m22);
                     ez = (float)Math.Atan2(m10, m11);
@@ -111,7 +112,7 @@ namespace UnityEngine
         {
             a %= 360f;
             if (a < 0f) a += 360f;
-            return a >= 360f ? 0f : a;
+            return a >= 360f ? 0f : a + 0f;
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

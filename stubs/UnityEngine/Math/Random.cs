@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: UnityEngine.Random (seedable, deterministic pseudo-random numbers).
-using System;
 
 namespace UnityEngine
 {

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEngine.Debug and UnityEngine.Application (logging to the console, paths, platform).
+// Stand-in for the Unity engine: UnityEngine.Debug and UnityEngine.Application (logging to the console, log event).
 using System;
 
 namespace UnityEngine

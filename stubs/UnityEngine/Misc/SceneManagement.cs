@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: UnityEngine.SceneManagement (one active scene, plus the DontDestroyOnLoad scene).
-using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {

@@ -80,15 +80,14 @@ namespace UnityEngine
         /// <summary>Brings the world shape up to the last sync; false when the collider has no shape.</summary>
         internal bool Refresh()
         {
-            if (m_Stamp == PhysicsWorld.s_Stamp) return m_HasShape;
-            m_Stamp = PhysicsWorld.s_Stamp;
-            var t = transform;
             if (m_BodyStamp != PhysicsWorld.s_BodyStamp)
             {
                 m_BodyStamp = PhysicsWorld.s_BodyStamp;
-                m_Body = PhysicsWorld.FindBody(t);
+                m_Body = PhysicsWorld.FindBody(transform);
             }
-            m_HasShape = t != null && ComputeShape(out m_Shape);
+            if (m_Stamp == PhysicsWorld.s_Stamp) return m_HasShape;
+            m_Stamp = PhysicsWorld.s_Stamp;
+            m_HasShape = transform != null && ComputeShape(out m_Shape);
             return m_HasShape;
         }
 

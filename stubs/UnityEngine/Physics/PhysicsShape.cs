@@ -184,6 +184,20 @@ namespace UnityEngine
         public static float SegmentBox(in PhysicsShape box, Vector3 a, Vector3 b, out Vector3 point, out Vector3 normal)
         {
             if ((b - a).sqrMagnitude < 1e-12f) { point = a; return BoxDistance(box, a, out normal); }
+            // Both ends beyond the same face and within its rectangle: the distance is that to the face's plane,
+            // linear along the segment, so the nearer end is the answer.
+            var la = box.ToLocal(a);
+            var lb = box.ToLocal(b);
+            for (int k = 0; k < 3; k++)
+            {
+                float ek = box.Extents[k];
+                if (!((la[k] > ek && lb[k] > ek) || (la[k] < -ek && lb[k] < -ek))) continue;
+                int i = (k + 1) % 3, j = (k + 2) % 3;
+                if (Math.Abs(la[i]) > box.Extents[i] || Math.Abs(lb[i]) > box.Extents[i] ||
+                    Math.Abs(la[j]) > box.Extents[j] || Math.Abs(lb[j]) > box.Extents[j]) break;
+                point = Math.Abs(la[k]) <= Math.Abs(lb[k]) ? a : b;
+                return BoxDistance(box, point, out normal);
+            }
             const float g = 0.618034f;
             float lo = 0f, hi = 1f;
             float x1 = hi - g, x2 = lo + g;

@@ -10,6 +10,14 @@ namespace UnityEngine
 {
     internal static class PhysicsWorld
     {
+        /// <summary>Identity of the component itself (destroyed objects compare equal under Unity-null).</summary>
+        sealed class SameObject : IEqualityComparer<Collider>
+        {
+            public static readonly SameObject Instance = new SameObject();
+            public bool Equals(Collider x, Collider y) => ReferenceEquals(x, y);
+            public int GetHashCode(Collider c) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(c);
+        }
+
         internal static readonly List<Collider> s_Colliders = new List<Collider>();
         internal static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         static readonly bool[] s_IgnoredLayers = new bool[32 * 32];
@@ -49,7 +57,7 @@ namespace UnityEngine
 
         internal static void Add(Collider c)
         {
-            if (c.m_Self == c) return;
+            if (ReferenceEquals(c.m_Self, c)) return;
             c.m_Self = c;
             c.m_Serial = ++s_NextSerial;
             c.m_Stamp = 0;
@@ -59,9 +67,9 @@ namespace UnityEngine
 
         internal static void Remove(Collider c)
         {
-            if (c.m_Self != c) return;
+            if (!ReferenceEquals(c.m_Self, c)) return;
             c.m_Self = null;
-            s_Colliders.Remove(c);
+            Object.RemoveRef(s_Colliders, c);
             if (c.m_Ignored != null)
             {
                 foreach (var other in c.m_Ignored) other.m_Ignored?.Remove(c);
@@ -71,20 +79,18 @@ namespace UnityEngine
 
         internal static void Add(Rigidbody b)
         {
-            if (b.m_Self == b) return;
+            if (ReferenceEquals(b.m_Self, b)) return;
             b.m_Self = b;
             s_Bodies.Add(b);
             s_BodyStamp++;
-            Sync();
         }
 
         internal static void Remove(Rigidbody b)
         {
-            if (b.m_Self != b) return;
+            if (!ReferenceEquals(b.m_Self, b)) return;
             b.m_Self = null;
-            s_Bodies.Remove(b);
+            Object.RemoveRef(s_Bodies, b);
             s_BodyStamp++;
-            Sync();
         }
 
         /// <summary>Makes every world shape stale; they are brought up to date from the Transforms when next used.</summary>
@@ -96,8 +102,8 @@ namespace UnityEngine
 
         static void Prune()
         {
-            s_Colliders.RemoveAll(c => c.m_Destroyed || c.m_Self != c);
-            s_Bodies.RemoveAll(b => b.m_Destroyed || b.m_Self != b);
+            s_Colliders.RemoveAll(c => c.m_Destroyed || !ReferenceEquals(c.m_Self, c));
+            s_Bodies.RemoveAll(b => b.m_Destroyed || !ReferenceEquals(b.m_Self, b));
         }
 
         internal static Rigidbody FindBody(Transform t)
@@ -114,8 +120,12 @@ namespace UnityEngine
         /// <summary>The body was placed through its position or rotation: its colliders follow at once.</summary>
         internal static void BodyMoved(Rigidbody b)
         {
-            foreach (var c in s_Colliders)
-                if (c.m_Body == b) c.m_Stamp = 0;
+            // The body's colliders as of the last step (newer ones have no shape yet); before any step, all of them.
+            if (b.m_Colliders.Count > 0)
+                foreach (var c in b.m_Colliders) c.m_Stamp = 0;
+            else
+                foreach (var c in s_Colliders)
+                    if (c.m_Body == b) c.m_Stamp = 0;
         }
 
         /// <summary>Centre of mass and inertia from the body's colliders (volume-weighted centre, box inertia), in the
@@ -199,8 +209,8 @@ namespace UnityEngine
             }
             if (ignore)
             {
-                (a.m_Ignored ?? (a.m_Ignored = new HashSet<Collider>())).Add(b);
-                (b.m_Ignored ?? (b.m_Ignored = new HashSet<Collider>())).Add(a);
+                (a.m_Ignored ?? (a.m_Ignored = new HashSet<Collider>(SameObject.Instance))).Add(b);
+                (b.m_Ignored ?? (b.m_Ignored = new HashSet<Collider>(SameObject.Instance))).Add(a);
             }
             else
             {
@@ -258,6 +268,7 @@ namespace UnityEngine
             }
             Array.Sort(s_SortKeys, s_SortHits, 0, n);
             for (int i = 0; i < n; i++) hits[i] = s_SortHits[i];
+            Array.Clear(s_SortHits, 0, n);
         }
 
         /// <summary>Slab test of a ray (unit dir) against an axis-aligned box.</summary>
@@ -356,7 +367,7 @@ namespace UnityEngine
             foreach (var c in s_Colliders)
                 if (!c.m_Destroyed && c.enabled && !c.isTrigger && c.Refresh() && c.m_Body == body && c.m_GameObject.activeInHierarchy)
                     own.Add(c);
-            var best = new Dictionary<Collider, RaycastHit>();
+            var best = new Dictionary<Collider, RaycastHit>(SameObject.Instance);
             var order = new List<Collider>();
             foreach (var c in own)
             {
@@ -401,6 +412,8 @@ namespace UnityEngine
         static readonly List<Collider> s_Candidates = new List<Collider>();
         static readonly List<Rigidbody> s_Moved = new List<Rigidbody>();
         static readonly List<Rigidbody> s_Ordered = new List<Rigidbody>();
+        static readonly List<Collider> s_Own = new List<Collider>();
+        static readonly List<Collider> s_Fixed = new List<Collider>();
         static readonly List<(GameObject go, string message, Collision collision)> s_Sends = new List<(GameObject, string, Collision)>();
 
         /// <summary>One fixed step: integrate, write the Transforms, push bodies out of what they penetrate, send
@@ -418,8 +431,21 @@ namespace UnityEngine
                 b.m_StepMoved = false;
             }
             foreach (var c in s_Colliders)
-                if (c.Refresh() && c.m_Body != null && c.enabled && !c.isTrigger) c.m_Body.m_Colliders.Add(c);
+            {
+                c.Refresh();
+                if (c.m_Body != null) c.m_Body.m_Colliders.Add(c);
+            }
             s_ListStamp = s_Stamp;
+
+            // What fast bodies are swept against: the solid colliders of no body or of kinematic bodies.
+            s_Fixed.Clear();
+            foreach (var c in s_Colliders)
+            {
+                if (!c.m_HasShape || c.m_Destroyed || !c.enabled || c.isTrigger) continue;
+                var body = c.m_Body;
+                if (body != null && (body.IsDynamic || !body.detectCollisions)) continue;
+                if (c.m_GameObject.activeInHierarchy) s_Fixed.Add(c);
+            }
 
             s_Moved.Clear();
             foreach (var b in s_Bodies)
@@ -548,32 +574,32 @@ namespace UnityEngine
         static Vector3 Continuous(Rigidbody b, Vector3 step, ref Vector3 v)
         {
             float thin = float.MaxValue;
+            s_Own.Clear();
             foreach (var c in b.m_Colliders)
             {
+                if (!c.m_HasShape || !c.enabled || c.isTrigger || c.m_Destroyed) continue;
+                s_Own.Add(c);
                 var s = c.m_Shape;
                 thin = Math.Min(thin, s.IsBox ? Math.Min(s.Extents.x, Math.Min(s.Extents.y, s.Extents.z)) : s.Radius);
             }
             float travel = step.magnitude;
-            if (b.m_Colliders.Count == 0 || travel <= thin * 0.5f) return step;
+            if (s_Own.Count == 0 || travel <= thin * 0.5f) return step;
             var dir = step / travel;
             float best = travel;
             var normal = Vector3.zero;
-            foreach (var own in b.m_Colliders)
+            foreach (var own in s_Own)
             {
                 var shape = own.m_Shape;
                 var half = (shape.Max - shape.Min) * 0.5f;
                 var from = (shape.Max + shape.Min) * 0.5f;
                 int layer = own.m_GameObject.layer;
-                foreach (var c in s_Colliders)
+                foreach (var c in s_Fixed)
                 {
-                    if (!c.m_HasShape || c.m_Stamp != s_Stamp || c.m_Destroyed || !c.enabled || c.isTrigger) continue;
-                    var other = c.m_Body;
-                    if (other == b || (other != null && (other.IsDynamic || !other.detectCollisions))) continue;
-                    if (LayersIgnored(layer, c.m_GameObject.layer) || Ignored(own, c)) continue;
+                    if (ReferenceEquals(c.m_Body, b) || c.m_Stamp != s_Stamp) continue;
                     if (!RayHitsBounds(from, dir, best, c.m_Shape.Min - half, c.m_Shape.Max + half)) continue;
+                    if (LayersIgnored(layer, c.m_GameObject.layer) || Ignored(own, c)) continue;
                     // What it touches already is left to the contacts.
-                    if (!c.m_GameObject.activeInHierarchy ||
-                        PhysicsGeometry.Contact(shape, c.m_Shape, own.contactOffset + c.contactOffset, out _, out _, null)) continue;
+                    if (PhysicsGeometry.Contact(shape, c.m_Shape, own.contactOffset + c.contactOffset, out _, out _, null)) continue;
                     if (PhysicsGeometry.Cast(shape, dir, best, c.m_Shape, out float d, out var n, out _) && d < best)
                     {
                         best = d;
@@ -602,9 +628,19 @@ namespace UnityEngine
                 for (var t = b.transform.m_Parent; t != null; t = t.m_Parent) d++;
                 b.m_StepDepth = d;
             }
+            // Insertion sort by depth: stable, and the lists are short.
             s_Ordered.Clear();
-            s_Ordered.AddRange(bodies);
-            s_Ordered.Sort((x, y) => x.m_StepDepth != y.m_StepDepth ? x.m_StepDepth.CompareTo(y.m_StepDepth) : 0);
+            foreach (var b in bodies)
+            {
+                int j = s_Ordered.Count;
+                s_Ordered.Add(b);
+                while (j > 0 && s_Ordered[j - 1].m_StepDepth > b.m_StepDepth)
+                {
+                    s_Ordered[j] = s_Ordered[j - 1];
+                    j--;
+                }
+                s_Ordered[j] = b;
+            }
             foreach (var b in s_Ordered) b.transform.SetPositionAndRotation(b.m_StepPosition, b.m_StepRotation);
             // The moved bodies' own colliders follow at once (as in PhysX; colliders of other bodies below them
             // wait for the next sync).
@@ -627,11 +663,7 @@ namespace UnityEngine
                 s_Candidates.Add(c);
                 widest = Math.Max(widest, c.contactOffset);
             }
-            s_Candidates.Sort((x, y) =>
-            {
-                int r = x.m_Shape.Min.x.CompareTo(y.m_Shape.Min.x);
-                return r != 0 ? r : x.m_Serial.CompareTo(y.m_Serial);
-            });
+            SortByMinX(s_Candidates);
             for (int i = 0; i < s_Candidates.Count; i++)
             {
                 var a = s_Candidates[i];
@@ -662,6 +694,31 @@ namespace UnityEngine
                     a = s_Candidates[i];
                 }
             }
+        }
+
+        static long[] s_CandidateKeys = new long[256];
+        static Collider[] s_CandidateItems = new Collider[256];
+
+        /// <summary>Sorts by the low x of the bounds, then by age.</summary>
+        static void SortByMinX(List<Collider> list)
+        {
+            int n = list.Count;
+            if (s_CandidateKeys.Length < n)
+            {
+                s_CandidateKeys = new long[n * 2];
+                s_CandidateItems = new Collider[n * 2];
+            }
+            for (int i = 0; i < n; i++)
+            {
+                int bits = new FloatBits { Float = list[i].m_Shape.Min.x }.Int;
+                // Negative floats order backwards as integers: flip their magnitude bits.
+                bits ^= (bits >> 31) & 0x7FFFFFFF;
+                s_CandidateKeys[i] = ((long)bits << 32) | (uint)list[i].m_Serial;
+                s_CandidateItems[i] = list[i];
+            }
+            Array.Sort(s_CandidateKeys, s_CandidateItems, 0, n);
+            for (int i = 0; i < n; i++) list[i] = s_CandidateItems[i];
+            Array.Clear(s_CandidateItems, 0, n);
         }
 
         static Pair NewPair()
@@ -775,11 +832,14 @@ namespace UnityEngine
                     sends.Add((Receiver(pair.B, pair.BodyB), "OnCollisionExit", new Collision(pair.A, pair.BodyA, -relative, Vector3.zero, null)));
             }
             // Keep this step's pairs for the next one (as copies: s_Pairs goes back to the pool).
+            s_PairPool.AddRange(previous);
             previous.Clear();
             previousKeys.Clear();
             foreach (var pair in now)
             {
-                previous.Add(new Pair { A = pair.A, B = pair.B, BodyA = pair.BodyA, BodyB = pair.BodyB, Key = pair.Key });
+                var kept = NewPair();
+                kept.A = pair.A; kept.B = pair.B; kept.BodyA = pair.BodyA; kept.BodyB = pair.BodyB; kept.Key = pair.Key;
+                previous.Add(kept);
                 previousKeys.Add(pair.Key);
             }
             var batch = sends.ToArray();

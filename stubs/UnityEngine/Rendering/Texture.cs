@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: textures (Texture, Texture2D, RenderTexture, Sprite, Rect, ImageConversion).
 // No GPU: pixels are kept in memory (blank until written); LoadImage reads a PNG/JPEG header for its real size.
 using System;
-using System.IO;
 
 namespace UnityEngine
 {

@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using KaijuProject.Unified;
+using Xunit;
+
+namespace KaijuProject.Tests
+{
+    [Collection("world")]
+    public class SharedTests
+    {
+        readonly WorldFixture fixture;
+        public SharedTests(WorldFixture fixture) { this.fixture = fixture; }
+
+        // S1: SLMAcore first, then Godzilla, then the four plugins that wait for it; each registers.
+        [Fact]
+        public void ChainloaderLoadsGodzillaBeforeTheKaijuThatNeedIt()
+        {
+            Assert.True(fixture.Started);
+            var loading = fixture.World.Lines.Where(l => l.Contains("] Loading [")).ToList();
+            Assert.Equal(6, loading.Count);
+            Assert.Contains("[SLMA ", loading[0]);
+            Assert.Contains("Godzilla 1954", loading[1]);
+            foreach (string registered in new[] { "SHODAI_REGISTERED", "MOTHRA_REGISTERED", "LARVA_REGISTERED", "ANGUIRUS_REGISTERED", "RODAN_MVP_REGISTERED" })
+                Assert.Contains(fixture.World.Lines, l => l.Contains(registered));
+        }
+
+        // S1: a plugin whose dependency is missing or older than it requires is skipped with a log line.
+        [Fact]
+        public void ChainloaderSkipsPluginsWhoseDependencyIsMissingOrTooOld()
+        {
+            int mark = fixture.World.Lines.Count;
+            Chainloader.Start(new[] { typeof(SharedTests).Assembly });
+            var lines = fixture.World.Lines.Skip(mark).ToList();
+            Assert.Contains(lines, l => l.Contains("Could not load [Needs newer Godzilla 1.0.0] because it has missing dependencies: codex.shodaigoji1954.valdalor (v9.0.0 or newer)"));
+            Assert.Contains(lines, l => l.Contains("Could not load [Needs absent plugin 1.0.0] because it has missing dependencies: test.absent"));
+            Assert.Contains(lines, l => l.Contains("Loading [Needs Godzilla 0.4.5 1.0.0]"));
+            Assert.False(Chainloader.PluginInfos.ContainsKey("test.needs-newer-godzilla"));
+        }
+
+        // S2: first use unpacks the art into BepInEx/cache/KaijuProject/<tag>/ and checks size and SHA-256;
+        // a damaged cached file is rewritten; a path leaving the cache is refused.
+        [Fact]
+        public void PackedArtIsUnpackedCheckedAndRepaired()
+        {
+            string folder = KaijuResources.LarvaAssetFolder;
+            Assert.StartsWith(Path.Combine(fixture.Root, "cache", "KaijuProject", KaijuResourceManifest.CacheTag), folder);
+            string skin = Path.Combine(folder, "LarvaSkin.png");
+            byte[] good = File.ReadAllBytes(skin);
+            KaijuAsset entry = KaijuResourceManifest.Assets.Single(a => a.Relative == "Larva/LarvaSkin.png");
+            Assert.Equal(entry.Bytes, good.Length);
+
+            File.WriteAllBytes(skin, new byte[] { 1, 2, 3 });
+            var prepare = typeof(KaijuResources).GetMethod("PrepareCache", BindingFlags.NonPublic | BindingFlags.Static);
+            prepare.Invoke(null, new object[] { KaijuResourceManifest.CacheTag, KaijuResourceManifest.Assets });
+            Assert.Equal(good, File.ReadAllBytes(skin));
+
+            var escape = new[] { new KaijuAsset(entry.Resource, "../escaped.png", entry.Bytes, entry.Sha256) };
+            var error = Assert.Throws<TargetInvocationException>(() => prepare.Invoke(null, new object[] { KaijuResourceManifest.CacheTag, escape }));
+            Assert.IsType<InvalidDataException>(error.InnerException);
+            Assert.False(File.Exists(Path.Combine(fixture.Root, "cache", "KaijuProject", "escaped.png")));
+        }
+    }
+
+    [BepInPlugin("test.needs-newer-godzilla", "Needs newer Godzilla", "1.0.0")]
+    [BepInDependency("codex.shodaigoji1954.valdalor", "9.0.0")]
+    public sealed class NeedsNewerGodzilla : BaseUnityPlugin { }
+
+    [BepInPlugin("test.needs-absent", "Needs absent plugin", "1.0.0")]
+    [BepInDependency("test.absent")]
+    public sealed class NeedsAbsentPlugin : BaseUnityPlugin { }
+
+    [BepInPlugin("test.needs-godzilla", "Needs Godzilla 0.4.5", "1.0.0")]
+    [BepInDependency("codex.shodaigoji1954.valdalor", "0.4.5")]
+    public sealed class NeedsGodzilla : BaseUnityPlugin { }
+}
