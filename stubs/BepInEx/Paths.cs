@@ -1,0 +1,36 @@
+// Stand-in for BepInEx.Paths: the BepInEx folder and its config/plugins subfolders.
+using System.IO;
+
+namespace BepInEx
+{
+    public static class Paths
+    {
+        private static string root;
+
+        /// <summary>The BepInEx folder; ./BepInEx under the working directory unless the chainloader was given another.</summary>
+        public static string BepInExRootPath
+        {
+            get { return root ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"); }
+        }
+
+        public static string ConfigPath
+        {
+            get { return Path.Combine(BepInExRootPath, "config"); }
+        }
+
+        public static string PluginPath
+        {
+            get { return Path.Combine(BepInExRootPath, "plugins"); }
+        }
+
+        public static string CachePath
+        {
+            get { return Path.Combine(BepInExRootPath, "cache"); }
+        }
+
+        internal static void SetRoot(string path)
+        {
+            root = path == null ? null : Path.GetFullPath(path);
+        }
+    }
+}
