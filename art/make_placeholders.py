@@ -557,16 +557,18 @@ def anguirus_attacks():
         assert marks[-1] < seconds[clip]
         w.dotnet(clip).f32(cooldown, radius, aim, *push, rate, *damage, *marks).flag(closes)
     # Basic attacks (config text: Bite, Claw and Headbutt). The clips are rest poses, so the contact
-    # points sit where each strike lands: low in front of the head or the right fore paw.
+    # points sit where each strike lands: the bite closes from in front of the head down to under it,
+    # the headbutt lands low under the head (so units that close in under it are reached), the claw at
+    # the right fore paw; planning points stay on the contact points, as the clips do not move them.
     profile('Bite', 3, 0.6, 30, (0, 0, 0), 1, (1, 1.5), (0.3, 0.5, 0.6, 0.7, 1.1), True)
-    w.i32(2).dotnet('Head').f32(0, 1, 4.25).dotnet('Jaw').f32(0, 0.25, 4.25)
-    w.f32(0, 1, 4.25).f32(0, 0.25, 4.25)
+    w.i32(2).dotnet('Head').f32(0, 1.5, 4.25).dotnet('Jaw').f32(0, 0.25, 3)
+    w.f32(0, 1.5, 4.25).f32(0, 0.25, 3)
     profile('Claw', 2.5, 0.6, 35, (2, 4, 6), 1, (0.8, 1.2), (0.35, 0.5, 0.65, 0.8, 1.2), False)
     w.i32(1).dotnet('Paw_Front.R').f32(1, 0.5, 2.75)
-    w.f32(1, 0.5, 2.75).i32(2).f32(0.5, 0.5, 3).f32(0, 0.5, 3)
+    w.f32(1, 0.5, 2.75).i32(1).f32(1, 0.5, 2.75)
     profile('Headbutt', 4, 0.7, 25, (3, 6, 8), 1, (1.2, 1.8), (0.5, 0.7, 0.8, 0.95, 1.4), False)
-    w.i32(1).dotnet('Head').f32(0, 0.75, 4.5)
-    w.f32(0, 0.75, 4.5).i32(1).f32(0, 0.75, 4.75)
+    w.i32(1).dotnet('Head').f32(0, 0.5, 3)
+    w.f32(0, 0.5, 3).i32(1).f32(0, 0.5, 3)
 
     # Specials move sideways toward local +x with the shell side leading (AnguirusCombat.cs:793-797,836).
     def special(clip, cooldown, radius, push, damage, marks, points, enemies, victims, start_range, keys,

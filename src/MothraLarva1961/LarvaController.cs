@@ -51,7 +51,7 @@ namespace MothraLarva1961
         readonly Dictionary<string, AnimationClip> clips = new Dictionary<string, AnimationClip>();
         readonly List<Collider> ownShapes = new List<Collider>();
         readonly List<LiveShape> liveShapes = new List<LiveShape>();
-        readonly HashSet<Unit> struck = new HashSet<Unit>();
+        readonly HashSet<Unit> struck = new HashSet<Unit>(), silked = new HashSet<Unit>();
         readonly RaycastHit[] rays = new RaycastHit[64];
         GameObject visual;
         Transform mouth, head, contact, middle;
@@ -319,14 +319,14 @@ namespace MothraLarva1961
         /// <summary>
         /// The crawl motor eases toward goal at accel and sets the horizontal velocity; vertical
         /// velocity is left to gravity. The press of small units is absorbed, but a change of more
-        /// than 0.4 m/s in one step (a blow, a wall) carries over into the motor, as for Anguirus.
+        /// than 1 m/s in one step (a blow, a wall; 50 m/s²) carries over into the motor.
         /// Off the ground there is no steering.
         /// </summary>
         void Move(Vector3 goal, float accel, float dt)
         {
             Vector3 v = Body.velocity, flat = Flat(v);
             if (Body.isKinematic || !grounded) { motor = flat; return; }
-            if ((flat - motor).sqrMagnitude > .4f * .4f) motor = flat;
+            if ((flat - motor).sqrMagnitude > 1f) motor = flat;
             motor = Vector3.MoveTowards(motor, Flat(goal), accel * dt);
             Body.velocity = new Vector3(motor.x, v.y, motor.z);
         }
@@ -343,28 +343,30 @@ namespace MothraLarva1961
 
         #region Battle
         Vector3 Mouth { get { return mouth.position; } }
-        float BiteReach { get { return LarvaAssets.Width * .25f + 2f; } }
+        float BiteReach { get { return LarvaAssets.Width * .5f + 2f; } }
         bool Enemy(Unit u) { return LarvaRules.Enemy(Owner, u) && LarvaRules.Finite(LarvaRules.Position(u)); }
         float Reach(Unit u) { return Vector3.Distance(Mouth, LarvaRoster.Surface(u, Mouth)); }
-        void Change(LarvaSkill skill) { Skill = skill; stateTime = 0f; Debug.Log("TMPLARVA t=" + Time.time.ToString("F2") + " " + skill + " pos=" + Body.position + " v=" + ForwardSpeed.ToString("F1") + " tgt=" + (target != null ? target.name + "@" + Reach(target).ToString("F1") : "-")); }
+        void Change(LarvaSkill skill) { Skill = skill; stateTime = 0f; }
         static bool Silk(LarvaSkill s) { return s == LarvaSkill.SilkWindup || s == LarvaSkill.SilkSpray || s == LarvaSkill.SilkRecover; }
         static bool Bite(LarvaSkill s) { return s == LarvaSkill.BasicWindup || s == LarvaSkill.BasicStrike || s == LarvaSkill.BasicRecover; }
         static bool Rushing(LarvaSkill s) { return s >= LarvaSkill.RushPrepare && s <= LarvaSkill.RushRecover; }
 
         /// <summary>
-        /// The nearest enemy, kept while it lives unless another is within 65% of its distance.
+        /// The enemy nearest the mouth, where every skill starts, kept while it lives unless
+        /// another is within 65% of its distance.
         /// </summary>
         void ChooseTarget()
         {
             chooseAt = Time.time + .35f;
-            Vector3 from = Body.position;
+            Vector3 from = Mouth;
             Unit best = null; float bestSq = float.MaxValue;
             foreach (Unit u in LarvaRoster.Units)
                 if (Enemy(u)) { float s = (LarvaRules.Position(u) - from).sqrMagnitude; if (s < bestSq) { bestSq = s; best = u; } }
             if (!Enemy(target)) target = null;
-            if (best == null || best == target) return;
-            if (target != null && bestSq > (LarvaRules.Position(target) - from).sqrMagnitude * .65f * .65f) return;
-            target = best;
+            if (best != null && best != target && (target == null || bestSq <= (LarvaRules.Position(target) - from).sqrMagnitude * .65f * .65f)) target = best;
+            // Shapes cached before the target switched them all off (a kaiju replacing its native
+            // parts) are measured afresh.
+            if (target != null && !LarvaRoster.Info(target).Shapes.Any(c => c != null && c.enabled && c.gameObject.activeInHierarchy)) LarvaRoster.Invalidate(target);
         }
 
         void FixedUpdate()
@@ -410,27 +412,35 @@ namespace MothraLarva1961
         /// <summary>
         /// Silk first when it is ready and the target's surface is within SilkRange of the mouth;
         /// while silk cools, the body rush when the target is within StartRange and StartAngle;
-        /// while both cool, the bite at mouth reach. Otherwise it crawls toward the target and
-        /// stops at bite reach.
+        /// while both cool, the bite at mouth reach. Otherwise it crawls toward the target's
+        /// surface (backwards when it lies alongside the body) and stops at bite reach or once it
+        /// is under it.
         /// </summary>
         void Decide(bool silenced, float dt)
         {
             float brake = Mathf.Max(1f, LarvaPlugin.CrawlSpeed);
             if (!Enemy(target)) { Move(Vector3.zero, brake, dt); return; }
-            Vector3 toward = Flat(LarvaRules.Position(target) - Body.position);
-            float yaw = YawTo(toward), reach = Reach(target);
+            // Heads for the nearest point of the target's surface; one right above the mouth (a
+            // tall unit) gives way to its centre. The body turns about its middle toward that point.
+            Vector3 aim = LarvaRoster.Surface(target, Mouth), forward = Flat(transform.forward).normalized;
+            float reach = Vector3.Distance(Mouth, aim), near = Flat(aim - Mouth).magnitude;
+            float yaw = YawTo(near < 1f ? LarvaRules.Position(target) - Body.position : aim - Body.position);
             bool rushReady = Rush.Enabled && rushRemaining <= 0f;
             if (!silenced && grounded)
             {
                 if (silkRemaining <= 0f && reach <= LarvaRules.SilkRange) { Change(LarvaSkill.SilkWindup); return; }
-                if (silkRemaining > 0f && rushReady && reach <= Rush.StartRange && Mathf.Abs(yaw) <= Rush.StartAngle) { Change(LarvaSkill.RushPrepare); return; }
+                // The rush sweeps the ground ahead, so a target above the larva's height is left to
+                // silk and bite.
+                if (silkRemaining > 0f && rushReady && reach <= Rush.StartRange && Mathf.Abs(YawTo(aim - Mouth)) <= Rush.StartAngle && aim.y - GroundHeight <= LarvaAssets.Height) { Change(LarvaSkill.RushPrepare); return; }
                 if (silkRemaining > 0f && !rushReady && basicDelay <= 0f && reach <= BiteReach) { Change(LarvaSkill.BasicWindup); return; }
             }
             Turn(yaw, TurnDegreesPerSecond, dt);
-            // Full speed when facing the target, none beyond 60 degrees off.
+            // Full speed when facing the target, none beyond 60 degrees off. A unit alongside the
+            // body, behind the mouth, is brought in front of it by crawling backwards.
             float align = Mathf.Clamp01((Mathf.Cos(yaw * Mathf.Deg2Rad) - .5f) / .5f);
-            float wanted = reach > BiteReach * .8f ? LarvaPlugin.CrawlSpeed * align : 0f;
-            Move(Flat(transform.forward).normalized * wanted, brake, dt);
+            float ahead = Vector3.Dot(Flat(aim - Mouth), forward);
+            float wanted = reach > BiteReach * .8f && near > BiteReach * .5f ? LarvaPlugin.CrawlSpeed * align * (ahead < 0f ? -1f : 1f) : 0f;
+            Move(forward * wanted, brake, dt);
         }
 
         /// <summary>
@@ -445,7 +455,7 @@ namespace MothraLarva1961
             if (Skill == LarvaSkill.SilkWindup)
             {
                 if (!Enemy(target)) Finish();
-                else if (stateTime >= quarter) { Change(LarvaSkill.SilkSpray); nextStrand = 0f; }
+                else if (stateTime >= quarter) { Change(LarvaSkill.SilkSpray); nextStrand = 0f; silked.Clear(); }
             }
             else if (Skill == LarvaSkill.SilkSpray)
             {
@@ -467,7 +477,10 @@ namespace MothraLarva1961
             if (!hit || !silk.ReachedEnd || Time.time < nextStrand || LarvaReferences.Silenced(Owner)) return;
             nextStrand = Time.time + SilkStrandSeconds;
             LarvaVictimInfo info = LarvaRoster.Info(target);
-            LarvaSilkStatus.ApplyHit(target, Owner, info.Mass, info.Height, LarvaReferences.KingMass, LarvaReferences.KingHeight, end, normal);
+            SilkStatus status = LarvaSilkStatus.ApplyHit(target, Owner, info.Mass, info.Height, LarvaReferences.KingMass, LarvaReferences.KingHeight, end, normal);
+            // The first strand of a spray on each unit is logged with the status's slow and time left.
+            if (status != null && silked.Add(target))
+                Debug.Log("LARVA_SILK target=" + target.Team + " " + target.name + "#" + target.GetInstanceID() + " slow=" + status.SlowFraction.ToString("F2") + " seconds=" + status.Remaining.ToString("F1"));
         }
 
         void StepBite(float dt)
@@ -527,7 +540,7 @@ namespace MothraLarva1961
                     Move(forward * drive, Rush.Acceleration + Rush.Braking, dt);
                     Sweep(forward);
                     if (Skill == LarvaSkill.RushImpact) return;
-                    // Movement that stays below a third of the commanded speed counts as blocked.
+                    // Movement that stays below 35% of the commanded speed counts as blocked.
                     blocked = ForwardSpeed < drive * .35f ? blocked + dt : 0f;
                     if (run >= Rush.RunLimit || Flat(Body.position - rushStart).magnitude >= Rush.MaxDistance || blocked >= Rush.BlockedSeconds || !TerrainSafe(forward))
                         Change(LarvaSkill.RushCoast);
@@ -656,7 +669,7 @@ namespace MothraLarva1961
 
         internal void ResistProjectile(ProjectileHit projectile, Vector3 point, float multiplier)
         {
-            Debug.Log("TMPLARVA RESIST force=" + projectile.force + " mult=" + multiplier); if (Body == null || Body.isKinematic) return;
+            if (Body == null || Body.isKinematic) return;
             // Impulses are pooled per physics step, so several hits in one step share one 2 m/s
             // cap.
             if (impulseStep != Time.fixedTime) { impulseStep = Time.fixedTime; queuedImpulse = Vector3.zero; }

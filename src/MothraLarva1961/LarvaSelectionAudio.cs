@@ -3,7 +3,6 @@ using System.Reflection;
 using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
-using Landfall.TABS.Multiplayer;
 using TFBGames;
 using UnityEngine;
 

@@ -9,7 +9,6 @@ using Landfall.TABS.AI.Components;
 using Landfall.TABS.AI.Components.Tags;
 using Landfall.TABS.AI.Systems;
 using Unity.Entities;
-using Unity.Mathematics;
 using UnityEngine;
 
 namespace ShowaAnguirus1955 {

@@ -1,6 +1,10 @@
 // The start (host program, not a stand-in of a product part):
 //   dotnet run --project stubs/Host -- [--red SPEC] [--blue SPEC] [--seconds N] [--seed N] [--trace] [--root DIR]
-// SPEC is a comma list of units, each a blueprint Name or DatabaseID number with an optional count ("UNIT_TRIBAL_CLUB*12").
+//                                       [--setting KEY=OPTION[@SECONDS]]
+// SPEC is a comma list of units, each a blueprint Name or DatabaseID number with an optional count ("UNIT_TRIBAL_CLUB*12")
+// and an optional spot, the ground point x:z (m) where the player puts it ("Mothra Larva 1961@0:600"); others go in rows.
+// --setting chooses option number OPTION of the gameplay settings row KEY in the settings menu, SECONDS into the battle
+// (0 if not given).
 using System;
 using System.Globalization;
 using Landfall.TABS;
@@ -11,8 +15,9 @@ namespace Host
     {
         public static int Main(string[] args)
         {
-            string red = null, blue = null, root = null;
-            float seconds = 30f;
+            string red = null, blue = null, root = null, setting = null;
+            float seconds = 30f, settingAt = 0f;
+            int option = 0;
             int seed = 0;
             bool trace = false;
             try
@@ -27,6 +32,13 @@ namespace Host
                         case "--seed": seed = int.Parse(Next(args, ref i), CultureInfo.InvariantCulture); break;
                         case "--root": root = Next(args, ref i); break;
                         case "--trace": trace = true; break;
+                        case "--setting":
+                            string[] choice = Next(args, ref i).Split('=', '@');
+                            if (choice.Length < 2 || choice.Length > 3) throw new ArgumentException("--setting needs KEY=OPTION[@SECONDS]");
+                            setting = choice[0].Trim();
+                            option = int.Parse(choice[1], CultureInfo.InvariantCulture);
+                            if (choice.Length == 3) settingAt = float.Parse(choice[2], CultureInfo.InvariantCulture);
+                            break;
                         default: throw new ArgumentException("unknown option " + args[i]);
                     }
                 }
@@ -34,7 +46,7 @@ namespace Host
             catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("usage: Host [--red SPEC] [--blue SPEC] [--seconds N] [--seed N] [--trace] [--root DIR]");
+                Console.Error.WriteLine("usage: Host [--red SPEC] [--blue SPEC] [--seconds N] [--seed N] [--trace] [--root DIR] [--setting KEY=OPTION[@SECONDS]]");
                 return 2;
             }
 
@@ -47,8 +59,10 @@ namespace Host
                     // Both specs are read before anything is placed, so a wrong name places nothing.
                     var redUnits = world.ParseSpec(red);
                     var blueUnits = world.ParseSpec(blue);
-                    foreach (var entry in redUnits) world.Place(Team.Red, entry.Key, entry.Value);
-                    foreach (var entry in blueUnits) world.Place(Team.Blue, entry.Key, entry.Value);
+                    if (setting != null && (option < 0 || option >= world.FindSetting(setting).options.Length))
+                        throw new ArgumentException("setting " + setting + " has no option " + option);
+                    world.Place(Team.Red, red);
+                    world.Place(Team.Blue, blue);
                 }
                 catch (ArgumentException e)
                 {
@@ -56,6 +70,13 @@ namespace Host
                     return 2;
                 }
                 world.StartBattle();
+                if (setting != null)
+                {
+                    float before = Math.Min(Math.Max(settingAt, 0f), seconds);
+                    world.RunSeconds(before);
+                    world.ChooseSetting(setting, option);
+                    seconds -= before;
+                }
                 world.RunSeconds(seconds);
                 world.Report();
             }

@@ -3,6 +3,7 @@
 // UI does, starts the battle, runs frames and reports deaths, damage and health. The start and the tests use it alike.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -104,9 +105,9 @@ namespace Host
         public LandfallContentDatabase Content => ContentDatabase.Instance().LandfallContentDatabase;
         public LandfallUnitDatabase UnitDatabase => LandfallUnitDatabase.GetDatabase();
 
-        /// <summary>The SLMA stand-in and the project's assembly.</summary>
+        /// <summary>The SLMA stand-in, the project's assembly and the damage-number plugin stand-in.</summary>
         public static Assembly[] StandardPluginAssemblies =>
-            new[] { typeof(SLMA.SLMAcore).Assembly, typeof(KaijuProject.KaijuBgmSettings).Assembly };
+            new[] { typeof(SLMA.SLMAcore).Assembly, typeof(KaijuProject.KaijuBgmSettings).Assembly, typeof(DamageIndicator.TakeDamagePatch).Assembly };
 
         private void Build()
         {
@@ -194,7 +195,8 @@ namespace Host
 
         /// <summary>
         /// Reads a SPEC: a comma list of units, each a blueprint Name or DatabaseID number with an optional count
-        /// ("UNIT_TRIBAL_CLUB*12"). Throws ArgumentException naming an unknown unit.
+        /// ("UNIT_TRIBAL_CLUB*12") and an optional spot where the player puts it ("Mothra Larva 1961@0:600", ground point
+        /// x:z in metres; see <see cref="Place(Team, string)"/>). Throws ArgumentException naming an unknown unit.
         /// </summary>
         public List<KeyValuePair<UnitBlueprint, int>> ParseSpec(string spec)
         {
@@ -203,6 +205,7 @@ namespace Host
             foreach (string part in spec.Split(','))
             {
                 string name = part.Trim();
+                SplitSpot(ref name);
                 if (name.Length == 0) continue;
                 int count = 1;
                 int star = name.LastIndexOf('*');
@@ -219,13 +222,43 @@ namespace Host
             return result;
         }
 
-        /// <summary>Places every unit of a SPEC for one team.</summary>
+        /// <summary>
+        /// Places every unit of a SPEC for one team: in the team's rows, or, for an entry with a spot, at that ground point
+        /// (each unit tries the spot first, then the spots beside it, as <see cref="PlaceOne"/> does).
+        /// </summary>
         public List<PlacedUnit> Place(Team team, string spec)
         {
             var placed = new List<PlacedUnit>();
-            foreach (var entry in ParseSpec(spec))
-                placed.AddRange(Place(team, entry.Key, entry.Value));
+            if (string.IsNullOrWhiteSpace(spec)) return placed;
+            foreach (string part in spec.Split(','))
+            {
+                string entry = part.Trim();
+                Vector3? spot = SplitSpot(ref entry);
+                foreach (var unit in ParseSpec(entry))
+                {
+                    if (!spot.HasValue) { placed.AddRange(Place(team, unit.Key, unit.Value)); continue; }
+                    for (int i = 0; i < unit.Value; i++)
+                    {
+                        PlacedUnit one = PlaceOne(team, unit.Key, spot);
+                        if (one != null) placed.Add(one);
+                    }
+                }
+            }
             return placed;
+        }
+
+        /// <summary>Takes a trailing "@x:z" spot off a SPEC entry; null if it has none.</summary>
+        private static Vector3? SplitSpot(ref string entry)
+        {
+            int at = entry.LastIndexOf('@');
+            if (at < 0) return null;
+            string[] xz = entry.Substring(at + 1).Split(':');
+            float x, z;
+            if (xz.Length != 2 || !float.TryParse(xz[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out x) ||
+                !float.TryParse(xz[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out z))
+                throw new ArgumentException("bad spot in \"" + entry + "\" (NAME@x:z)");
+            entry = entry.Substring(0, at).Trim();
+            return new Vector3(x, 0f, z);
         }
 
         public List<PlacedUnit> Place(Team team, UnitBlueprint blueprint, int count)
@@ -343,6 +376,37 @@ namespace Host
             Ledger.Clear();
             State.EnterPlacementState();
             EngineLoop.Frame();
+        }
+
+        /// <summary>The gameplay settings row with the given key; ArgumentException if there is none.</summary>
+        public SettingsInstance FindSetting(string key)
+        {
+            SettingsInstance row = Settings.GameplaySettings.FirstOrDefault(r => r != null && r.m_settingsKey == key);
+            if (row == null) throw new ArgumentException("unknown setting \"" + key + "\"");
+            return row;
+        }
+
+        /// <summary>
+        /// Chooses an option of a gameplay settings row as the player does in the settings menu: the menu draws a button
+        /// per row (its label and chosen option are printed), then the row takes the option and is saved.
+        /// </summary>
+        public void ChooseSetting(string key, int option)
+        {
+            SettingsInstance row = FindSetting(key);
+            if (option < 0 || option >= row.options.Length) throw new ArgumentException("setting " + key + " has no option " + option);
+            WriteLine(Stamp() + "SETTINGS " + string.Join(", ", Settings.GameplaySettings.Select(r => MenuLabel(r) + " = " + r.options[r.currentValue]).ToArray()));
+            row.currentValue = option;
+            row.SaveSettings();
+            WriteLine(Stamp() + "SETTING " + MenuLabel(row) + " = " + row.options[row.currentValue]);
+        }
+
+        private static string MenuLabel(SettingsInstance row)
+        {
+            var button = new GameObject("Settings button").AddComponent<MenuSettingsButton>();
+            button.Init(row);
+            string label = button.NameText.Text;
+            UnityEngine.Object.Destroy(button.gameObject);
+            return label;
         }
 
         /// <summary>Runs frames for the given game seconds; deaths are printed as they happen.</summary>

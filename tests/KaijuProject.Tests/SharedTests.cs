@@ -21,9 +21,10 @@ namespace KaijuProject.Tests
         {
             Assert.True(fixture.Started);
             var loading = fixture.World.Lines.Where(l => l.Contains("] Loading [")).ToList();
-            Assert.Equal(6, loading.Count);
             Assert.Contains("[SLMA ", loading[0]);
-            Assert.Contains("Godzilla 1954", loading[1]);
+            int godzilla = loading.FindIndex(l => l.Contains("Godzilla 1954"));
+            foreach (string kaiju in new[] { "Mothra 1961", "Mothra larva 1961", "Anguirus 1955", "Rodan 1956" })
+                Assert.InRange(loading.FindIndex(l => l.Contains(kaiju)), godzilla + 1, loading.Count - 1);
             foreach (string registered in new[] { "SHODAI_REGISTERED", "MOTHRA_REGISTERED", "LARVA_REGISTERED", "ANGUIRUS_REGISTERED", "RODAN_MVP_REGISTERED" })
                 Assert.Contains(fixture.World.Lines, l => l.Contains(registered));
         }

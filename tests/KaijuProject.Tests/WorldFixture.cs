@@ -38,6 +38,8 @@ namespace KaijuProject.Tests
         public Battle Fight(string red, string blue, float seconds)
         {
             World.ClearField();
+            // Each battle rolls the same dice whichever tests ran before it.
+            UnityEngine.Random.InitState(7);
             int mark = World.Lines.Count;
             if (!string.IsNullOrEmpty(red)) World.Place(Team.Red, red);
             if (!string.IsNullOrEmpty(blue)) World.Place(Team.Blue, blue);

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Pathfinding;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
 using System;

@@ -1,6 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using Pathfinding;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
 using System;

@@ -6,7 +6,6 @@ using Landfall.TABS;
 using Landfall.TABS.AI.Components;
 using Landfall.TABS.UnitPlacement;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 namespace ShodaiGoji1954.ValdaLor;
 /// <summary>

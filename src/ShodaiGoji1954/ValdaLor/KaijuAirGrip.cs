@@ -2,7 +2,6 @@ using System.Linq;
 using Landfall.TABS;
 using Landfall.TABS.AI.Components;
 using UnityEngine;
-using UnityEngine.AI;
 namespace ShodaiGoji1954.ValdaLor;
 [DisallowMultipleComponent]
 public sealed class KaijuAirGrip : MonoBehaviour {

@@ -30,7 +30,7 @@ public static class RoarSilence
 
     /// <summary>
     /// Distance runs from the head (the roarer's standing height above its body) to each unit's
-    /// main rig, so a flyer 100 units up and 150 across is still within reach.
+    /// main rig: a flyer 150 across and 50 above the head is 158 away, still within reach.
     /// </summary>
     public static void Pulse(ShodaiCreature roarer)
     {

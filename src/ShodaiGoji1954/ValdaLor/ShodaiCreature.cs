@@ -221,9 +221,9 @@ public sealed class ShodaiCreature : MonoBehaviour
         SolveBite(visual, roarBones, restPose, airMouthLocal, aim, airDesiredRotations, airDesiredCrouch);
         ApplyBitePose(visual, roarBones, restPose, airDesiredRotations, 2.95f, airDesiredCrouch);
         float scale = visual.lossyScale.x;
-        // The bite reaches when the posed mouth is within 0.36 × scale of the target's solid
-        // surface.
-        airCanBite = AirSurfaceDistance(head.TransformPoint(airMouthLocal)) <= .36f * scale;
+        // The bite reaches when the posed mouth is within 0.21 × scale of the target's solid
+        // surface, the depth the bite's contact box reaches ahead of the closed mouth.
+        airCanBite = AirSurfaceDistance(head.TransformPoint(airMouthLocal)) <= .21f * scale;
         RestorePose();
         airCanClaw = airClawApproachable = false;
         foreach (var side in new[] { ".L", ".R" })

@@ -134,17 +134,18 @@ internal static class ShodaiModel
             new("Chest", "Spine", new Vector3(0, 3.8f, .15f)),
             new("Neck", "Chest", new Vector3(0, 4.5f, .3f)),
             new("Head", "Neck", new Vector3(0, 5.25f, .35f)),
-            new("Jaw", "Head", new Vector3(0, 5.42f, .25f)),
+            new("Jaw", "Head", new Vector3(0, 5.6f, .25f)),
             new("AtomicBreathOrigin", "Head", new Vector3(0, 5.64f, 1.08f)),
         };
         foreach (var (side, sign) in new[] { (".L", -1f), (".R", 1f) })
         {
-            bones.Add(new("UpperArm" + side, "Chest", new Vector3(sign * .72f, 4.1f, .4f)));
-            bones.Add(new("Forearm" + side, "UpperArm" + side, new Vector3(sign * .82f, 3.55f, .6f)));
-            bones.Add(new("Hand" + side, "Forearm" + side, new Vector3(sign * .86f, 3.05f, .85f)));
-            bones.Add(new("Thigh" + side, "Pelvis", new Vector3(sign * .55f, 2.45f, -.05f)));
-            bones.Add(new("Shin" + side, "Thigh" + side, new Vector3(sign * .62f, 1.35f, .12f)));
-            bones.Add(new("Foot" + side, "Shin" + side, new Vector3(sign * .62f, .38f, -.02f)));
+            // The arms are held forward, the hands at chest height about 1.2 out from the middle.
+            bones.Add(new("UpperArm" + side, "Chest", new Vector3(sign * .78f, 4.2f, .3f)));
+            bones.Add(new("Forearm" + side, "UpperArm" + side, new Vector3(sign * 1f, 3.9f, .45f)));
+            bones.Add(new("Hand" + side, "Forearm" + side, new Vector3(sign * 1.15f, 3.7f, .7f)));
+            bones.Add(new("Thigh" + side, "Pelvis", new Vector3(sign * .4f, 2.45f, -.05f)));
+            bones.Add(new("Shin" + side, "Thigh" + side, new Vector3(sign * .42f, 1.35f, .12f)));
+            bones.Add(new("Foot" + side, "Shin" + side, new Vector3(sign * .42f, .38f, -.02f)));
         }
         // Ten tail segments, each 0.21 lower and 0.5 further back, ending near the ground at z -5.2.
         for (int i = 0; i < 10; i++)
@@ -167,8 +168,10 @@ internal static class ShodaiModel
             new("Spine", new Vector3(0, 3.05f, 0), new Vector3(1.5f, .8f, 1.2f)),
             new("Chest", new Vector3(0, 3.9f, .15f), new Vector3(1.4f, 1f, 1.1f)),
             new("Neck", new Vector3(0, 4.8f, .32f), new Vector3(.9f, 1f, .8f)),
-            new("Head", new Vector3(0, 5.72f, .5f), new Vector3(.76f, .56f, 1.1f)),
-            new("Jaw", new Vector3(0, 5.36f, .6f), new Vector3(.62f, .2f, .9f)),
+            // The mouth opens between the skull and the jaw at y 5.64.
+            new("Head", new Vector3(0, 5.83f, .5f), new Vector3(.76f, .34f, 1.1f)),
+            new("Head", new Vector3(0, 5.6f, .15f), new Vector3(.7f, .5f, .45f)),
+            new("Jaw", new Vector3(0, 5.52f, .62f), new Vector3(.6f, .2f, .86f)),
             // Dorsal plates stand out of the back (-z) and along the top of the tail.
             new("Spine", new Vector3(0, 3.3f, -.8f), new Vector3(.1f, .45f, .4f), 1),
             new("Chest", new Vector3(0, 4.1f, -.6f), new Vector3(.1f, .55f, .45f), 1),
@@ -176,17 +179,20 @@ internal static class ShodaiModel
         };
         foreach (var (side, sign) in new[] { (".L", -1f), (".R", 1f) })
         {
-            blocks.Add(new("UpperArm" + side, new Vector3(sign * .78f, 3.82f, .5f), new Vector3(.3f, .62f, .3f)));
-            blocks.Add(new("Forearm" + side, new Vector3(sign * .84f, 3.3f, .72f), new Vector3(.26f, .55f, .26f)));
-            blocks.Add(new("Hand" + side, new Vector3(sign * .86f, 2.92f, .9f), new Vector3(.26f, .3f, .22f)));
-            blocks.Add(new("Thigh" + side, new Vector3(sign * .6f, 1.95f, .05f), new Vector3(.62f, 1.1f, .72f)));
-            blocks.Add(new("Shin" + side, new Vector3(sign * .62f, .9f, .08f), new Vector3(.46f, 1f, .5f)));
+            blocks.Add(new("UpperArm" + side, new Vector3(sign * .9f, 4.05f, .38f), new Vector3(.3f, .45f, .3f)));
+            blocks.Add(new("Forearm" + side, new Vector3(sign * 1.08f, 3.82f, .58f), new Vector3(.26f, .3f, .4f)));
+            // Palm near (1.18, 3.78, 0.73), claw tips near (1.18, 3.48, 1.18).
+            blocks.Add(new("Hand" + side, new Vector3(sign * 1.18f, 3.62f, .92f), new Vector3(.24f, .34f, .42f)));
+            // The legs stand close together: the feet leave a gap of 0.3 between them.
+            blocks.Add(new("Thigh" + side, new Vector3(sign * .42f, 1.95f, .05f), new Vector3(.6f, 1.1f, .72f)));
+            blocks.Add(new("Shin" + side, new Vector3(sign * .42f, .9f, .08f), new Vector3(.46f, 1f, .5f)));
             // The sole lies at y 0.
-            blocks.Add(new("Foot" + side, new Vector3(sign * .62f, .2f, .15f), new Vector3(.56f, .4f, .95f)));
+            blocks.Add(new("Foot" + side, new Vector3(sign * .42f, .2f, .15f), new Vector3(.54f, .4f, .95f)));
         }
         for (int i = 0; i < 10; i++)
         {
-            // Each segment runs from its joint halfway to the next and tapers from 0.85 to 0.24.
+            // Each segment runs from its joint to the next, overlapping it a little, and tapers from
+            // 0.85 to 0.24.
             float thickness = Mathf.Lerp(.85f, .24f, i / 9f);
             var center = TailJoint(i) + new Vector3(0, -.105f, -.25f);
             blocks.Add(new("Tail." + i.ToString("00"), center, new Vector3(thickness, thickness, .62f)));

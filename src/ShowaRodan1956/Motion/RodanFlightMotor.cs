@@ -39,7 +39,7 @@ namespace ShowaRodan1956.Motion
             }
             motor.Body.useGravity=true;motor.Body.isKinematic=false;motor.Body.drag=0;
             motor.Body.angularDrag=0;
-            motor.Body.constraints=RigidbodyConstraints.FreezeRotation;
+            motor.Body.constraints=RigidbodyConstraints.FreezeRotationX|RigidbodyConstraints.FreezeRotationZ;
             motor.Body.interpolation=RigidbodyInterpolation.Interpolate;
             motor.Body.collisionDetectionMode=CollisionDetectionMode.ContinuousDynamic;
             // Limits how fast the heavy body is pushed out of penetrating
@@ -217,7 +217,7 @@ namespace ShowaRodan1956.Motion
             // While paused, Age, the clocks and probing all stop.
             if(Paused){Body.isKinematic=true;return;}
             // Kinematic and the rotation freeze are restored every step, undoing Paused.
-            Body.isKinematic=false;Body.constraints=RigidbodyConstraints.FreezeRotation;
+            Body.isKinematic=false;Body.constraints=RigidbodyConstraints.FreezeRotationX|RigidbodyConstraints.FreezeRotationZ;
             float dt=Time.fixedDeltaTime;if(dt<=0)return;
             // Attack Age runs at the playback multiplier so contact and duration follow the clip
             // speed.

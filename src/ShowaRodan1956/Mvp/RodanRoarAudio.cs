@@ -70,7 +70,7 @@ namespace ShowaRodan1956.Mvp
             // still fire.
             if (elapsed + 0.000001d < interval) return;
             // The remainder is kept. With an interval of 10, elapsed 10.3 becomes 0.3.
-            elapsed %= interval;
+            elapsed = (elapsed + 0.000001d) % interval;
             // The timer keeps running while the clip loads, and a cycle without a clip is skipped,
             // not delayed.
             if (RodanRoarBank.Clip == null) return;

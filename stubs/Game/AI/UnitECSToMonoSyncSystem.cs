@@ -97,11 +97,12 @@ namespace Landfall.TABS.AI.Systems
                 && m_teamSystem.GetMainRig(entity) != null;
         }
 
-        /// <summary>True when no solid collider outside both units lies between the unit's head and the target's rig.</summary>
+        /// <summary>True when no solid collider outside both units lies between the unit's head and the target's rig (its
+        /// centre of mass: a rig whose pivot rests on the ground is still seen).</summary>
         bool Sees(Unit unit, Vector3 from, DataHandler target, Rigidbody targetRig)
         {
             if (unit.data.head != null) from = unit.data.head.position;
-            Vector3 span = targetRig.position - from;
+            Vector3 span = targetRig.worldCenterOfMass - from;
             float length = span.magnitude;
             if (length < 0.01f) return true;
             int count = Physics.RaycastNonAlloc(from, span / length, m_sightHits, length, SightMask, QueryTriggerInteraction.Ignore);

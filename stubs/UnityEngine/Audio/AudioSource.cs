@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: AudioSource. No sound is output; the play state follows the clip length in
-// unscaled game time (pitch and loop respected). With EngineLoop.Trace on, each sound started prints one line.
+// unscaled game time (pitch and loop respected). With EngineLoop.Trace on, each sound started prints one line, and so
+// does each clip stopped while it still plays.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -108,6 +109,12 @@ namespace UnityEngine
 
         public void Stop()
         {
+            if (m_Playing && m_Clip != null && EngineLoop.Trace && (loop || Position < m_Clip.length))
+            {
+                var p = transform != null ? transform.position : Vector3.zero;
+                EngineLoop.TraceLine(string.Format(CultureInfo.InvariantCulture, "[audio] stop {0} at ({1:F1}, {2:F1}, {3:F1}) t={4:F2}s",
+                    m_Clip.name, p.x, p.y, p.z, Time.time));
+            }
             m_Playing = false;
             m_Paused = false;
             m_OneShotEnds.Clear();

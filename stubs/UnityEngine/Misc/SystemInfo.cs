@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: SystemInfo (the stand-in player supports every texture format it defines),
-// ScriptableObject and UnityEngine.AI.NavMesh.
+// Stand-in for the Unity engine: SystemInfo (the stand-in player supports every texture format it defines)
+// and ScriptableObject.
 using System;
 using System.Reflection;
 
@@ -29,13 +29,5 @@ namespace UnityEngine
             }
             return so;
         }
-    }
-}
-
-namespace UnityEngine.AI
-{
-    public static class NavMesh
-    {
-        public const int AllAreas = -1;
     }
 }
