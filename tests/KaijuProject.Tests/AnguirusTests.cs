@@ -210,8 +210,8 @@ namespace KaijuProject.Tests
             Record run = Standard();
             Assert.True(run.SurfaceAims > 0);
             Assert.Equal(0, run.OtherAims);
-            Assert.True(run.Battle.Ledger.Any(e => e.Attacker.StartsWith("Blue") && e.Type == DamageType.Melee && e.Damage > 0f));
-            Assert.True(run.Battle.Ledger.Any(e => e.Attacker.StartsWith("Blue") && e.Type == DamageType.Normal && e.Damage > 0f));
+            Assert.Contains(run.Battle.Ledger, e => e.Attacker.StartsWith("Blue") && e.Type == DamageType.Melee && e.Damage > 0f);
+            Assert.Contains(run.Battle.Ledger, e => e.Attacker.StartsWith("Blue") && e.Type == DamageType.Normal && e.Damage > 0f);
         }
 
         // A10: one battle roar after 15 s alive in battle; selecting the unit's button plays a roar instead of the vocal.
