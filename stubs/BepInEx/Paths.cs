@@ -1,4 +1,4 @@
-// Stand-in for BepInEx.Paths: the BepInEx folder and its config/plugins subfolders.
+// Stand-in for BepInEx.Paths: the BepInEx folder and its config subfolder.
 using System.IO;
 
 namespace BepInEx
@@ -16,16 +16,6 @@ namespace BepInEx
         public static string ConfigPath
         {
             get { return Path.Combine(BepInExRootPath, "config"); }
-        }
-
-        public static string PluginPath
-        {
-            get { return Path.Combine(BepInExRootPath, "plugins"); }
-        }
-
-        public static string CachePath
-        {
-            get { return Path.Combine(BepInExRootPath, "cache"); }
         }
 
         internal static void SetRoot(string path)

@@ -17,11 +17,6 @@ namespace BepInEx.Bootstrap
         /// <summary>Loaded plugins by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static List<BaseUnityPlugin> Plugins
-        {
-            get { return PluginInfos.Values.Where(p => p.Instance != null).Select(p => p.Instance).ToList(); }
-        }
-
         public static GameObject ManagerObject { get; private set; }
 
         /// <summary>Sets the BepInEx folder (null: ./BepInEx under the working directory) and forgets earlier plugins.</summary>
@@ -30,12 +25,6 @@ namespace BepInEx.Bootstrap
             Paths.SetRoot(bepInExRootPath);
             PluginInfos.Clear();
             ManagerObject = null;
-        }
-
-        /// <summary>Finds the plugin classes of the given assembly files, in order.</summary>
-        public static void Start(IEnumerable<string> assemblyPaths)
-        {
-            Start(assemblyPaths.Select(p => Assembly.LoadFrom(Path.GetFullPath(p))));
         }
 
         /// <summary>Loads the plugin classes found in the given assemblies; ties in dependency order keep the given order.</summary>

@@ -60,7 +60,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -85,11 +84,6 @@ namespace BepInEx.Configuration
             if (MinValue.CompareTo(value) > 0) return MinValue;
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         }
 
         public override string ToDescriptionString()

@@ -76,11 +76,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            lock (ioLock) return entries.ContainsKey(key);
-        }
-
         /// <summary>Reads the file again; bound entries take the file's values, unknown keys are kept for a later Bind.</summary>
         public void Reload()
         {

@@ -61,12 +61,10 @@ namespace BepInEx.Logging
             Logger.Dispatch(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
         public void Dispose()
         {
@@ -93,22 +91,6 @@ namespace BepInEx.Logging
             lock (Listeners) listeners = Listeners.ToArray();
             foreach (var listener in listeners)
                 listener.LogEvent(sender, args);
-        }
-    }
-
-    /// <summary>Prints each line the way the BepInEx console shows it.</summary>
-    public sealed class ConsoleLogListener : ILogListener
-    {
-        public LogLevel DisplayedLevels { get; set; } = LogLevel.All;
-
-        public void LogEvent(object sender, LogEventArgs eventArgs)
-        {
-            if ((eventArgs.Level & DisplayedLevels) == 0) return;
-            Console.Out.WriteLine(eventArgs.ToString());
-        }
-
-        public void Dispose()
-        {
         }
     }
 

@@ -23,8 +23,6 @@ namespace Landfall.TABS.AI.Systems
         readonly List<Entity> m_order = new List<Entity>();
         int m_nextIndex = 1;
 
-        public int Count => m_order.Count;
-
         public Entity AddUnit(Unit unit)
         {
             if (m_entities.TryGetValue(unit, out Entity known)) return known;
@@ -47,8 +45,6 @@ namespace Landfall.TABS.AI.Systems
             Units.Remove(entity);
             m_order.Remove(entity);
         }
-
-        public Entity GetEntity(Unit unit) => unit != null && m_entities.TryGetValue(unit, out Entity entity) ? entity : Entity.Null;
 
         /// <summary>The entities in the order they were entered (a copy).</summary>
         public List<Entity> GetEntities() => new List<Entity>(m_order);

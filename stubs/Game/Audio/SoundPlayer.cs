@@ -24,7 +24,6 @@ namespace Landfall.TABS
     {
         AudioSource source;
 
-        public AudioSource Source => source;
         public bool IsPlaying => source != null && source.isPlaying;
 
         void Awake()

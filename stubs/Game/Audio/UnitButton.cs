@@ -16,8 +16,6 @@ namespace Landfall.TABS
         bool m_unlocked = true;
         AudioPlayer m_vocal;
 
-        public DatabaseID UnitID => m_unitID;
-        public bool Unlocked => m_unlocked;
         /// <summary>The player of the last vocal (null when none played).</summary>
         public AudioPlayer LastVocal => m_vocal;
 

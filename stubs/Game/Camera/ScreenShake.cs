@@ -20,8 +20,6 @@ namespace Landfall.TABS
         Vector3 m_offset;
         Vector3 m_velocity;
 
-        public Vector3 Offset => m_offset;
-
         void Awake()
         {
             Instance = this;

@@ -22,8 +22,6 @@ namespace Landfall.TABS
         /// <summary>The live list (not a copy).</summary>
         public List<UnitBlueprint> GetUnitList() => Units;
 
-        public UnitBlueprint GetUnitByName(string name) => Units.Find(unit => unit != null && unit.Name == name);
-
         public void AddUnit(UnitBlueprint blueprint)
         {
             if (blueprint != null && !Units.Contains(blueprint)) Units.Add(blueprint);

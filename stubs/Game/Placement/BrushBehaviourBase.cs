@@ -1,4 +1,4 @@
-// Stands in for the game's code: the placement brush behaviour, which checks a spot, places the unit and gives it
+// Stands in for the game's code: the placement brush behaviour, which checks a spot and gives a placed unit
 // its placement boxes.
 using System.Runtime.CompilerServices;
 using Landfall.TABS.GameState;
@@ -54,18 +54,6 @@ namespace Landfall.TABS.UnitPlacement
             MakeBox(unit, "UnitBox", UnitBoxLayer, center, size);
             MakeBox(unit, "RaycastCube", RaycastCubeLayer, center, size);
             Physics.SyncTransforms();
-        }
-
-        /// <summary>
-        /// Checks the point, spawns the unit with its placement square centred on the point, and gives it its boxes.
-        /// </summary>
-        public bool Place(UnitBlueprint blueprint, Team team, Vector3 position, Quaternion rotation, out Unit unit)
-        {
-            unit = null;
-            if (!CanPlace(blueprint, team, position, rotation)) return false;
-            blueprint.Spawn(RootFromPoint(blueprint, position, rotation), rotation, team, out unit);
-            PlaceUnitBox(unit);
-            return unit != null;
         }
 
         /// <summary>Root position of a unit whose placement square is centred on <paramref name="position"/>.</summary>

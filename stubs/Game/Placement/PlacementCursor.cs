@@ -14,8 +14,6 @@ namespace Landfall.TABS.UnitPlacement
         Transform m_cursorObject;
         UnitBlueprint m_unit;
 
-        public UnitBlueprint Unit => m_unit;
-
         void Awake()
         {
             m_cursorObject = new GameObject("CursorBox").transform;

@@ -4,6 +4,5 @@ namespace Landfall.TABS.UnitPlacement
     public class UnitPlacementBrush
     {
         public UnitBlueprint UnitToSpawn;
-        public Team Team;
     }
 }

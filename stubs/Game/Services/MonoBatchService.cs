@@ -29,8 +29,6 @@ namespace Landfall.MonoBatch
         readonly Dictionary<BatchedMonobehaviour, int> m_slots = new Dictionary<BatchedMonobehaviour, int>();
         readonly List<BatchedMonobehaviour> m_batch = new List<BatchedMonobehaviour>();
 
-        public int Count => m_batch.Count;
-
         public bool Contains(BatchedMonobehaviour behaviour) => !ReferenceEquals(behaviour, null) && m_slots.ContainsKey(behaviour);
 
         public void AddBatchedBehaviour(BatchedMonobehaviour behaviour)

@@ -28,8 +28,6 @@ public static class ServiceLocator
         s_services[typeof(T)] = service;
     }
 
-    public static void UnregisterService<T>() where T : class { s_services.Remove(typeof(T)); }
-
     /// <summary>Forgets every service (a new world starts empty).</summary>
     public static void Clear() { s_services.Clear(); }
 }

@@ -54,8 +54,6 @@ namespace Landfall.TABS
         float m_swingStart = float.NegativeInfinity;
         Vector3 m_lastPosition;
 
-        public bool Swinging => Time.time - m_swingStart < swingTime;
-
         void Start()
         {
             m_unit = GetComponent<Unit>();

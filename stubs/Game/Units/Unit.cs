@@ -38,9 +38,6 @@ namespace Landfall.TABS
         TeamSystem m_teamSystem;
         readonly List<Renderer> m_showHideRenderers = new List<Renderer>();
 
-        /// <summary>Team system this unit is entered in (null before spawning finishes).</summary>
-        public TeamSystem TeamSystem => m_teamSystem;
-
         internal void EnterTeamSystem(TeamSystem system)
         {
             m_teamSystem = system;
@@ -57,13 +54,6 @@ namespace Landfall.TABS
                 m_showHideRenderers.Add(renderer);
                 renderer.enabled = !hidden;
             }
-        }
-
-        /// <summary>Shows or hides every renderer added with <see cref="AddRenderersToShowHide"/>.</summary>
-        public void ShowHide(bool show)
-        {
-            foreach (Renderer renderer in m_showHideRenderers)
-                if (renderer != null) renderer.enabled = show;
         }
 
         void OnDestroy()

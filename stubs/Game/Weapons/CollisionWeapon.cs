@@ -26,7 +26,6 @@ namespace Landfall.TABS
         Unit m_owner;
         float m_nextHit;
 
-        public Unit Owner => m_owner;
         public int Hits { get; private set; }
 
         void Awake() { m_owner = GetComponentInParent<Unit>(); }

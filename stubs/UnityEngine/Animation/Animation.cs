@@ -28,7 +28,6 @@ namespace UnityEngine
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
         public Bounds localBounds { get; set; }
-        public bool empty => m_Bindings.Count == 0;
 
         public float length
         {
@@ -307,17 +306,9 @@ namespace UnityEngine
             }
         }
 
-        public bool IsPlaying(string name)
-        {
-            var s = this[name];
-            return s != null && s.enabled;
-        }
-
         public bool Play() => clip != null && Play(EnsureDefaultState().name);
 
         public bool Play(string animation) => Play(animation, PlayMode.StopSameLayer);
-
-        public bool Play(PlayMode mode) => clip != null && Play(EnsureDefaultState().name, mode);
 
         /// <summary>Plays a state at full weight; others (same layer, or all) stop. A state already playing is not rewound.</summary>
         public bool Play(string animation, PlayMode mode)
@@ -352,26 +343,6 @@ namespace UnityEngine
         {
             foreach (var s in m_States) StopState(s);
         }
-
-        public void Stop(string name)
-        {
-            var s = this[name];
-            if (s != null) StopState(s);
-        }
-
-        public void Rewind()
-        {
-            foreach (var s in m_States) s.m_Time = 0f;
-        }
-
-        public void Rewind(string name)
-        {
-            var s = this[name];
-            if (s != null) s.m_Time = 0f;
-        }
-
-        /// <summary>Writes the current pose of every enabled state now.</summary>
-        public void Sample() => AnimationRuntime.Apply(this);
 
         internal List<AnimationState> States => m_States;
     }

@@ -21,7 +21,6 @@ namespace UnityEngine
 
         public int samples => m_Samples;
         public int channels => m_Channels;
-        public int frequency => m_Frequency;
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -44,18 +43,6 @@ namespace UnityEngine
             int start = offsetSamples * m_Channels;
             int n = Math.Min(data.Length, m_Data.Length - start);
             Array.Copy(data, 0, m_Data, start, n);
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            int total = m_Samples * m_Channels;
-            for (int i = 0; i < data.Length; i++)
-            {
-                int src = (offsetSamples * m_Channels + i) % Math.Max(1, total);
-                data[i] = m_Data != null ? m_Data[src] : 0f;
-            }
             return true;
         }
     }

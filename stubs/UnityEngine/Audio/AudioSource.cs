@@ -29,7 +29,6 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
         public int priority { get; set; } = 128;
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
@@ -97,8 +96,6 @@ namespace UnityEngine
             TraceStart(m_Clip);
         }
 
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
@@ -118,13 +115,6 @@ namespace UnityEngine
             m_Playing = false;
             m_Paused = false;
             m_OneShotEnds.Clear();
-        }
-
-        public void Pause()
-        {
-            if (!m_Playing || m_Paused) return;
-            m_PausedPosition = Position;
-            m_Paused = true;
         }
 
         void TraceStart(AudioClip c)

@@ -103,8 +103,6 @@ namespace UnityEngine
             return s_Behaviours.ToArray();
         }
 
-        internal static void MarkDirty() => s_SortDirty = true;
-
         internal static void Invoke(MonoBehaviour mb, MethodInfo m, object arg = null)
         {
             if (m == null) return;

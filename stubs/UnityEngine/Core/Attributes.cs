@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: the script attributes (DisallowMultipleComponent, DefaultExecutionOrder, RequireComponent,
-// SerializeField, Header, Tooltip, Range, ...) that src/ puts on its types and fields.
+// Stand-in for the Unity engine: the script attributes that src/ puts on its types and fields (DisallowMultipleComponent,
+// DefaultExecutionOrder, RequireComponent, SerializeField).
 using System;
 
 namespace UnityEngine
@@ -19,11 +19,6 @@ namespace UnityEngine
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -30,11 +30,6 @@ namespace UnityEngine
 
         public GameObject(string name) : this(name, true) { }
 
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
-
         internal GameObject(string name, bool register)
         {
             m_Name = name ?? "";
@@ -44,7 +39,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -61,9 +55,6 @@ namespace UnityEngine
         }
 
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string tag) => this.tag == tag;
-
-        public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy
         {
@@ -145,24 +136,10 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
             GetComponents(list);
-            return list.ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (var c in m_Components)
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
             return list.ToArray();
         }
 
@@ -173,20 +150,11 @@ namespace UnityEngine
                 if (c is T t && !c.m_Destroyed) results.Add(t);
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(m_Transform, includeInactive, list, true);
             return list.Count > 0 ? list[0] : default;
-        }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectType(m_Transform, type, includeInactive, list, true);
-            return list.Count > 0 ? list[0] : null;
         }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -204,13 +172,6 @@ namespace UnityEngine
             Collect(m_Transform, includeInactive, results, false);
         }
 
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectType(m_Transform, type, includeInactive, list, false);
-            return list.ToArray();
-        }
-
         static bool Collect<T>(Transform t, bool includeInactive, List<T> list, bool firstOnly)
         {
             var go = t.m_GameObject;
@@ -226,21 +187,6 @@ namespace UnityEngine
             return false;
         }
 
-        static bool CollectType(Transform t, Type type, bool includeInactive, List<Component> list, bool firstOnly)
-        {
-            var go = t.m_GameObject;
-            if (!includeInactive && !go.activeInHierarchy) return false;
-            foreach (var c in go.m_Components)
-                if (!c.m_Destroyed && type.IsInstanceOfType(c))
-                {
-                    list.Add(c);
-                    if (firstOnly) return true;
-                }
-            foreach (var child in t.m_Children.ToArray())
-                if (CollectType(child, type, includeInactive, list, firstOnly) && firstOnly) return true;
-            return false;
-        }
-
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
@@ -253,31 +199,6 @@ namespace UnityEngine
                     if (c is T x && !c.m_Destroyed) return x;
             }
             return default;
-        }
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                var go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (var c in go.m_Components)
-                    if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                var go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (var c in go.m_Components)
-                    if (c is T x && !c.m_Destroyed) list.Add(x);
-            }
-            return list.ToArray();
         }
 
         public static GameObject Find(string name)

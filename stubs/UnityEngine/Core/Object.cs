@@ -18,11 +18,6 @@ namespace UnityEngine
         HideAndDontSave = 61
     }
 
-    public class MissingReferenceException : Exception
-    {
-        public MissingReferenceException(string message) : base(message) { }
-    }
-
     public class Object
     {
         static int s_NextInstanceID;
@@ -56,9 +51,6 @@ namespace UnityEngine
 
         internal static bool ContainsRef<T>(List<T> list, T item) where T : class => list.Exists(x => ReferenceEquals(x, item));
 
-        /// <summary>True while the object has not been destroyed (the engine side of Unity-null).</summary>
-        internal bool IsAlive => !m_Destroyed;
-
         public override int GetHashCode() => m_InstanceID;
 
         public override bool Equals(object other)
@@ -85,25 +77,17 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original) => ObjectCloner.Clone(original, null, false, false, default, default);
 
-        public static Object Instantiate(Object original, Transform parent) => Instantiate(original, parent, false);
-
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
             ObjectCloner.Clone(original, parent, instantiateInWorldSpace, false, default, default);
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
             ObjectCloner.Clone(original, null, true, true, position, rotation);
 
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            ObjectCloner.Clone(original, parent, true, true, position, rotation);
-
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Instantiate((Object)original, position, rotation, parent);
 
         /// <summary>Copy of an asset (not a scene object). Script assets (ScriptableObjects of other assemblies) get a fresh
         /// instance with their serialized fields copied, as Unity's serializer does; engine assets copy every field and get
@@ -158,27 +142,6 @@ namespace UnityEngine
             var list = new List<T>();
             foreach (var o in FindLive(typeof(T), false)) list.Add((T)o);
             return list.ToArray();
-        }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            var list = new List<T>();
-            foreach (var o in FindLive(typeof(T), includeInactive)) list.Add((T)o);
-            return list.ToArray();
-        }
-
-        public static Object[] FindObjectsOfType(Type type) => FindLive(type, false).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            var found = FindLive(typeof(T), false);
-            return found.Count > 0 ? (T)found[0] : null;
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            var found = FindLive(type, false);
-            return found.Count > 0 ? found[0] : null;
         }
 
         static List<Object> FindLive(Type type, bool includeInactive)

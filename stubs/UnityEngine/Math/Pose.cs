@@ -11,11 +11,6 @@ namespace UnityEngine
 
         public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
-        public static Pose identity => new Pose(Vector3.zero, Quaternion.identity);
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-
         public bool Equals(Pose other) => position == other.position && rotation == other.rotation;
         public override bool Equals(object obj) => obj is Pose p && Equals(p);
         public override int GetHashCode() => position.GetHashCode() ^ (rotation.GetHashCode() << 1);

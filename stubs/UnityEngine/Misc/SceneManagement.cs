@@ -12,11 +12,7 @@ namespace UnityEngine.SceneManagement
         internal static Scene DontDestroyOnLoadScene => new Scene(-1, "DontDestroyOnLoad");
 
         public int handle => m_Handle;
-        public string name => m_Name;
-        public bool IsValid() => m_Handle != 0;
 
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public override bool Equals(object other) => other is Scene s && s.m_Handle == m_Handle;
         public override int GetHashCode() => m_Handle;
     }

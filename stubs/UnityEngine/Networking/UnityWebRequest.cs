@@ -13,8 +13,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         internal byte[] m_Data;
-        public byte[] data => m_Data;
-        public string text => m_Data == null ? null : System.Text.Encoding.UTF8.GetString(m_Data);
         public bool isDone { get; internal set; }
         public string error { get; internal set; }
         internal virtual void Receive(byte[] bytes, string name) { m_Data = bytes; }
@@ -29,7 +27,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(string uri, AudioType audioType) { m_Type = audioType; }
 
         public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
 
         internal override void Receive(byte[] bytes, string name)
         {
@@ -68,11 +65,8 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public bool isDone => m_Operation != null && m_Operation.isDone;
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandler() };
 
         /// <summary>Reads the file behind a file:// URI now; the operation reports done on the next frame.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -121,16 +115,6 @@ namespace UnityEngine.Networking
                 }
             }
             result = Result.Success;
-        }
-
-        public void Abort()
-        {
-            if (m_Operation != null && !m_Operation.isDone)
-            {
-                result = Result.ConnectionError;
-                error = "Request aborted";
-                m_Operation.Complete();
-            }
         }
 
         public void Dispose()

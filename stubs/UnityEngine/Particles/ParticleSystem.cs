@@ -28,7 +28,6 @@ namespace UnityEngine
             public bool EmissionEnabled = true;
             public MinMaxCurve RateOverTime = 10f;
             public bool ShapeEnabled = true;
-            public float Radius = 1f, Angle = 25f;
             public bool ColorEnabled;
             public MinMaxGradient ColorOverLifetime = UnityEngine.Color.white;
             public bool SizeEnabled;
@@ -66,9 +65,7 @@ namespace UnityEngine
         public NoiseModule noise => new NoiseModule(this);
 
         public int particleCount => m_Particles.Count;
-        public bool isPlaying => m_Playing && !m_Paused;
         public bool isStopped => !m_Playing && m_Particles.Count == 0;
-        public float time => m_Time;
 
         IEnumerable<ParticleSystem> Systems(bool withChildren)
         {
@@ -90,9 +87,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Systems(withChildren))
@@ -105,13 +99,6 @@ namespace UnityEngine
                     ps.m_Playing = false;
                 }
             }
-        }
-
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (var ps in Systems(withChildren)) ps.m_Paused = true;
         }
 
         public void Clear() => Clear(true);
@@ -227,15 +214,6 @@ namespace UnityEngine
                 curveMin = curveMax = null;
             }
 
-            public MinMaxCurve(float min, float max)
-            {
-                mode = ParticleSystemCurveMode.TwoConstants;
-                constantMin = min;
-                constantMax = max;
-                curveMultiplier = 1f;
-                curveMin = curveMax = null;
-            }
-
             public MinMaxCurve(float multiplier, AnimationCurve curve)
             {
                 mode = ParticleSystemCurveMode.Curve;
@@ -246,9 +224,6 @@ namespace UnityEngine
             }
 
             public float constant { get => constantMax; set { constantMax = value; constantMin = value; } }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
 
             public float Evaluate(float time, float lerpFactor)
             {
@@ -288,9 +263,6 @@ namespace UnityEngine
                 gradientMax = gradient;
             }
 
-            public Color color { get => colorMax; set => colorMax = value; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
-
             public Color Evaluate(float time, float lerpFactor = 1f)
             {
                 switch (mode)
@@ -314,15 +286,12 @@ namespace UnityEngine
 
             public bool playOnAwake { get => S.PlayOnAwake; set => S.PlayOnAwake = value; }
             public bool loop { get => S.Loop; set => S.Loop = value; }
-            public float duration { get => S.Duration; set => S.Duration = value; }
             public int maxParticles { get => S.MaxParticles; set => S.MaxParticles = Math.Max(0, value); }
             public ParticleSystemSimulationSpace simulationSpace { get => S.SimulationSpace; set => S.SimulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => S.ScalingMode; set => S.ScalingMode = value; }
             public MinMaxCurve startSpeed { get => S.StartSpeed; set => S.StartSpeed = value; }
-            public MinMaxCurve startSize { get => S.StartSize; set => S.StartSize = value; }
             public MinMaxCurve startLifetime { get => S.StartLifetime; set => S.StartLifetime = value; }
             public MinMaxCurve gravityModifier { get => S.GravityModifier; set => S.GravityModifier = value; }
-            public MinMaxGradient startColor { get => S.StartColor; set => S.StartColor = value; }
         }
 
         public struct EmissionModule
@@ -337,8 +306,6 @@ namespace UnityEngine
             readonly ParticleSystem m_System;
             internal ShapeModule(ParticleSystem system) { m_System = system; }
             public bool enabled { get => m_System.m_Settings.ShapeEnabled; set => m_System.m_Settings.ShapeEnabled = value; }
-            public float radius { get => m_System.m_Settings.Radius; set => m_System.m_Settings.Radius = value; }
-            public float angle { get => m_System.m_Settings.Angle; set => m_System.m_Settings.Angle = value; }
         }
 
         public struct ColorOverLifetimeModule

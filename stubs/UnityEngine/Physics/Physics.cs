@@ -28,45 +28,12 @@ namespace UnityEngine
 
         // ---- Rays ----
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsWorld.Raycast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            First(PhysicsWorld.Raycast(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsWorld.Raycast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>Fills results with the nearest hits; never more than results.Length.</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(PhysicsWorld.Raycast(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
         // ---- Shape casts ----
-
-        /// <summary>The first collider the sphere meets (colliders it overlaps at the start are not reported).</summary>
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            First(PhysicsWorld.Cast(PhysicsShape.Round(origin, origin, radius), direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
 
         /// <summary>Colliders overlapping the sphere at the start come with distance 0, a zero point and the normal
         /// against the sweep.</summary>
@@ -89,8 +56,6 @@ namespace UnityEngine
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(PhysicsWorld.Overlap(PhysicsShape.Round(position, position, radius), layerMask, queryTriggerInteraction), results);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -130,12 +95,6 @@ namespace UnityEngine
 
         /// <summary>One simulation step (the engine's loop calls it once per fixed step, after FixedUpdate).</summary>
         public static void Simulate(float step) => PhysicsWorld.Simulate(step);
-
-        static bool First(List<RaycastHit> hits, out RaycastHit hit)
-        {
-            hit = hits.Count > 0 ? hits[0] : default(RaycastHit);
-            return hits.Count > 0;
-        }
 
         static int Fill<T>(List<T> found, T[] results)
         {

@@ -22,16 +22,6 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
 
-        /// <summary>The Transform of the rigidbody hit, or of the collider when it has none.</summary>
-        public Transform transform
-        {
-            get
-            {
-                var body = rigidbody;
-                return body != null ? body.transform : m_Collider != null ? m_Collider.transform : null;
-            }
-        }
-
         public Vector3 point { get => m_Point; set => m_Point = value; }
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
@@ -56,13 +46,8 @@ namespace UnityEngine
 
         public Vector3 point => m_Point;
 
-        /// <summary>Surface normal at the contact, pointing from the other collider toward this one.</summary>
-        public Vector3 normal => m_Normal;
         public Collider thisCollider => m_ThisCollider;
         public Collider otherCollider => m_OtherCollider;
-
-        /// <summary>Distance between the shapes at the contact (negative while they overlap).</summary>
-        public float separation => m_Separation;
     }
 
     /// <summary>What one side of a touching pair of colliders is told in OnCollisionEnter/Stay/Exit.</summary>
@@ -89,21 +74,10 @@ namespace UnityEngine
         /// <summary>The other collider's rigidbody (null for a static collider).</summary>
         public Rigidbody rigidbody => m_Rigidbody;
 
-        /// <summary>The GameObject of the other collider.</summary>
-        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
-
-        /// <summary>The Transform of the other rigidbody, or of the other collider when it has none.</summary>
-        public Transform transform => m_Rigidbody != null ? m_Rigidbody.transform : m_Collider != null ? m_Collider.transform : null;
-
         /// <summary>Velocity of the other side relative to this one at the contact.</summary>
         public Vector3 relativeVelocity => m_RelativeVelocity;
 
-        /// <summary>Impulse the contact gave this side.</summary>
-        public Vector3 impulse => m_Impulse;
-
         public int contactCount => m_Contacts.Length;
-
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
 
         public ContactPoint GetContact(int index)
         {

@@ -71,7 +71,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : ScreenWidth;
@@ -163,9 +162,7 @@ namespace UnityEngine
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
         public int cullingMask { get; set; } = -1;
     }
 }

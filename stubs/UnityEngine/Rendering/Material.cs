@@ -108,24 +108,15 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
 
         public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out var v) ? v : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetInt(string name, int value) => m_Floats[name] = value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
 
         public void SetColor(string name, Color value) => m_Colors[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => m_Colors.TryGetValue(name, out var v) ? v : new Color(0f, 0f, 0f, 0f);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
-
-        public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
 
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => m_Textures.TryGetValue(name, out var v) ? v : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
@@ -169,14 +160,8 @@ namespace UnityEngine
             m_Floats.Clear(); m_Colors.Clear(); m_Vectors.Clear(); m_Textures.Clear();
         }
 
-        public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetColor(string name, Color value) => m_Colors[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-        public Color GetColor(string name) => m_Colors.TryGetValue(name, out var v) ? v : new Color(0f, 0f, 0f, 0f);
         public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
 

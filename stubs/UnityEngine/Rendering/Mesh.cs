@@ -44,8 +44,6 @@ namespace UnityEngine
 
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
 
-        public int vertexCount => m_Vertices.Length;
-
         public Vector3[] vertices
         {
             get => Copy(m_Vertices);

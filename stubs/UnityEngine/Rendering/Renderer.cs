@@ -50,12 +50,6 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
 
-        public Material[] materials
-        {
-            get { Instance(); return sharedMaterials; }
-            set => sharedMaterials = value;
-        }
-
         void Instance()
         {
             if (m_InstancedMaterials) return;
@@ -75,56 +69,17 @@ namespace UnityEngine
             m_Block = m_Block ?? new MaterialPropertyBlock();
             properties.CopyTo(m_Block);
         }
-
-        /// <summary>World-space AABB of what the renderer draws.</summary>
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-
-        internal static Bounds TransformBounds(Bounds local, Matrix4x4 m)
-        {
-            Vector3 c = m.MultiplyPoint3x4(local.center);
-            Vector3 e = local.extents;
-            Vector3 ax = new Vector3(Math.Abs(m.m00), Math.Abs(m.m10), Math.Abs(m.m20)) * e.x;
-            Vector3 ay = new Vector3(Math.Abs(m.m01), Math.Abs(m.m11), Math.Abs(m.m21)) * e.y;
-            Vector3 az = new Vector3(Math.Abs(m.m02), Math.Abs(m.m12), Math.Abs(m.m22)) * e.z;
-            return new Bounds(c, (ax + ay + az) * 2f);
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         Mesh m_Mesh;
-        [NonSerialized] bool m_Instanced;
 
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Instanced = false; } }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !m_Instanced)
-                {
-                    var copy = (Mesh)m_Mesh.CloneAsset();
-                    copy.name = m_Mesh.name + " Instance";
-                    m_Mesh = copy;
-                    m_Instanced = true;
-                }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Instanced = true; }
-        }
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public class MeshRenderer : Renderer
     {
-        public override Bounds bounds
-        {
-            get
-            {
-                var filter = GetComponent<MeshFilter>();
-                if (filter == null || filter.sharedMesh == null) return new Bounds(transform.position, Vector3.zero);
-                return TransformBounds(filter.sharedMesh.bounds, transform.localToWorldMatrix);
-            }
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -164,22 +119,6 @@ namespace UnityEngine
             if (m_Mesh == null || index < 0 || index >= m_Mesh.blendShapeCount) return;
             if (m_BlendWeights.Length < m_Mesh.blendShapeCount) Array.Resize(ref m_BlendWeights, m_Mesh.blendShapeCount);
             m_BlendWeights[index] = value;
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Transform space = m_RootBone != null ? m_RootBone : transform;
-                if (updateWhenOffscreen && m_Mesh != null && m_Mesh.vertexCount > 0)
-                {
-                    Skin(out var world, out _);
-                    Vector3 min = world[0], max = world[0];
-                    foreach (var v in world) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
-                    return new Bounds((min + max) * 0.5f, max - min);
-                }
-                return TransformBounds(localBounds, space.localToWorldMatrix);
-            }
         }
 
         /// <summary>World-space skinned vertices and normals: blend shapes, then bones x bindposes weighted per vertex.</summary>
@@ -283,8 +222,6 @@ namespace UnityEngine
             m_Positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => index >= 0 && index < m_Positions.Length ? m_Positions[index] : Vector3.zero;
-
         public void SetPositions(Vector3[] positions)
         {
             for (int i = 0; i < positions.Length && i < m_Positions.Length; i++) m_Positions[i] = positions[i];
@@ -293,27 +230,10 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
         public LineTextureMode textureMode { get; set; }
-        public int numCapVertices { get; set; }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (m_Positions.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                var m = useWorldSpace ? Matrix4x4.identity : transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(m_Positions[0]), Vector3.zero);
-                foreach (var p in m_Positions) b.Encapsulate(m.MultiplyPoint3x4(p));
-                b.Expand(widthMultiplier);
-                return b;
-            }
-        }
     }
 
     public class TrailRenderer : Renderer
@@ -323,29 +243,10 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public LineTextureMode textureMode { get; set; }
-        public int numCapVertices { get; set; }
-
-        public int positionCount { get { Sample(); return m_Points.Count; } }
 
         public void Clear() => m_Points.Clear();
-
-        /// <summary>Drops points older than <see cref="time"/> and adds the current position while emitting.</summary>
-        void Sample()
-        {
-            double now = Time.CurrentTime;
-            m_Points.RemoveAll(p => now - p.Key > time);
-            if (!emitting || !enabled || !gameObject.activeInHierarchy) return;
-            var pos = transform.position;
-            if (m_Points.Count == 0 || (m_Points[m_Points.Count - 1].Value - pos).magnitude >= minVertexDistance)
-                m_Points.Add(new KeyValuePair<double, Vector3>(now, pos));
-        }
     }
 }

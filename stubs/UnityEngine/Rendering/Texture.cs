@@ -14,10 +14,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Vector2 position => new Vector2(x, y);
-        public Vector2 size => new Vector2(width, height);
-        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
-        public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -39,7 +35,6 @@ namespace UnityEngine
         bool m_Readable = true;
         static Texture2D s_White;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
@@ -107,15 +102,12 @@ namespace UnityEngine
         }
 
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
             if (makeNoLongerReadable) { m_Readable = false; m_Pixels = null; }
         }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mipmap);
 
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
@@ -284,7 +276,6 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 

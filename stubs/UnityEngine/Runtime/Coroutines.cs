@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: coroutines (UnityEngine.Coroutine, YieldInstruction, WaitForSeconds, WaitForFixedUpdate,
-// WaitForEndOfFrame, WaitForSecondsRealtime, CustomYieldInstruction, WaitUntil, WaitWhile, AsyncOperation) and their scheduler.
+// WaitForEndOfFrame, AsyncOperation) and their scheduler.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,45 +18,6 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_Until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_Until < 0f) m_Until = Time.realtimeSinceStartup + waitTime;
-                bool wait = Time.realtimeSinceStartup < m_Until;
-                if (!wait) m_Until = -1f;
-                return wait;
-            }
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     /// <summary>An operation that finishes later; a coroutine yielding it resumes once isDone.</summary>
     public class AsyncOperation : YieldInstruction
     {
@@ -64,16 +25,8 @@ namespace UnityEngine
         Action<AsyncOperation> m_Completed;
 
         public bool isDone => m_Done;
-        public virtual float progress => m_Done ? 1f : 0f;
-        public int priority { get; set; }
 
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_Done) value(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
-
-        /// <summary>Marks the operation done and fires <see cref="completed"/>.</summary>
+        /// <summary>Marks the operation done.</summary>
         internal void Complete()
         {
             if (m_Done) return;
@@ -88,7 +41,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour m_Owner;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        internal readonly IEnumerator m_Root;
         internal bool m_Done;
         internal Coroutines.Wait m_Wait;
         internal int m_WaitFrame;
@@ -98,7 +50,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator root)
         {
             m_Owner = owner;
-            m_Root = root;
             m_Stack.Push(root);
         }
     }
@@ -118,17 +69,6 @@ namespace UnityEngine
             s_Running.Add(co);
             Step(co);
             return co;
-        }
-
-        internal static void Stop(MonoBehaviour owner, Coroutine co)
-        {
-            if (co != null && co.m_Owner == owner) co.m_Done = true;
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in s_Running)
-                if (co.m_Owner == (object)owner && co.m_Root == routine) co.m_Done = true;
         }
 
         internal static void StopAll(MonoBehaviour owner)
@@ -225,7 +165,5 @@ namespace UnityEngine
             }
             s_Running.RemoveAll(c => c.m_Done);
         }
-
-        internal static int Count => s_Running.Count;
     }
 }
