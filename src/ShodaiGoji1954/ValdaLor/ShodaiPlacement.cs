@@ -102,24 +102,13 @@ public static class ShodaiPlacement
     }
 
     /// <summary>
-    /// Removes the rotated horizontal part of the placement-square offset from the cursor
-    /// position.
-    /// </summary>
-    private static Vector3 RootFromCursor(UnitBlueprint blueprint, Vector3 position, Quaternion rotation)
-    {
-        var offset = blueprint.UnitBase.GetComponent<Unit>().PlacementSquare.Offset;
-        offset.y = 0f;
-        return position - rotation * offset;
-    }
-
-    /// <summary>
     /// Postfix on CanPlace. It can only turn an allowed placement into a refusal, and only for
     /// Godzilla: any unit box (layer 23) inside the footprint blocks it.
     /// </summary>
     private static void CheckFootprint(UnitBlueprint __0, ref Vector3 __2, Quaternion __3, ref bool __result)
     {
         if (!__result || ShodaiPlugin.Blueprint == null || __0 != ShodaiPlugin.Blueprint) return;
-        var center = RootFromCursor(__0, __2, __3) + __3 * Footprint.center;
+        var center = Mothra1961.Flight.MothraPlacement.RootFromCursor(__0, __2, __3) + __3 * Footprint.center;
         Physics.SyncTransforms();
         foreach (var c in Physics.OverlapBox(center, Footprint.extents, __3, 1 << 23, QueryTriggerInteraction.Ignore))
             if (c.GetComponentInParent<Unit>() != null)
