@@ -541,13 +541,14 @@ def anguirus_gait():
 
 def anguirus_attacks():
     w = Writer(b'ANGATK06')
-    # Balance. Values the code states: health (AnguirusPlugin.cs:142), the planning grace 0.3
-    # (AnguirusCombat.cs:278), the special search jitter 0.1 (:734) and the belly clear speed 3 (:184).
+    # Balance. Values the code's comments state: health (AnguirusPlugin.cs:142), the planning grace 0.3
+    # (AnguirusCombat.cs:278), the special search jitter 0.1 (:734), the belly clear speed 3 (:184) and the
+    # headbutt's push 3 capped at 6 (:614); every other balance and attack number is a placeholder value.
     w.f32(50000, 1000, 0.5, 100000, 0, 0, 3).flag(False)          # health, attack, mass ratio, reference mass, drags, depenetration; SuperArmor
     w.f32(1, 1, 1, 0.5, 0.3)                                        # walk, run, turn rate multipliers; turn at run; settle
     w.f32(0.01, 0.04, 0.1, 1, 1.5, 0.5).flag(False)                 # stagger, heavy, knockdown; hit gate, post reaction gate, brake; interrupt on light hit
     w.f32(0.5, 0.05, 2, 3, 4, 0.8)                                  # target search, jitter, fallback, lock, blocked retry, retain score
-    w.f32(0.25, 0.5, 0.3, 3)                                        # basic plan, start padding, planning grace, unproductive stance
+    w.f32(0.25, 0, 0.3, 3)                                          # basic plan, start padding, planning grace, unproductive stance
     w.f32(0.5, 0.1)                                                 # special search, jitter
     w.f32(0.25, 0.1, 0.5, 3)                                        # belly roll scan, max target mass, travel, clear speed
     w.i32(3, 2)

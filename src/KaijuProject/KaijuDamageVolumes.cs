@@ -82,7 +82,7 @@ namespace KaijuProject
             // one of its registered shapes.
             if(volumes==null||volumes.Body!=collision.rigidbody||!volumes.Contains(collision.collider))return native;
             var owner=volumes.Owner;
-            // Dead or missing owners, and any state other than LevelPlaying, keep the game's
+            // Dead or missing owners, and any state other than BattleState, keep the game's
             // value.
             if(owner==null||owner.dead||owner.data==null||owner.data.Dead||owner.data.health<=0f)return native;
             var state=ServiceLocator.GetService<GameStateManager>();

@@ -3,6 +3,7 @@ using System.Reflection;
 using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
+using Landfall.TABS.Multiplayer;
 using TFBGames;
 using UnityEngine;
 

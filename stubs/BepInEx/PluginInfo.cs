@@ -12,7 +12,6 @@ namespace BepInEx
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
-        public string TypeName { get; internal set; }
         internal Type Type { get; set; }
 
         /// <summary>Reads a plugin class's attributes; null when the class carries no BepInPlugin.</summary>
@@ -25,7 +24,6 @@ namespace BepInEx
                 Metadata = metadata,
                 Dependencies = type.GetCustomAttributes<BepInDependency>(true).ToList(),
                 Location = location,
-                TypeName = type.FullName,
                 Type = type
             };
         }

@@ -198,7 +198,7 @@ namespace Mothra1961.Flight
             // line.
             float dt=Time.fixedDeltaTime;this.WindRemaining=Mathf.Max(0f,this.WindRemaining-dt);this.DiveRemaining=Mathf.Max(0f,this.DiveRemaining-dt);this.basicDelay=Mathf.Max(0f,this.basicDelay-dt);
             MothraRoster.Refresh();
-            if(this.Flight.State==FlightState.Placement||this.Flight.State==FlightState.Grounded||this.Flight.State==FlightState.Takeoff)return;
+            if(this.Flight.State==FlightState.Grounded||this.Flight.State==FlightState.Takeoff)return;
             bool silenced=MothraReferences.Silenced(this.Flight.Owner);
             // Silence ends wind and basic at once, starting their cooldowns, while dives go
             // through recovery instead of stopping mid-air.

@@ -1,5 +1,6 @@
 using BepInEx;
 using HarmonyLib;
+using Pathfinding;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
 using System;

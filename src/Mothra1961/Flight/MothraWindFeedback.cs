@@ -1,4 +1,5 @@
 using HarmonyLib;
+using Pathfinding;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
 using System;

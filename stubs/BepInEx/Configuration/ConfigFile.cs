@@ -36,11 +36,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        /// <summary>When true, every Bind and every changed value writes the file.</summary>
-        public bool SaveOnConfigSet { get; set; } = true;
-
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -71,7 +67,7 @@ namespace BepInEx.Configuration
                     entry.SetSerializedValue(stored);
                     orphanedEntries.Remove(configDefinition);
                 }
-                if (SaveOnConfigSet) Save();
+                Save();
                 return entry;
             }
         }
@@ -103,7 +99,6 @@ namespace BepInEx.Configuration
                         orphanedEntries[definition] = value;
                 }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every bound and every orphaned setting, grouped by section.</summary>
@@ -141,7 +136,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
             SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
-            if (SaveOnConfigSet) Save();
+            Save();
         }
     }
 

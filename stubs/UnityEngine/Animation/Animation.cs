@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
-    public enum AnimationBlendMode { Blend = 0, Additive = 1 }
 
     public sealed class AnimationClip : Object
     {
@@ -212,7 +211,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public int layer { get; set; }
         public WrapMode wrapMode { get; set; }
-        public AnimationBlendMode blendMode { get; set; }
         public float length => clip.length;
 
         public float time
@@ -262,7 +260,7 @@ namespace UnityEngine
             {
                 var copy = new AnimationState(this, s.clip, s.name)
                 {
-                    enabled = s.enabled, weight = s.weight, speed = s.speed, layer = s.layer, wrapMode = s.wrapMode, blendMode = s.blendMode
+                    enabled = s.enabled, weight = s.weight, speed = s.speed, layer = s.layer, wrapMode = s.wrapMode
                 };
                 copy.m_Time = s.m_Time;
                 m_States.Add(copy);

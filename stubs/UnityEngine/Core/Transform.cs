@@ -24,7 +24,6 @@ namespace UnityEngine
         {
             if (m_Dirty) return;
             m_Dirty = true;
-            hasChanged = true;
             for (int i = 0; i < m_Children.Count; i++) m_Children[i].SetDirty();
         }
 
@@ -45,8 +44,6 @@ namespace UnityEngine
             }
             m_Dirty = false;
         }
-
-        public bool hasChanged { get; set; }
 
         // ---- Local ----
 

@@ -61,8 +61,6 @@ namespace UnityEngine.Networking
         public string url { get; set; }
         public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public bool isNetworkError => result == Result.ConnectionError;
@@ -102,7 +100,6 @@ namespace UnityEngine.Networking
                 error = e.Message;
                 return;
             }
-            responseCode = 200;
             if (downloadHandler != null)
             {
                 downloadHandler.Receive(bytes, Path.GetFileNameWithoutExtension(path));
@@ -119,7 +116,7 @@ namespace UnityEngine.Networking
 
         public void Dispose()
         {
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
+            downloadHandler?.Dispose();
         }
     }
 

@@ -496,19 +496,12 @@ namespace UnityEngine
             var p = t.position;
             var q = t.rotation;
             bool moved = false;
-            b.m_KinematicVelocity = Vector3.zero;
-            if (b.m_HasMovePosition)
-            {
-                if (b.isKinematic) b.m_KinematicVelocity = (b.m_MovePosition - p) / dt;
-                p = b.m_MovePosition;
-                moved = true;
-            }
             if (b.m_HasMoveRotation)
             {
                 q = Quaternion.Normalize(b.m_MoveRotation);
                 moved = true;
             }
-            b.m_HasMovePosition = b.m_HasMoveRotation = false;
+            b.m_HasMoveRotation = false;
             if (b.isKinematic)
             {
                 ClearForces(b);
@@ -729,7 +722,7 @@ namespace UnityEngine
             return p;
         }
 
-        static Vector3 LinearVelocity(Rigidbody b) => b == null ? Vector3.zero : b.IsDynamic ? b.m_Velocity : b.m_KinematicVelocity;
+        static Vector3 LinearVelocity(Rigidbody b) => b == null ? Vector3.zero : b.IsDynamic ? b.m_Velocity : Vector3.zero;
 
         const int PositionPasses = 3, VelocityPasses = 6;
 

@@ -26,10 +26,8 @@ namespace UnityEngine
         [NonSerialized] internal Vector3 m_Velocity, m_AngularVelocity;
         [NonSerialized] internal Vector3 m_Force, m_Acceleration, m_Impulse, m_VelocityChange;
         [NonSerialized] internal Vector3 m_Torque, m_AngularAcceleration, m_AngularImpulse, m_AngularVelocityChange;
-        [NonSerialized] internal bool m_HasMovePosition, m_HasMoveRotation;
-        [NonSerialized] internal Vector3 m_MovePosition;
+        [NonSerialized] internal bool m_HasMoveRotation;
         [NonSerialized] internal Quaternion m_MoveRotation;
-        [NonSerialized] internal Vector3 m_KinematicVelocity;
         [NonSerialized] internal int m_AutoStamp;
         [NonSerialized] internal Vector3 m_AutoCenter, m_AutoInertia;
         [NonSerialized] internal readonly List<Collider> m_Colliders = new List<Collider>();
@@ -95,13 +93,6 @@ namespace UnityEngine
             set => m_InertiaTensorRotation = value;
         }
 
-        /// <summary>Moves a kinematic body to the position in the next simulation step (a dynamic body is placed there).</summary>
-        public void MovePosition(Vector3 position)
-        {
-            m_MovePosition = position;
-            m_HasMovePosition = true;
-        }
-
         public void MoveRotation(Quaternion rot)
         {
             m_MoveRotation = rot;
@@ -148,10 +139,10 @@ namespace UnityEngine
 
         internal bool IsDynamic => !m_IsKinematic;
 
-        /// <summary>Velocity of the body at a world point (kinematic bodies: the speed of their last move).</summary>
+        /// <summary>Velocity of the body at a world point (kinematic bodies stand still).</summary>
         internal Vector3 PointVelocity(Vector3 point)
         {
-            if (m_IsKinematic) return m_KinematicVelocity;
+            if (m_IsKinematic) return Vector3.zero;
             return m_Velocity + Vector3.Cross(m_AngularVelocity, point - worldCenterOfMass);
         }
     }

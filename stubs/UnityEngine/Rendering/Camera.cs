@@ -15,8 +15,6 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera cam);
 
         public static CameraCallback onPreCull;
-        public static CameraCallback onPreRender;
-        public static CameraCallback onPostRender;
 
         /// <summary>Screen size the stand-in player pretends to have.</summary>
         internal const int ScreenWidth = 1920, ScreenHeight = 1080;
@@ -27,8 +25,6 @@ namespace UnityEngine
         internal static void ResetStatics()
         {
             onPreCull = null;
-            onPreRender = null;
-            onPostRender = null;
             RenderTexture.active = null;
         }
 
@@ -146,8 +142,6 @@ namespace UnityEngine
             try
             {
                 onPreCull?.Invoke(cam);
-                onPreRender?.Invoke(cam);
-                onPostRender?.Invoke(cam);
             }
             catch (Exception e) { Debug.LogException(e, cam); }
         }
