@@ -230,13 +230,18 @@ namespace KaijuProject.Tests
         }
 
         // A11: the cursor and the unit's placement box take the footprint; a spot overlapping a placed unit is refused.
+        // The box is read right after PlaceUnitBox, as the actor resizes it again once it is ready.
         [Fact]
         public void PlacementUsesTheFootprint()
         {
-            AnguirusActor actor = PlaceAnguirus();
             Bounds footprint = AnguirusPlugin.Footprint;
-            BoxCollider box = actor.GetComponentsInChildren<BoxCollider>(true).Single(c => c.name == "UnitBox");
+            World.ClearField();
+            AnguirusPlugin.Blueprint.Spawn(Vector3.zero, Quaternion.identity, Team.Red, out Unit spawned);
+            World.Brush.PlaceUnitBox(spawned);
+            BoxCollider box = spawned.GetComponentsInChildren<BoxCollider>(true).Single(c => c.name == "UnitBox");
             Assert.Equal(footprint.size.z, box.bounds.size.z, 2);
+            UnityEngine.Object.Destroy(spawned.gameObject);
+            AnguirusActor actor = PlaceAnguirus();
             World.Cursor.ChangedUnitBrush(AnguirusPlugin.Blueprint);
             World.Cursor.Update();
             var cursor = (Transform)AccessTools.Field(typeof(PlacementCursor), "m_cursorObject").GetValue(World.Cursor);
