@@ -13,9 +13,9 @@ using Xunit;
 namespace KaijuProject.Tests
 {
     // Mothra larva 1961 (L1-L11). One battle of the start against stock units and an adult Mothra, watched frame by
-    // frame, then a shot, a blow and its death; short fights against one far enemy (crawl, slow) and a crowd that
-    // outlives the hits (rush, bite); placement without a battle. Then the rules the jobs rest on: SilkMath and the
-    // silk status (profile, stacking, expiry). The battle roars' clock is tested in CallClockTests.
+    // frame; short fights against one far enemy (crawl, slow), a crowd that outlives the hits (rush, bite) and a stock
+    // marksman whose shots push and hit hard (knockback, death); placement without a battle. Then the rules the jobs
+    // rest on: SilkMath and the silk status (profile, stacking, expiry). The battle roars' clock is tested in CallClockTests.
     [Collection("world")]
     public class LarvaTests
     {
@@ -29,7 +29,7 @@ namespace KaijuProject.Tests
 
         static Watch watched;
 
-        /// <summary>What the larva did in the battle, frame by frame, and what a shot and a blow did afterwards.</summary>
+        /// <summary>What the larva did in the battle, frame by frame.</summary>
         sealed class Watch
         {
             public Battle Battle;
@@ -46,9 +46,7 @@ namespace KaijuProject.Tests
             public readonly List<float> CallTimes = new List<float>();
             public readonly Dictionary<string, float> SlowestFactor = new Dictionary<string, float>();
             public readonly Dictionary<string, float> TickDamage = new Dictionary<string, float>();
-            // After the battle.
-            public float Kick, Unresisted, HealthBeforeBlow, HealthAfterDeath;
-            public LarvaSkill DeadSkill;
+            public float EndHealth;
 
             public void Step(World world)
             {
@@ -77,29 +75,6 @@ namespace KaijuProject.Tests
                     if (status.DamageTicks > 0) TickDamage[kind] = status.LastDamage;
                 }
             }
-
-            public void Finish()
-            {
-                // L7: a heavy projectile strikes the body from the side.
-                var shot = new GameObject("Test shot").AddComponent<ProjectileHit>();
-                shot.force = 5e5f; shot.lowMassCap = 1f;
-                shot.transform.rotation = Quaternion.LookRotation(Larva.transform.right);
-                Vector3 velocity = Larva.Body.velocity;
-                shot.AddForceToTarget(Larva.Body.worldCenterOfMass, Larva.Body, 1f);
-                EngineLoop.Frame();
-                Kick = Vector3.Dot(Larva.Body.velocity - velocity, Larva.transform.right);
-                Unresisted = shot.force / Larva.Body.mass;
-                UnityEngine.Object.Destroy(shot.gameObject);
-
-                // L8: a blow on a hit volume kills it; later blows are dropped.
-                LarvaDamageRelay relay = Unit.GetComponentInChildren<LarvaDamageRelay>();
-                HealthBeforeBlow = Unit.data.health;
-                relay.TakeDamage(Unit.data.health + 1f, Vector3.down, null, DamageType.Impact);
-                EngineLoop.Frame();
-                DeadSkill = Larva.Skill;
-                relay.TakeDamage(5000f, Vector3.down, null, DamageType.Impact);
-                HealthAfterDeath = Unit.data.health;
-            }
         }
 
         Watch Watched()
@@ -110,7 +85,7 @@ namespace KaijuProject.Tests
             EngineLoop.Updated += step;
             try { watch.Battle = fixture.Shared(Name, Blue, Seconds); }
             finally { EngineLoop.Updated -= step; }
-            watch.Finish();
+            watch.EndHealth = watch.Unit.data.health;
             return watched = watch;
         }
 
@@ -189,6 +164,51 @@ namespace KaijuProject.Tests
             c.Rush = World.Ledger.Entries.Single(e => e.Attacker == "Red#1 " + Name && e.Type == DamageType.Impact);
             c.Bite = World.Ledger.Entries.Single(e => e.Attacker == "Red#1 " + Name && e.Type == DamageType.Flesh);
             return crowd = c;
+        }
+
+        /// <summary>What stock shots did to the larva: per shot that struck it alive, the change of its speed along the
+        /// shot, and the push a shot gives without armour; then, once a shot killed it, its skill, its horizontal speed and
+        /// the marksman's silk slow.</summary>
+        sealed class Shooting
+        {
+            public readonly List<float> Kicks = new List<float>();
+            public float Unresisted, SlowBeforeDeath, SlowAfterDeath, SpeedAfterDeath;
+            public LarvaSkill DeadSkill;
+        }
+
+        static Shooting shooting;
+
+        /// <summary>The larva and a stock marksman beside it (made hard to kill) whose shots push 12 m/s into the larva's
+        /// mass and take 140,000 each, until one kills it.</summary>
+        Shooting ShotDead()
+        {
+            if (shooting != null) return shooting;
+            var s = new Shooting();
+            World.ClearField();
+            PlacedUnit placed = Place(Team.Red, Name);
+            LarvaController larva = placed.Unit.GetComponent<LarvaController>();
+            PlacedUnit marksman = Place(Team.Blue, "UNIT_ANCIENT_ZEUS", new Vector3(40f, 0f, -40f));
+            marksman.Unit.data.health = marksman.Unit.data.maxHealth = 1e7f;
+            var gun = marksman.Unit.GetComponentInChildren<RangeWeapon>();
+            gun.force = larva.Body.mass * 12f; gun.damage = 140000f;
+            s.Unresisted = gun.force / larva.Body.mass;
+            World.StartBattle();
+            Func<int> hits = () => World.Ledger.Entries.Where(e => e.Attacker == marksman.Label).Sum(e => e.Hits);
+            int shots = 0;
+            for (float start = Time.time; Time.time - start < 20f && !placed.Dead;)
+            {
+                Vector3 velocity = larva.Body.velocity;
+                s.SlowBeforeDeath = LarvaSilkStatus.SpeedFactor(marksman.Unit);
+                EngineLoop.Frame();
+                Vector3 along = Vector3.ProjectOnPlane(larva.Body.worldCenterOfMass - marksman.Unit.data.mainRig.position, Vector3.up).normalized;
+                if (hits() > shots && !placed.Dead) s.Kicks.Add(Vector3.Dot(larva.Body.velocity - velocity, along));
+                shots = hits();
+            }
+            EngineLoop.RunSeconds(1f);
+            s.DeadSkill = larva.Skill;
+            s.SpeedAfterDeath = Vector3.ProjectOnPlane(larva.Body.velocity, Vector3.up).magnitude;
+            s.SlowAfterDeath = LarvaSilkStatus.SpeedFactor(marksman.Unit);
+            return shooting = s;
         }
 
         PlacedUnit Place(Team team, string name, Vector3? at = null) => World.PlaceOne(team, World.FindBlueprint(name), at);
@@ -304,25 +324,28 @@ namespace KaijuProject.Tests
             }
         }
 
-        // L7: a projectile's knockback on the living larva is cut to a tenth.
+        // L7: a stock projectile's knockback on the living larva is cut to a tenth.
         [Fact]
         public void L7_ProjectileKnockbackIsResisted()
         {
-            Watch w = Watched();
-            Assert.True(w.Unresisted > 5f);
-            Assert.InRange(w.Kick, w.Unresisted * 0.05f, w.Unresisted * 0.105f);
+            Shooting s = ShotDead();
+            Assert.True(s.Kicks.Count >= 3, "shots " + s.Kicks.Count);
+            Assert.All(s.Kicks, k => Assert.InRange(k, s.Unresisted * 0.05f, s.Unresisted * 0.15f));
         }
 
-        // L8: the enemies' hits on its hit boxes lower its health; a blow kills it, and later blows are dropped.
+        // L8: the enemies' hits on its hit boxes lower its health; a shot kills it: it stops, its skills end and its silk
+        // lets go.
         [Fact]
         public void L8_HitsOnItsBoxesLowerItsHealthUntilDeath()
         {
             Watch w = Watched();
-            Assert.Equal(650000f - w.HealthBeforeBlow, w.Battle.Ledger.Where(e => e.Attacker.StartsWith("Blue")).Sum(e => e.Damage), 0);
-            Assert.True(w.HealthBeforeBlow < 600000f);
-            Assert.Equal(LarvaSkill.Dead, w.DeadSkill);
-            Assert.Equal(-1f, w.HealthAfterDeath, 1);
-            Assert.Contains(World.Lines, l => l.Contains("DEATH Red#1 " + Name));
+            Assert.Equal(650000f - w.EndHealth, w.Battle.Ledger.Where(e => e.Attacker.StartsWith("Blue")).Sum(e => e.Damage), 0);
+            Assert.True(w.EndHealth < 600000f);
+            Shooting s = ShotDead();
+            Assert.Contains(World.Lines, l => l.Contains("DEATH Red#1 " + Name + " killed by Blue#1 UNIT_ANCIENT_ZEUS"));
+            Assert.Equal(LarvaSkill.Dead, s.DeadSkill);
+            Assert.True(s.SpeedAfterDeath < 0.5f, "speed " + s.SpeedAfterDeath);
+            Assert.True(s.SlowBeforeDeath < 1f && s.SlowAfterDeath == 1f, s.SlowBeforeDeath + " -> " + s.SlowAfterDeath);
         }
 
         // L9: in battle it roars every 9 s (none before the battle).

@@ -20,7 +20,9 @@ namespace KaijuProject.Tests
     public class MothraTests
     {
         const string Red = "Mothra 1961";
-        const string Blue = "UNIT_TRIBAL_CLUB*10,UNIT_TRIBAL_MAMMOTH*2,UNIT_DYNASTY_SAMURAI_GIANT,UNIT_PIRATE_CANNON*2,Mothra Larva 1961";
+        // The two tall giants stand in the way of the dive on the large unit.
+        const string Blue = "UNIT_TRIBAL_CLUB*10,UNIT_TRIBAL_MAMMOTH*2,UNIT_DYNASTY_SAMURAI_GIANT,UNIT_PIRATE_CANNON*2,Mothra Larva 1961," +
+            "UNIT_SECRET_ICEGIANT@-3:5,UNIT_SECRET_ICEGIANT@3:5";
         const float Seconds = 70f;
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
@@ -47,7 +49,7 @@ namespace KaijuProject.Tests
             public readonly List<Hit> Hits = new List<Hit>();
             public readonly List<Cast> Casts = new List<Cast>();
             public readonly List<float> CallTimes = new List<float>();
-            public float BattleStart = -1f, MaxHeight, Travel, EndHealth;
+            public float BattleStart = -1f, MaxHeight, Travel, EndHealth, WindCarry, WindLift;
             public bool AlwaysDynamic = true, Ordered, Free;
             public int WindTicks, Dust, Pulses, Bursts, CallsBeforeBattle;
             MothraSkill lastSkill; int lastCalls; Vector3 start;
@@ -91,6 +93,13 @@ namespace KaijuProject.Tests
                     lastSkill = Combat.Skill;
                 }
                 if (Calls.PlaybackCount > lastCalls) { CallTimes.Add(now - BattleStart); lastCalls = Calls.PlaybackCount; }
+                // M5: how fast the wind carries off and lifts the stock units in it (those it kills too).
+                if (Combat.Skill == MothraSkill.Wind)
+                    foreach (PlacedUnit u in world.Units.Where(u => u.Team == Team.Blue && u.Blueprint.Name.StartsWith("UNIT_") && u.Unit != null))
+                    {
+                        Vector3 v = u.Unit.data.mainRig.velocity;
+                        WindCarry = Mathf.Max(WindCarry, Vector3.Dot(v, Combat.WindDirection)); WindLift = Mathf.Max(WindLift, v.y);
+                    }
             }
 
             public void Finish(World world)
@@ -219,8 +228,8 @@ namespace KaijuProject.Tests
             Assert.True(w.Ordered && w.Free);
         }
 
-        // M5: a 25 s wind hits every enemy in the cone every 0.2 s (at most 594), kills the small units, and raises dust
-        // and pressure shells.
+        // M5: a 25 s wind hits every enemy in the cone every 0.2 s (at most 594), kills the small units and carries them
+        // off, and raises dust and pressure shells.
         [Fact]
         public void M5_WindBlowsTheConeForTwentyFiveSeconds()
         {
@@ -235,9 +244,11 @@ namespace KaijuProject.Tests
             float windSum = hits.Sum(h => h.Amount);
             Assert.InRange(w.Battle.Dealt("Red#1", DamageType.Melee), windSum * 0.999f, windSum * 1.001f);
             Assert.True(w.Dust > 0 && w.Pulses > 0, "dust " + w.Dust + " pulses " + w.Pulses);
+            Assert.True(w.WindCarry > 2.5f && w.WindLift > 0.6f, "carried at " + w.WindCarry + ", lifted at " + w.WindLift);
         }
 
-        // M6: the first skill dives on the large unit: 42,900 to the target (16,500 to others swept), with the burst.
+        // M6: the first skill dives on the large unit: 42,900 to the target, 16,500 to the tall giants in its way, with the
+        // burst.
         [Fact]
         public void M6_DiveStrikesTheLargeUnit()
         {
@@ -247,7 +258,9 @@ namespace KaijuProject.Tests
             List<Hit> primary = w.Hits.Where(h => h.Kind == "DivePrimary").ToList();
             Assert.Contains(primary, h => h.Victim == "UNIT_DYNASTY_SAMURAI_GIANT");
             Assert.All(primary, h => Assert.Equal(42900f, h.Amount));
-            Assert.All(w.Hits.Where(h => h.Kind == "DiveCollateral"), h => Assert.Equal(16500f, h.Amount));
+            List<Hit> collateral = w.Hits.Where(h => h.Kind == "DiveCollateral").ToList();
+            Assert.Equal(2, collateral.Count(h => h.Victim == "UNIT_SECRET_ICEGIANT"));
+            Assert.All(collateral, h => Assert.Equal(16500f, h.Amount));
             Assert.True(w.Bursts >= primary.Count);
         }
 
