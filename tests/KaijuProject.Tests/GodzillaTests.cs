@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Host;
 using KaijuProject;
 using Landfall.TABS;
@@ -16,7 +17,7 @@ namespace KaijuProject.Tests
 {
     /// <summary>
     /// Godzilla's jobs (G1-G13) and the shared S3-S5, read from three battles of the host's world: a ground battle
-    /// (larva, clubs, samurai giants and a Valkyrie), an air battle against Mothra, and a scripted life (placement,
+    /// (larva, clubs, samurai giants and a Valkyrie flying in from 400 m), an air battle against Mothra, and a scripted life (placement,
     /// opening roar beside Mothra, the larva and Rodan, the BGM row turned off and on, low health, death).
     /// </summary>
     [Collection("world")]
@@ -38,7 +39,7 @@ namespace KaijuProject.Tests
         sealed class GroundRun
         {
             public Battle Battle;
-            public int Footfalls, StompCount, MeleeContacts, SoftContacts;
+            public int Footfalls, StompCount, MeleeContacts, SoftContacts, DustyShakenSteps;
             public float Walked, Health, MaxHealth;
             public bool StepSound;
         }
@@ -47,7 +48,7 @@ namespace KaijuProject.Tests
         {
             public bool PlacedKinematic, PlacedMusic, MusicInBattle, MusicLoops, MusicAfterOff, MusicAfterOn, MusicAfterDeath;
             public bool RefusedOverAlly, AcceptedClear, ClubAcceptedThere, ConfigOffSaved, RoaringAtSix;
-            public float PlacedLift, Health, Mass;
+            public float PlacedLift, Health, Mass, AirWaveReach;
             public int Boxes, DeathBodies, DeathJoints;
             public Vector3 UnitBoxSize;
             public bool HolderUsesBody, VolumeHasBox;
@@ -68,7 +69,23 @@ namespace KaijuProject.Tests
         GroundRun Ground()
         {
             if (ground != null) return ground;
-            var battle = fixture.Fight(Godzilla, "Mothra Larva 1961,UNIT_TRIBAL_CLUB*4,UNIT_DYNASTY_SAMURAI_GIANT*2,UNIT_VIKING_VALKYRIE", 75f);
+            // G5: watched each frame: a footfall whose frame brought a new dust ring and kicked the camera upward (its upward
+            // speed jumps by more than .01 a second; a footfall's kick is .035 at the foot, less with distance).
+            int steps = 0, rings = 0, dustyShaken = 0;
+            float cameraY = 0f, rise = 0f;
+            Transform camera = World.Camera.transform;
+            Action watch = () =>
+            {
+                var kaiju = World.Units.Where(u => u.Unit != null && u.Blueprint == ShodaiPlugin.Blueprint).Select(Creature).FirstOrDefault();
+                int nowRings = UnityEngine.Object.FindObjectsOfType<StepRing>().Length;
+                float nowRise = camera.localPosition.y - cameraY;
+                if (kaiju != null && kaiju.Footfalls > steps && nowRings > rings && (nowRise - rise) / Time.deltaTime > .01f) dustyShaken++;
+                steps = kaiju != null ? kaiju.Footfalls : 0; rings = nowRings; cameraY = camera.localPosition.y; rise = nowRise;
+            };
+            EngineLoop.Updated += watch;
+            Battle battle;
+            try { battle = fixture.Fight(Godzilla, "Mothra Larva 1961,UNIT_TRIBAL_CLUB*4,UNIT_DYNASTY_SAMURAI_GIANT*2,UNIT_VIKING_VALKYRIE@0:400", 75f); }
+            finally { EngineLoop.Updated -= watch; }
             PlacedUnit godzilla = GodzillaUnit;
             ShodaiCreature creature = Creature(godzilla);
             var volumes = creature.Body.GetComponent<KaijuDamageVolumes>();
@@ -79,6 +96,7 @@ namespace KaijuProject.Tests
                 Battle = battle,
                 Footfalls = creature.Footfalls,
                 StompCount = creature.StompCount,
+                DustyShakenSteps = dustyShaken,
                 MeleeContacts = volumes.NativeMeleeContacts,
                 SoftContacts = volumes.SoftContactsAccepted,
                 Walked = flat.magnitude,
@@ -132,6 +150,8 @@ namespace KaijuProject.Tests
             World.StartBattle();
             World.RunSeconds(6f);
             result.RoaringAtSix = creature.Roaring;
+            result.AirWaveReach = UnityEngine.Object.FindObjectsOfType<RoarAirWave>().SelectMany(w => w.GetComponentsInChildren<LineRenderer>())
+                .Select(ring => ring.transform.localPosition.z).DefaultIfEmpty(0f).Max();
             Unit mothra = Placed("Mothra 1961").Unit, larva = Placed("Mothra Larva 1961").Unit, rodan = World.Units.First(u => u.Blueprint.Entity.GUID.Value == 54195631).Unit;
             Unit valkyrie = World.Units.First(u => u.Blueprint.Name == "UNIT_VIKING_VALKYRIE" && u != farFlyer).Unit;
             var silence = new Func<Dictionary<string, bool>>(() => new Dictionary<string, bool>
@@ -241,7 +261,8 @@ namespace KaijuProject.Tests
             Assert.True(run.AcceptedClear);
         }
 
-        // G4: opening roar and the roar on the first block; during a roar Mothra, the larva and Rodan see themselves silenced.
+        // G4: opening roar and the roar on the first block; during a roar Mothra, the larva and Rodan see themselves silenced,
+        // never an ally, an enemy out of reach or the roarer, and not after it; its air wave sends rings out in front.
         [Fact]
         public void G4_RoarSilencesTheKaijuAroundIt()
         {
@@ -250,10 +271,12 @@ namespace KaijuProject.Tests
             Life run = Lived();
             Assert.True(run.RoaringAtSix);
             Assert.True(run.Silenced["Mothra"] && run.Silenced["larva"] && run.Silenced["Rodan"]);
+            Assert.False(run.Silenced["ally"] || run.Silenced["far"] || run.Silenced["self"]);
             Assert.DoesNotContain(true, run.SilencedAfter.Values);
+            Assert.True(run.AirWaveReach > 1f, "air wave reach " + run.AirWaveReach);
         }
 
-        // G5: it walks to its enemies with a footfall (step sound) every step.
+        // G5: it walks to its enemies with a footfall (step sound, dust ring, shake) every step.
         [Fact]
         public void G5_WalksWithFootfalls()
         {
@@ -261,26 +284,31 @@ namespace KaijuProject.Tests
             Assert.True(run.Footfalls >= 2, "footfalls " + run.Footfalls);
             Assert.True(run.Walked > 5f, "walked " + run.Walked);
             Assert.True(run.StepSound);
+            Assert.Equal(run.Footfalls, run.DustyShakenSteps);
         }
 
-        // G6: units shorter than the ice giant under a foot take 20,000.
+        // G6: units shorter than the ice giant under a foot take 20,000: each foot hit's health before less after.
         [Fact]
         public void G6_FeetCrushSmallUnits()
         {
-            var feet = Ground().Battle.With("FOOT_DAMAGE").ToList();
-            Assert.NotEmpty(feet);
-            Assert.All(feet, l => Assert.EndsWith("damage=20000", l));
-            Assert.Contains(Ground().Battle.Lines, l => l.Contains("DEATH Blue") && l.Contains("UNIT_TRIBAL_CLUB killed by Red#1 Godzilla 1954 (Crush)"));
+            var drops = Ground().Battle.With("FOOT_DAMAGE").Select(l => Regex.Match(l, @"before=(\S+) after=(\S+)"))
+                .Select(m => float.Parse(m.Groups[1].Value) - float.Parse(m.Groups[2].Value)).ToList();
+            Assert.NotEmpty(drops);
+            Assert.All(drops, drop => Assert.Equal(20000f, drop));
         }
 
-        // G7: the heavy stomp deals 40,000 under the foot and its seismic ring 2,000 to grounded enemies.
+        // G7: the heavy stomp deals 40,000 under the foot and its seismic ring 2,000 to grounded enemies once each: no unit
+        // takes more ring hits than there were stomps, and the Valkyrie flying in through the rings takes none.
         [Fact]
         public void G7_StompAndSeismicWave()
         {
             GroundRun run = Ground();
             Assert.True(run.StompCount >= 1);
             Assert.Contains(run.Battle.Lines, l => l.Contains("DAMAGE_NUMBER Blue") && l.EndsWith(" 40000"));
-            Assert.Contains(run.Battle.Lines, l => l.Contains("DAMAGE_NUMBER Blue Mothra Larva 1961") && l.EndsWith(" 2000"));
+            var ringHits = run.Battle.With("DAMAGE_NUMBER Blue").Where(l => l.EndsWith(" 2000")).GroupBy(l => l).ToList();
+            Assert.Contains(ringHits, g => g.Key.Contains("Mothra Larva 1961"));
+            Assert.InRange(ringHits.Max(g => g.Count()), 1, run.StompCount);
+            Assert.DoesNotContain(ringHits, g => g.Key.Contains("UNIT_VIKING_VALKYRIE"));
         }
 
         // G8: tail sweep, 48,000.
@@ -395,18 +423,6 @@ namespace KaijuProject.Tests
             Assert.Equal("none", run.Chosen["ally only"]);
             Assert.Equal("UNIT_VIKING_VALKYRIE", run.Chosen["larva or near flyer"]);
             Assert.Equal("Mothra Larva 1961", run.Chosen["far flyer or larva"]);
-        }
-
-        // Silence window: only enemies within the roar's reach, for the roar's length; never allies or the roarer.
-        [Fact]
-        public void SilenceWindow()
-        {
-            Life run = Lived();
-            Assert.False(run.Silenced["ally"]);
-            Assert.False(run.Silenced["far"]);
-            Assert.False(run.Silenced["self"]);
-            Assert.True(run.Silenced["Mothra"]);
-            Assert.DoesNotContain(true, run.SilencedAfter.Values);
         }
     }
 }

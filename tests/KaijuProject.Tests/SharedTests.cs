@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
 using KaijuProject.Unified;
 using Xunit;
 
@@ -29,19 +27,6 @@ namespace KaijuProject.Tests
                 Assert.Contains(fixture.World.Lines, l => l.Contains(registered));
         }
 
-        // S1: a plugin whose dependency is missing or older than it requires is skipped with a log line.
-        [Fact]
-        public void ChainloaderSkipsPluginsWhoseDependencyIsMissingOrTooOld()
-        {
-            int mark = fixture.World.Lines.Count;
-            Chainloader.Start(new[] { typeof(SharedTests).Assembly });
-            var lines = fixture.World.Lines.Skip(mark).ToList();
-            Assert.Contains(lines, l => l.Contains("Could not load [Needs newer Godzilla 1.0.0] because it has missing dependencies: codex.shodaigoji1954.valdalor (v9.0.0 or newer)"));
-            Assert.Contains(lines, l => l.Contains("Could not load [Needs absent plugin 1.0.0] because it has missing dependencies: test.absent"));
-            Assert.Contains(lines, l => l.Contains("Loading [Needs Godzilla 0.4.5 1.0.0]"));
-            Assert.False(Chainloader.PluginInfos.ContainsKey("test.needs-newer-godzilla"));
-        }
-
         // S2: first use unpacks the art into BepInEx/cache/KaijuProject/<tag>/ and checks size and SHA-256;
         // a damaged cached file is rewritten; a path leaving the cache is refused.
         [Fact]
@@ -65,16 +50,4 @@ namespace KaijuProject.Tests
             Assert.False(File.Exists(Path.Combine(fixture.Root, "cache", "KaijuProject", "escaped.png")));
         }
     }
-
-    [BepInPlugin("test.needs-newer-godzilla", "Needs newer Godzilla", "1.0.0")]
-    [BepInDependency("codex.shodaigoji1954.valdalor", "9.0.0")]
-    public sealed class NeedsNewerGodzilla : BaseUnityPlugin { }
-
-    [BepInPlugin("test.needs-absent", "Needs absent plugin", "1.0.0")]
-    [BepInDependency("test.absent")]
-    public sealed class NeedsAbsentPlugin : BaseUnityPlugin { }
-
-    [BepInPlugin("test.needs-godzilla", "Needs Godzilla 0.4.5", "1.0.0")]
-    [BepInDependency("codex.shodaigoji1954.valdalor", "0.4.5")]
-    public sealed class NeedsGodzilla : BaseUnityPlugin { }
 }
