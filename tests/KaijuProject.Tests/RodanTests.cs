@@ -13,10 +13,11 @@ using Xunit;
 
 namespace KaijuProject.Tests
 {
-    // Rodan 1956 (R1-R16). Four battles of the host's world, watched step by step: the start's rows against stock units
-    // and flyers; a larva 300 m ahead that Rodan is asked to claw and to fly by (the combat's own request path), then
-    // left to fight, hit on a volume and killed; a larva 600 m ahead, far enough for supersonic passes; and a Rodan
-    // below 40% health after a blow at the start, whose awakening opens the lava dive. Then the rules the jobs rest on.
+    // Rodan 1956 (R1-R16). Six battles of the host's world, watched step by step: the start's rows against stock units
+    // and flyers; a flyer and a larva 250 m ahead, which Rodan claws and breathes a heatwave on by its own choice; a
+    // larva 600 m ahead, far enough for supersonic passes; a Rodan below 40% health after a blow at the start, whose
+    // awakening opens the lava dive; then, with its specials turned off in its config file, a samurai giant 300 m ahead
+    // that it flies by, and archers in their rows whose arrows hit it and kill it. Then the rules the jobs rest on.
     [Collection("world")]
     public class RodanTests
     {
@@ -27,13 +28,15 @@ namespace KaijuProject.Tests
         readonly WorldFixture fixture;
         public RodanTests(WorldFixture fixture) { this.fixture = fixture; }
 
-        // R1: Rodan registers as unit 54195631 of faction 54195410 once Godzilla is there; the exact-HP hook of the lava
-        // dive matched HealthHandler.TakeDamage.
+        // R1: Rodan registers as unit 54195631 of faction 54195410 once Godzilla is there, its rig loaded with 65 bones
+        // and its animation with 16 clips; the exact-HP hook of the lava dive matched HealthHandler.TakeDamage.
         [Fact]
         public void R01_RegistersAsUnit54195631()
         {
             Assert.True(fixture.Started);
-            Assert.Contains(fixture.World.Lines, l => l.Contains("RODAN_MVP_REGISTERED faction=54195410 unit=54195631") && l.Contains("bones=65 clips=16"));
+            Assert.Equal(65, RodanAssets.Bank.Bones.Length);
+            Assert.Equal(16, RodanAssets.Bank.Clips.Count);
+            Assert.Contains(fixture.World.Lines, l => l.Contains("RODAN_MVP_REGISTERED faction=54195410 unit=54195631"));
             Assert.DoesNotContain(fixture.World.Lines, l => l.Contains("Rodan lava dive disabled") || l.Contains("Rodan MVP initialization failed"));
             UnitBlueprint blueprint = fixture.World.FindBlueprint(Rodan);
             Assert.Same(RodanPlugin.Blueprint, blueprint);
@@ -41,6 +44,7 @@ namespace KaijuProject.Tests
             Assert.Contains(blueprint, fixture.World.UnitDatabase.GetUnitList());
             Assert.Equal(0f, blueprint.movementSpeedMuiltiplier);
             Assert.True(RodanExactDamage.Available);
+            Assert.Equal(65, Get().RigBones);
         }
 
         // R2: a placed Rodan becomes the flying body: full health, its own model, motor body as main rig, hit volumes.
@@ -78,7 +82,7 @@ namespace KaijuProject.Tests
             Assert.Contains(RodanState.PullUp, r.Lava.States);
         }
 
-        // R4: a claw strike lands 9000 x 0.9..1.35 on the larva.
+        // R4: Rodan's own choice of strike claws the larva: 9000 x 0.9..1.35.
         [Fact]
         public void R04_ClawStrikeLands()
         {
@@ -90,28 +94,29 @@ namespace KaijuProject.Tests
             Assert.InRange(claw.Amount, 9000f * 0.9f, 9000f * 1.35f);
         }
 
-        // R5: a flyby pass at speed lands 9000 x 3.6..5, +30% against a larva above half health.
+        // R5: with its specials off, Rodan's own choice flies by the samurai giant at speed: 9000 x 3.6..5, +30% against
+        // a victim above half health.
         [Fact]
         public void R05_FlybyStrikesAtSpeed()
         {
             Runs r = Get();
-            Assert.Contains(RodanState.FlybyAttack, r.Basic.States);
-            var flyby = r.Basic.Hits.First(h => h.Kind == RodanAttackKind.Flyby);
-            Assert.Equal(Larva, flyby.Victim);
-            Assert.InRange(flyby.Amount, 9000f * 3.6f * 1.3f, 9000f * 5f * 1.3f * 1.1f);
-            Assert.True(r.Basic.Battle.Dealt("Red#1", DamageType.Flesh) > flyby.Amount * 0.5f);
+            Assert.Contains(RodanState.FlybyAttack, r.Flyby.States);
+            var flyby = r.Flyby.Hits.First(h => h.Kind == RodanAttackKind.Flyby);
+            Assert.Equal("UNIT_DYNASTY_SAMURAI_GIANT", flyby.Victim);
+            Assert.InRange(flyby.Amount, 9000f * 3.6f * 1.3f, 9000f * 5f * 1.3f);
+            Assert.True(r.Flyby.Battle.Dealt("Red#1", DamageType.Flesh) > flyby.Amount * 0.5f);
         }
 
-        // R12: the clawed larva stays exposed, so the flyby that follows deals 10% more.
+        // R12: the clawed larva stays exposed, so the next claw on it deals 10% more.
         [Fact]
         public void R12_ClawExposesTheVictim()
         {
             Runs r = Get();
-            var hits = r.Basic.Hits.Where(h => h.Victim == Larva).ToList();
-            int claw = hits.FindIndex(h => h.Kind == RodanAttackKind.Claw), flyby = hits.FindIndex(h => h.Kind == RodanAttackKind.Flyby);
-            Assert.InRange(claw, 0, flyby - 1);
-            Assert.True(hits[flyby].Exposed);
-            Assert.InRange(hits[flyby].Amount, 9000f * 3.6f * 1.3f * 1.1f, 9000f * 5f * 1.3f * 1.1f);
+            var claws = r.Basic.Hits.Where(h => h.Victim == Larva && h.Kind == RodanAttackKind.Claw).ToList();
+            Assert.True(claws.Count >= 2);
+            Assert.False(claws[0].Exposed);
+            Assert.True(claws[1].Exposed);
+            Assert.InRange(claws[1].Amount, 9000f * 0.9f * 1.1f, 9000f * 1.35f * 1.1f);
         }
 
         // R6: a blow of more than 1.5% of its health in flight sends Rodan into hit recovery.
@@ -144,13 +149,15 @@ namespace KaijuProject.Tests
             Assert.True(r.Far.GaleAirborne || r.Basic.GaleAirborne);
         }
 
-        // R9: the heatwave aims and discharges its pulses on the larva.
+        // R9: the heatwave aims and discharges its pulses on the larva; what the larva loses meanwhile is at least one
+        // pulse at the range's end (40% of 0.18 x 9000).
         [Fact]
         public void R09_HeatwaveDischargesPulses()
         {
             Runs r = Get();
             Assert.True(r.BasicHeatwaves >= 1);
             Assert.Equal(RodanHeatwaveSettings.PulseCount * r.BasicHeatwaves, r.BasicHeatwavePulses);
+            Assert.InRange(r.BasicHeatLoss, 9000f * 0.18f * 0.4f, r.BasicHeatwavePulses * 9000f * 0.18f * 1.1f * 1.74f);
         }
 
         // R10: four released specials awaken Rodan (flight x1.2); so does health under 40%.
@@ -202,19 +209,21 @@ namespace KaijuProject.Tests
             Assert.False(r.RodanOverClub);
         }
 
-        // R15: a blow on one of its hit volumes lowers Rodan's health.
+        // R15: stock archers' arrows land on its hit volumes and each lowers Rodan's health by an archer's 45.
         [Fact]
         public void R15_HitsOnVolumesLowerHealth()
         {
             Runs r = Get();
-            Assert.InRange(r.BlowDrop, r.BlowDamage * RodanAwakening.IncomingDamage - 1f, r.BlowDamage + 1f);
+            Assert.True(r.ArrowHits >= 1);
+            Assert.Equal(45f * r.ArrowHits, r.ArrowDrop, 0);
         }
 
-        // R16: killed, Rodan's body is let go (rotation free) and falls; combat stops.
+        // R16: killed by an archer's arrow, Rodan's body is let go (rotation free) and falls; combat stops.
         [Fact]
         public void R16_DeathLetsTheBodyFall()
         {
             Runs r = Get();
+            Assert.Contains(r.Arrows.Battle.Lines, l => l.Contains("DEATH Red#1 ") && l.Contains(" killed by Blue#") && l.Contains("UNIT_MEDIEVAL_ARCHER"));
             Assert.Equal(RodanState.Dead, r.DeadState);
             Assert.Equal(RigidbodyConstraints.None, r.DeadConstraints);
             Assert.Equal(RodanCombatState.Dead, r.DeadCombat);
@@ -403,27 +412,29 @@ namespace KaijuProject.Tests
             }
         }
 
-        /// <summary>The four battles, run once per test process.</summary>
+        /// <summary>The six battles, run once per test process.</summary>
         sealed class Runs
         {
-            public readonly Watch Start = new Watch(), Basic = new Watch(), Far = new Watch(), Lava = new Watch();
+            public readonly Watch Start = new Watch(), Basic = new Watch(), Far = new Watch(), Lava = new Watch(), Flyby = new Watch(), Arrows = new Watch();
+            // R1: the spawned unit's rig.
+            public int RigBones;
             // R14: the placement footprint; R13: the selection roar.
             public Bounds UnitBox, Footprint; public Vector3 CursorScale;
             public bool ClubInsideFootprint, RodanOverClub, ClubBesideFootprint;
             public int SelectionRoars, SuppressedVocals;
             // R2: the converted unit.
             public bool NativeRenderersOff, MainRigIsMotorBody, HasParts; public float SpawnHealth; public int HitVolumes;
-            // R6, R15, R16: a blow on a hit volume in flight, then a lethal one.
-            public float BlowDrop, BlowDamage; public bool Recovered; public RodanState DeadState;
+            // R6: a blow on a hit volume in flight; R15, R16: archers' arrows, then a lethal one.
+            public bool Recovered; public float ArrowDrop; public int ArrowHits; public RodanState DeadState;
             public RigidbodyConstraints DeadConstraints; public RodanCombatState DeadCombat; public float CorpseDrop;
             // Counters read after each battle.
-            public int StartRoars, BasicAttackSounds, BasicHeatwaves, BasicHeatwavePulses;
+            public int StartRoars, BasicAttackSounds, BasicHeatwaves, BasicHeatwavePulses; public float BasicHeatLoss;
             public int Passes, SupersonicTicks; public RodanAwakeningTrigger FarCauses, LavaCauses;
             public int LavaImpacts, LavaHits; public float LavaSpeed;
 
             public Runs(World world)
             {
-                foreach (Action<World> run in new Action<World>[] { RunStart, RunBasic, RunFar, RunLava }) Isolated(() => run(world));
+                foreach (Action<World> run in new Action<World>[] { RunStart, RunBasic, RunFar, RunLava, RunSpecialsOff }) Isolated(() => run(world));
             }
 
             static Unit PlaceRodan(World world)
@@ -458,6 +469,7 @@ namespace KaijuProject.Tests
                     rodan.GetComponent<RodanRoarAudio>() != null && Start.Combat.Supersonic != null && Start.Combat.LavaDive != null;
                 HitVolumes = rodan.GetComponent<RodanHitVolumes>().Colliders.Count(c => c.GetComponent<RodanDamageRelay>() != null);
                 SpawnHealth = rodan.data.maxHealth;
+                RigBones = spawn.Rig.Bones.Distinct().Count();
 
                 // R14: the placement box has Rodan's footprint; the brush refuses spots inside it.
                 BoxCollider box = rodan.GetComponentsInChildren<BoxCollider>(true).First(RodanPlacement.IsPlacementObject);
@@ -478,20 +490,10 @@ namespace KaijuProject.Tests
                 Start.Battle = Fight(world, Start, mark, 30f);
                 StartRoars = rodan.GetComponent<RodanRoarAudio>().PlaybackCount;
 
-                // R6, R15: a heavy blow on a hit volume while Rodan circles home, no enemy left.
-                RodanDamageRelay relay = rodan.GetComponentsInChildren<RodanDamageRelay>().First(r => r.GetComponent<Collider>() != null);
-                float before = rodan.data.health;
-                BlowDamage = rodan.data.maxHealth * 0.05f;
-                relay.TakeDamage(BlowDamage, Vector3.down, null, DamageType.Impact);
-                BlowDrop = before - rodan.data.health;
+                // R6: a heavy blow on a hit volume while Rodan circles home, no enemy left.
+                rodan.GetComponentsInChildren<RodanDamageRelay>().First(r => r.GetComponent<Collider>() != null)
+                    .TakeDamage(rodan.data.maxHealth * 0.05f, Vector3.down, null, DamageType.Impact);
                 for (int i = 0; i < 10 && !Recovered; i++) { world.RunSeconds(0.02f); Recovered = Start.Combat.State == RodanCombatState.HitRecovery; }
-
-                // R16: a lethal blow; the body is let go and falls.
-                float height = Start.Motor.Body.position.y;
-                relay.TakeDamage(rodan.data.health * 2f + 1f, Vector3.down, null, DamageType.Impact);
-                world.RunSeconds(1.5f);
-                DeadState = Start.Motor.State; DeadConstraints = Start.Motor.Body.constraints; DeadCombat = Start.Combat.State;
-                CorpseDrop = height - Start.Motor.Body.position.y;
             }
 
             void RunBasic(World world)
@@ -499,19 +501,15 @@ namespace KaijuProject.Tests
                 world.ClearField();
                 int mark = world.Lines.Count;
                 Basic.Attach(PlaceRodan(world));
-                // A flyer off to the side opens the battle with a ground gale after a facing turn.
-                PlacedUnit larva = world.Place(Team.Blue, "UNIT_VIKING_VALKYRIE@110:40," + Larva + "@0:300")[1];
-                // R4, R5: through the combat's request path, a claw, then a flyby; afterwards Rodan fights on its own.
+                // A flyer off to the side opens the battle with a ground gale after a facing turn; then Rodan claws the
+                // larva twice (R4, R12) and breathes a heatwave on it (R9), each by its own choice.
+                Unit larva = world.Place(Team.Blue, "UNIT_VIKING_VALKYRIE@110:40," + Larva + "@0:250")[1].Unit;
+                float health = larva.data.health;
                 Basic.Battle = Fight(world, Basic, mark, 130f, () =>
                 {
-                    RodanCombatState state = Basic.Combat.State;
-                    if (Basic.Motor.Airborne && Basic.Motor.State != RodanState.TakeOff && state != RodanCombatState.Execute &&
-                        state != RodanCombatState.Disengage && state != RodanCombatState.Special && RodanTabsBridge.Alive(larva.Unit))
-                    {
-                        if (!Basic.Hits.Any(h => h.Kind == RodanAttackKind.Claw)) Basic.Combat.RequestAttack(RodanAttackKind.Claw, larva.Unit);
-                        else if (!Basic.Hits.Any(h => h.Kind == RodanAttackKind.Flyby)) Basic.Combat.RequestAttack(RodanAttackKind.Flyby, larva.Unit);
-                    }
-                    return Basic.Combat.Heatwave.Casts > 0 && !Basic.Combat.Heatwave.Active && Basic.Hits.Any(h => h.Kind == RodanAttackKind.Flyby);
+                    if (Basic.Combat.Heatwave.Active) BasicHeatLoss += health - larva.data.health;
+                    health = larva.data.health;
+                    return Basic.Combat.Heatwave.Casts > 0 && !Basic.Combat.Heatwave.Active && Basic.Hits.Count(h => h.Kind == RodanAttackKind.Claw) >= 2;
                 });
                 BasicAttackSounds = Basic.Combat.AttackAudio.PlaybackCount;
                 BasicHeatwaves = Basic.Combat.Heatwave.Casts; BasicHeatwavePulses = Basic.Combat.Heatwave.Pulses;
@@ -543,6 +541,65 @@ namespace KaijuProject.Tests
                 RodanLavaBurns.BurnTick -= burn;
                 LavaImpacts = Lava.Combat.LavaDive.Impacts; LavaHits = Lava.Combat.LavaDive.Hits; LavaSpeed = Lava.Combat.LavaDive.LastImpactSpeed;
                 LavaCauses = Lava.Combat.Awakening.TriggeredCauses;
+            }
+
+            // Rodan's specials turned off as a user does, with Enabled = false in each section of its config file. The
+            // plugin reads them at its start (RodanPlugin.SpecialSettings, which each spawn takes), so an edit holds from
+            // the game's next start; this process starts the plugins once, so the file is reloaded and read again as the
+            // start reads it, and afterwards put back as it was.
+            void RunSpecialsOff(World world)
+            {
+                ConfigFile config = RodanPlugin.Instance.Config;
+                string text = File.ReadAllText(config.ConfigFilePath);
+                try
+                {
+                    File.WriteAllText(config.ConfigFilePath, text.Replace("\nEnabled = true", "\nEnabled = false"));
+                    config.Reload(); RodanPlugin.SpecialSettings = RodanSpecialSettings.Load(config);
+                    Isolated(() => RunFlyby(world));
+                    Isolated(() => RunArrows(world));
+                }
+                finally
+                {
+                    File.WriteAllText(config.ConfigFilePath, text);
+                    config.Reload(); RodanPlugin.SpecialSettings = RodanSpecialSettings.Load(config);
+                }
+            }
+
+            // R5: a samurai giant 300 m ahead; the battle ends with the first flyby.
+            void RunFlyby(World world)
+            {
+                world.ClearField();
+                int mark = world.Lines.Count;
+                Flyby.Attach(PlaceRodan(world));
+                world.Place(Team.Blue, "UNIT_DYNASTY_SAMURAI_GIANT@0:300");
+                Flyby.Battle = Fight(world, Flyby, mark, 60f, () => Flyby.Hits.Any(h => h.Kind == RodanAttackKind.Flyby));
+            }
+
+            // R15, R16: archers in their rows shoot Rodan on the ground and while it climbs. At 45 an arrow its 1.15 M HP
+            // would outlast any battle a test can run, so once 5 m up it is left 1 HP, and an arrow kills it.
+            void RunArrows(World world)
+            {
+                world.ClearField();
+                int mark = world.Lines.Count;
+                Unit rodan = PlaceRodan(world);
+                Arrows.Attach(rodan);
+                world.Place(Team.Blue, "UNIT_MEDIEVAL_ARCHER*4");
+                bool cut = false;
+                Arrows.Battle = Fight(world, Arrows, mark, 20f, () =>
+                {
+                    if (!cut && Arrows.Motor.Body.position.y - Arrows.Motor.GroundHeight > 5f)
+                    {
+                        cut = true; ArrowDrop = rodan.data.maxHealth - rodan.data.health;
+                        ArrowHits = world.Ledger.Entries.Where(e => e.Attacker.StartsWith("Blue")).Sum(e => e.Hits);
+                        rodan.data.health = 1f;
+                    }
+                    return !RodanTabsBridge.Alive(rodan);
+                });
+                // Killed while climbing, the body still rises a while, then falls.
+                float peak = 0f;
+                for (int i = 0; i < 150; i++) { world.RunSeconds(0.02f); peak = Mathf.Max(peak, Arrows.Motor.Body.position.y); }
+                DeadState = Arrows.Motor.State; DeadConstraints = Arrows.Motor.Body.constraints; DeadCombat = Arrows.Combat.State;
+                CorpseDrop = peak - Arrows.Motor.Body.position.y;
             }
         }
     }
