@@ -139,7 +139,7 @@ namespace UnityEngine
 
         internal bool IsDynamic => !m_IsKinematic;
 
-        /// <summary>Velocity of the body at a world point (kinematic bodies stand still).</summary>
+        /// <summary>Velocity of the body at a world point (zero for kinematic bodies).</summary>
         internal Vector3 PointVelocity(Vector3 point)
         {
             if (m_IsKinematic) return Vector3.zero;
