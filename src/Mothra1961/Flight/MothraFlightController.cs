@@ -130,7 +130,7 @@ namespace Mothra1961.Flight
         }
         public void SetTarget(Unit target) { if (target != null && (!Alive(target) || target == Owner || target.Team == Owner.Team)) throw new ArgumentException("Target must be a living enemy"); Target = target; forceTarget = target != null; chosenAt = Time.time; }
         public void RequestLanding() { if (dead) return; landingRequested = true; Change(FlightState.Landing); hoverY = Body.position.y; }
-        public void RequestTakeoff() { if (dead) return; landingRequested = false; started = true; Change(FlightState.Takeoff); hoverY = Body.position.y; }
+        public void RequestTakeoff() { if (dead) return; landingRequested = false; started = true; Body.isKinematic = false; Change(FlightState.Takeoff); hoverY = Body.position.y; }
         /// <summary>
         /// Handlers run one by one, so an exception in one is logged and the rest still run.
         /// Re-entering the current state does nothing and does not reset stateTime.
