@@ -101,7 +101,7 @@ namespace MothraLarva1961
 
         private static void CursorChanged(PlacementCursor __instance, UnitBlueprint __0)
         {
-            if (__0 == LarvaPlugin.Blueprint) ApplyCursor(__instance);
+            if (__0 != null && __0 == LarvaPlugin.Blueprint) ApplyCursor(__instance);
         }
 
         private static void CursorUpdated(PlacementCursor __instance)
