@@ -231,7 +231,7 @@ namespace ShowaAnguirus1955
                 Collider ignored;
                 // If the body is already past the first corner along forward, the corner moves up
                 // to the body so the route does not double back.
-                firstCorner += forward * Mathf.Min(0f, Vector3.Dot(body.position - firstCorner, forward));
+                firstCorner += forward * Mathf.Max(0f, Vector3.Dot(body.position - firstCorner, forward));
                 Vector3 route = Flat(firstCorner - body.position);
                 Vector3 routeForward = route.normalized;
                 // The side that failed last time costs one extra clearance.

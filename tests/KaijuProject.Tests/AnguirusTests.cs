@@ -114,6 +114,28 @@ namespace KaijuProject.Tests
             finally { UnityEngine.Object.Destroy(wall.gameObject); }
         }
 
+        // A3: a wall already within the detour's clearance is passed at its side; the route never leads back.
+        [Fact]
+        public void DetoursFromCloseToAWallWithoutGoingBack()
+        {
+            AnguirusActor actor = PlaceAnguirus();
+            Vector3 start = actor.Body.position;
+            var wall = new GameObject("Close wall").AddComponent<BoxCollider>();
+            wall.transform.position = new Vector3(start.x, 12f, start.z + 20f);
+            wall.size = new Vector3(50f, 24f, 4f);
+            float back = 0f;
+            Action step = () => back = Math.Max(back, start.z - actor.Body.position.z);
+            EngineLoop.FixedStepping += step;
+            try
+            {
+                Record run = Fight(actor, 12f, ("UNIT_TRIBAL_CLUB", new Vector3(start.x, 0f, start.z + 100f)));
+                Assert.Contains(wall.name, run.Obstacles);
+                // Turning in place sets the body back under 2 m; a first corner left behind it lies some 18 m back.
+                Assert.InRange(back, 0f, 3f);
+            }
+            finally { EngineLoop.FixedStepping -= step; UnityEngine.Object.Destroy(wall.gameObject); }
+        }
+
         // A4: Bite, Claw and Headbutt land on heavy stock units (a hit counts only when health really drops).
         [Fact]
         public void BasicAttacksLandOnStockUnits()
