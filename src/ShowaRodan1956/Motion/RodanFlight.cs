@@ -44,7 +44,7 @@ public sealed class RodanFlightOrder {
 		DiveEnvelope = true; DiveAcceleration = verticalAcceleration; DiveDescent = descent; DivePose = pose;
 	}
 	public void Clear() {
-		Active = GroundAim = false;
+		Active = GroundAim = Glide = false;
 		HasSpeedEnvelope = false;
 		PoweredAirMinimum = TakeoffSpeed = 0;
 		DiveEnvelope = false; DivePose = 0;
