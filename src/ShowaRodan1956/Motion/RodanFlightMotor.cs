@@ -129,7 +129,7 @@ namespace ShowaRodan1956.Motion
         public void RequestAcceleration(){if(Airborne&&State!=RodanState.Landing){glidePreferred=false;Change(RodanState.Accelerate);}}
         public void RequestDive(Vector3 aim){if(!Settings.BasicFlightOnly&&Airborne&&State!=RodanState.Landing){divePoint=aim;Change(RodanState.Dive);}}
         public void RequestPullUp(){if(!Settings.BasicFlightOnly&&Airborne&&State!=RodanState.Landing)Change(RodanState.PullUp);}
-        public bool RequestAttack(bool claws)=>claws&&RequestAttack(RodanAttackKind.Claw);
+        public bool RequestAttack(bool claws)=>RequestAttack(claws?RodanAttackKind.Claw:RodanAttackKind.Flyby);
         public bool RequestAttack(RodanAttackKind kind)
         {
             // Only one attack at a time, and only Claw or Flyby.
