@@ -197,7 +197,8 @@ namespace ShowaRodan1956.Mvp
             Vector3 outward=from-c.bounds.center;if(outward.sqrMagnitude<.001f)outward=Vector3.up;
             // The query point is moved past twice the extents plus 10, which is surely outside the
             // bounds, so the result lies on the side facing outward.
-            return c.ClosestPoint(from+outward.normalized*(c.bounds.extents.magnitude*2f+10f));
+            Vector3 far=from+outward.normalized*(c.bounds.extents.magnitude*2f+10f);
+            return mesh!=null&&!mesh.convex?c.bounds.ClosestPoint(far):c.ClosestPoint(far);
         }
         // The unit census runs at the given interval; per-unit data is cached and refreshed on demand.
         public static void Refresh(float interval){
