@@ -155,8 +155,8 @@ namespace ShowaRodan1956.Rigging
                         n.SetPixels32(N); n.Apply();
                         // Source gloss is inverse Phong roughness; Standard needs metallic-to-smoothness alpha.
                         var G = g.GetPixels32();
-                        // Example: a red value of 40 becomes alpha 215.
-                        for (int q = 0; q < G.Length; q++) G[q] = new Color32(0, 0, 0, (byte)(255 - G[q].r));
+                        // Example: a red value of 40 becomes alpha 40.
+                        for (int q = 0; q < G.Length; q++) G[q] = new Color32(0, 0, 0, G[q].r);
                         g.SetPixels32(G); g.Apply();
                         var m = new Material(Shader.Find("Standard")) { name = name, color = Color.white, mainTexture = d };
                         m.SetFloat("_Metallic", 0f); m.SetTexture("_BumpMap", n); m.SetFloat("_BumpScale", bump); m.EnableKeyword("_NORMALMAP");
