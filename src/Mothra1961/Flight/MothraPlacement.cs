@@ -133,7 +133,7 @@ namespace Mothra1961.Flight
         static void CursorChanged(PlacementCursor __instance, UnitBlueprint __0)
         {
             MothraSelectionAudio.Changed(__0);
-            if (__0 == MothraPlugin.Blueprint)
+            if (__0 != null && __0 == MothraPlugin.Blueprint)
             {
                 ApplyCursor(__instance);
             }

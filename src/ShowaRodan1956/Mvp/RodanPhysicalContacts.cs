@@ -81,7 +81,7 @@ namespace ShowaRodan1956.Mvp
    for(int i=0;i<n;++i)if(occupied[i].GetComponentInParent<Unit>()!=null){__result=false;return;}
   }
   static void CursorChanged(PlacementCursor __instance,UnitBlueprint __0)
-  {if(__0==RodanPlugin.Blueprint)ApplyCursor(__instance);}
+  {if(__0!=null&&__0==RodanPlugin.Blueprint)ApplyCursor(__instance);}
   static void CursorUpdated(PlacementCursor __instance)
   {
    if(!RodanPlugin.Ready)return;
