@@ -337,7 +337,7 @@ def larva():
 
 
 # ---------------------------------------------------------------------------------------------
-# Rodan 1956 (RODANR01 / RDNANM01, ShowaRodan1956/Rigging/RodanRigAsset.cs, Motion/RodanMotion.2.cs)
+# Rodan 1956 (RODANR01 / RDNANM01, ShowaRodan1956/Rigging/RodanRigAsset.cs, Motion/RodanMotionBank.cs)
 
 RODAN_CLIPS = (  # name, seconds, loop, reference speed
     ('GroundIdle', 4.0, 1, 0), ('Walk', 1.6, 1, 0), ('GroundTurn', 1.6, 1, 0), ('Roar', 3.0, 0, 0),
