@@ -58,7 +58,7 @@ namespace KaijuProject.Tests
             }
         }
 
-        // A1: the unit, its icon (rendered into a RenderTexture and read back) and the nine patches registration installs.
+        // The unit, its icon (rendered into a RenderTexture and read back) and the nine patches registration installs.
         [Fact]
         public void RegistersTheUnitWithItsIconAndPatches()
         {
@@ -77,7 +77,7 @@ namespace KaijuProject.Tests
             Assert.Equal(9, patches);
         }
 
-        // A2: a placed Anguirus becomes the actor body: 32 relayed colliders, one rigidbody, balance health.
+        // A placed Anguirus becomes the actor body: 32 relayed colliders, one rigidbody, balance health.
         [Fact]
         public void SpawnReplacesTheNativeBody()
         {
@@ -94,7 +94,7 @@ namespace KaijuProject.Tests
             Assert.False(unit.api.Active);
         }
 
-        // A3: seeks a far enemy, runs, routes around a wall in the way and turns back onto its enemy.
+        // Seeks a far enemy, runs, routes around a wall in the way and turns back onto its enemy.
         [Fact]
         public void SeeksRunsAndDetoursAroundAWall()
         {
@@ -114,7 +114,7 @@ namespace KaijuProject.Tests
             finally { UnityEngine.Object.Destroy(wall.gameObject); }
         }
 
-        // A3: a wall already within the detour's clearance is passed at its side; the route never leads back.
+        // A wall already within the detour's clearance is passed at its side; the route never leads back.
         [Fact]
         public void DetoursFromCloseToAWallWithoutGoingBack()
         {
@@ -136,7 +136,7 @@ namespace KaijuProject.Tests
             finally { EngineLoop.FixedStepping -= step; UnityEngine.Object.Destroy(wall.gameObject); }
         }
 
-        // A4: Bite, Claw and Headbutt land on heavy stock units (a hit counts only when health really drops).
+        // Bite, Claw and Headbutt land on heavy stock units (a hit counts only when health really drops).
         [Fact]
         public void BasicAttacksLandOnStockUnits()
         {
@@ -149,7 +149,7 @@ namespace KaijuProject.Tests
             Assert.Contains(run.Battle.Units, u => u.Team == Team.Blue && u.Dead);
         }
 
-        // A5: with enemies on its right, RollAttack and ShellRam run their course and strike them.
+        // With enemies on its right, RollAttack and ShellRam run their course and strike them.
         [Fact]
         public void SpecialsStrikeEnemiesOnTheRight()
         {
@@ -164,7 +164,7 @@ namespace KaijuProject.Tests
             Assert.True(run.Battle.Dealt("Red#1", DamageType.Direct) > 0f);
         }
 
-        // A6: an enemy under the belly starts the emergency roll, which strikes it; the roll's cooldown stays unspent.
+        // An enemy under the belly starts the emergency roll, which strikes it; the roll's cooldown stays unspent.
         [Fact]
         public void BellyRollClearsAnEnemyUnderneath()
         {
@@ -181,7 +181,7 @@ namespace KaijuProject.Tests
             Assert.Equal(0f, (float)roll.GetType().GetField("ReadyAt", Private).GetValue(roll));
         }
 
-        // A7: paws and belly hurt enemies they touch: 1000 a foot contact (a 100-health club is left at -900), 550 the belly.
+        // Paws and belly hurt enemies they touch: 1000 a foot contact (a 100-health club is left at -900), 550 the belly.
         [Fact]
         public void FeetAndBellyHurtWhatTheyTouch()
         {
@@ -195,7 +195,7 @@ namespace KaijuProject.Tests
             Assert.Equal(550f, belly.Dealt("Red#1", DamageType.Impact));
         }
 
-        // A8: light, heavy and knockdown hits play their reactions and end; a lethal hit plays Death and drops later hits.
+        // Light, heavy and knockdown hits play their reactions and end; a lethal hit plays Death and drops later hits.
         [Fact]
         public void HitsPlayReactionsThenDeath()
         {
@@ -225,7 +225,7 @@ namespace KaijuProject.Tests
             Assert.Equal(health, actor.Owner.data.health);
         }
 
-        // A9: stock melee and ranged units measure and aim at Anguirus's surface through the transpiled AI code.
+        // Stock melee and ranged units measure and aim at Anguirus's surface through the transpiled AI code.
         [Fact]
         public void StockUnitsAimAtTheSurface()
         {
@@ -236,7 +236,7 @@ namespace KaijuProject.Tests
             Assert.Contains(run.Battle.Ledger, e => e.Attacker.StartsWith("Blue") && e.Type == DamageType.Normal && e.Damage > 0f);
         }
 
-        // A10: one battle roar after 15 s alive in battle; selecting the unit's button plays a roar instead of the vocal.
+        // One battle roar after 15 s alive in battle; selecting the unit's button plays a roar instead of the vocal.
         [Fact]
         public void RoarsInBattleAndOnSelection()
         {
@@ -251,7 +251,7 @@ namespace KaijuProject.Tests
             Assert.StartsWith("Anguirus_", AnguirusSelectionRoar.Source.clip.name);
         }
 
-        // A11: the cursor and the unit's placement box take the footprint; a spot overlapping a placed unit is refused.
+        // The cursor and the unit's placement box take the footprint; a spot overlapping a placed unit is refused.
         // The box is read right after PlaceUnitBox, as the actor resizes it again once it is ready.
         [Fact]
         public void PlacementUsesTheFootprint()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KaijuProject.Tests
 {
-    // Battle calls (M10, L9) rest on these clocks: one call per 9 s of battle time, restarted when the battle stops.
+    // Battle calls rest on these clocks: one call per 9 s of battle time, restarted when the battle stops.
     public class CallClockTests
     {
         [Fact]

@@ -16,7 +16,7 @@ using Xunit;
 namespace KaijuProject.Tests
 {
     /// <summary>
-    /// Godzilla's jobs (G1-G13) and the shared S3-S5, read from three battles of the host's world: a ground battle
+    /// Godzilla's jobs and the shared settings, music and melee jobs, read from three battles of the host's world: a ground battle
     /// (larva, clubs, samurai giants and a Valkyrie flying in from 400 m), an air battle against Mothra, and a scripted life (placement,
     /// opening roar beside Mothra, the larva and Rodan, the BGM row turned off and on, low health, death).
     /// </summary>
@@ -69,7 +69,7 @@ namespace KaijuProject.Tests
         GroundRun Ground()
         {
             if (ground != null) return ground;
-            // G5: watched each frame: a footfall whose frame brought a new dust ring and kicked the camera upward (its upward
+            // Watched each frame: a footfall whose frame brought a new dust ring and kicked the camera upward (its upward
             // speed jumps by more than .01 a second; a footfall's kick is .035 at the foot, less with distance).
             int steps = 0, rings = 0, dustyShaken = 0;
             float cameraY = 0f, rise = 0f;
@@ -125,7 +125,7 @@ namespace KaijuProject.Tests
             ShodaiCreature creature = Creature(godzilla);
             AudioSource music = Music();
 
-            // G2, G3 and the gate in placement.
+            // The placed body and the gate in placement.
             result.Boxes = creature.Parts.Count;
             result.Health = godzilla.Health;
             result.Mass = creature.Body.mass;
@@ -172,7 +172,7 @@ namespace KaijuProject.Tests
             result.Chosen["larva or near flyer"] = choose(new[] { larva, valkyrie });
             result.Chosen["far flyer or larva"] = choose(new[] { farFlyer.Unit, larva });
 
-            // S3: the BGM row turned off in the settings menu stops the music; turned on, it plays again.
+            // The BGM row turned off in the settings menu stops the music; turned on, it plays again.
             World.ChooseSetting(BgmKey, 0);
             result.MusicAfterOff = music.isPlaying;
             result.ConfigOffSaved = !KaijuBgmSettings.Enabled;
@@ -220,7 +220,7 @@ namespace KaijuProject.Tests
 
         // ---- one test a job ----
 
-        // G1: faction 54195410 and unit 54195411 exist, reference measures set, the other kaiju registered after it.
+        // Faction 54195410 and unit 54195411 exist, reference measures set, the other kaiju registered after it.
         [Fact]
         public void G1_RegistersFactionUnitAndMeasuresFirst()
         {
@@ -234,7 +234,7 @@ namespace KaijuProject.Tests
             Assert.Equal(50f, ShodaiPlugin.TargetHeight, 2);
         }
 
-        // G2: the placed unit is the ShodaiCreature body: a box per fitted bone, 2,500,000 health, IceMass x 10.
+        // The placed unit is the ShodaiCreature body: a box per fitted bone, 2,500,000 health, IceMass x 10.
         [Fact]
         public void G2_SpawnBecomesTheCreatureBody()
         {
@@ -247,7 +247,7 @@ namespace KaijuProject.Tests
             Assert.True(run.VolumeHasBox);
         }
 
-        // G3: while placing, the body is kinematic on the ground, its unit box is the footprint, and the footprint refuses a
+        // While placing, the body is kinematic on the ground, its unit box is the footprint, and the footprint refuses a
         // spot that reaches over a placed unit (a club may stand there), but not one 2 m further.
         [Fact]
         public void G3_PlacementStandsOnTheGroundWithTheFootprint()
@@ -261,7 +261,7 @@ namespace KaijuProject.Tests
             Assert.True(run.AcceptedClear);
         }
 
-        // G4: opening roar and the roar on the first block; during a roar Mothra, the larva and Rodan see themselves silenced,
+        // Opening roar and the roar on the first block; during a roar Mothra, the larva and Rodan see themselves silenced,
         // never an ally, an enemy out of reach or the roarer, and not after it; its air wave sends rings out in front.
         [Fact]
         public void G4_RoarSilencesTheKaijuAroundIt()
@@ -276,7 +276,7 @@ namespace KaijuProject.Tests
             Assert.True(run.AirWaveReach > 1f, "air wave reach " + run.AirWaveReach);
         }
 
-        // G5: it walks to its enemies with a footfall (step sound, dust ring, shake) every step.
+        // It walks to its enemies with a footfall (step sound, dust ring, shake) every step.
         [Fact]
         public void G5_WalksWithFootfalls()
         {
@@ -287,7 +287,7 @@ namespace KaijuProject.Tests
             Assert.Equal(run.Footfalls, run.DustyShakenSteps);
         }
 
-        // G6: units shorter than the ice giant under a foot take 20,000: each foot hit's health before less after.
+        // Units shorter than the ice giant under a foot take 20,000: each foot hit's health before less after.
         [Fact]
         public void G6_FeetCrushSmallUnits()
         {
@@ -297,7 +297,7 @@ namespace KaijuProject.Tests
             Assert.All(drops, drop => Assert.Equal(20000f, drop));
         }
 
-        // G7: the heavy stomp deals 40,000 under the foot and its seismic ring 2,000 to grounded enemies once each: no unit
+        // The heavy stomp deals 40,000 under the foot and its seismic ring 2,000 to grounded enemies once each: no unit
         // takes more ring hits than there were stomps, and the Valkyrie flying in through the rings takes none.
         [Fact]
         public void G7_StompAndSeismicWave()
@@ -311,15 +311,15 @@ namespace KaijuProject.Tests
             Assert.DoesNotContain(ringHits, g => g.Key.Contains("UNIT_VIKING_VALKYRIE"));
         }
 
-        // G8: tail sweep, 48,000.
+        // Tail sweep, 48,000.
         [Fact]
         public void G8_TailSweep() => Assert.Contains(Ground().Battle.Lines, l => l.Contains("TAIL_HIT damage=48000"));
 
-        // G9: ground bite, 100,000.
+        // Ground bite, 100,000.
         [Fact]
         public void G9_GroundBite() => Assert.Contains(Ground().Battle.Lines, l => l.Contains("BITE_HIT damage=100000"));
 
-        // G10: claws and air bite against Mothra, catch and throw; a stock Valkyrie hovering at 14 m is caught and thrown
+        // Claws and air bite against Mothra, catch and throw; a stock Valkyrie hovering at 14 m is caught and thrown
         // too (the bite walks in until its contact box reaches).
         [Fact]
         public void G10_AirFightAgainstFlyers()
@@ -332,7 +332,7 @@ namespace KaijuProject.Tests
             Assert.Contains(stock.Lines, l => l.Contains("UNIT_VIKING_VALKYRIE killed by Red#1 Godzilla 1954 (Impact)"));
         }
 
-        // G11: White Heat after five air attacks (and once below 30% health): a beam that hits every 0.1 s.
+        // White Heat after five air attacks (and once below 30% health): a beam that hits every 0.1 s.
         [Fact]
         public void G11_WhiteHeat()
         {
@@ -341,7 +341,7 @@ namespace KaijuProject.Tests
             Assert.Contains(Lived().Lines, l => l.Contains("WHITE_HEAT_START reason=low health"));
         }
 
-        // G12: death makes a jointed ragdoll of one body per box.
+        // Death makes a jointed ragdoll of one body per box.
         [Fact]
         public void G12_DeathRagdoll()
         {
@@ -351,7 +351,7 @@ namespace KaijuProject.Tests
             Assert.Equal(run.Boxes - 1, run.DeathJoints);
         }
 
-        // G13: hits on its boxes lower its health by what the attackers dealt.
+        // Hits on its boxes lower its health by what the attackers dealt.
         [Fact]
         public void G13_HitsOnTheBoxesLowerItsHealth()
         {
@@ -361,7 +361,7 @@ namespace KaijuProject.Tests
             Assert.InRange(run.MaxHealth - run.Health, dealt * .999f, dealt * 1.001f);
         }
 
-        // S3: the BGM row in the gameplay settings; turning it off stops the battle music.
+        // The BGM row in the gameplay settings; turning it off stops the battle music.
         [Fact]
         public void S3_BgmRowStopsTheMusic()
         {
@@ -374,7 +374,7 @@ namespace KaijuProject.Tests
             Assert.True(run.MusicAfterOn);
         }
 
-        // S4: the track loops while a battle runs and a live Godzilla exists.
+        // The track loops while a battle runs and a live Godzilla exists.
         [Fact]
         public void S4_BattleMusicLoopsWhileGodzillaLives()
         {
@@ -384,7 +384,7 @@ namespace KaijuProject.Tests
             Assert.False(run.MusicAfterDeath);
         }
 
-        // S5: enemy melee hits on Godzilla's volumes count with power >= 1 during battle.
+        // Enemy melee hits on Godzilla's volumes count with power >= 1 during battle.
         [Fact]
         public void S5_MeleeHitsOnKaijuVolumesCount()
         {

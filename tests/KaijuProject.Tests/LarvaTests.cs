@@ -12,7 +12,7 @@ using Xunit;
 
 namespace KaijuProject.Tests
 {
-    // Mothra larva 1961 (L1-L11). One battle of the start against stock units and an adult Mothra, watched frame by
+    // Mothra larva 1961. One battle of the start against stock units and an adult Mothra, watched frame by
     // frame; short fights against one far enemy (crawl, slow), a crowd that outlives the hits (rush, bite) and a stock
     // marksman whose shots push and hit hard (knockback, death); placement without a battle. Then the rules the jobs
     // rest on: SilkMath and the silk status (profile, stacking, expiry). The battle roars' clock is tested in CallClockTests.
@@ -213,7 +213,7 @@ namespace KaijuProject.Tests
 
         PlacedUnit Place(Team team, string name, Vector3? at = null) => World.PlaceOne(team, World.FindBlueprint(name), at);
 
-        // L1: registered in Godzilla's faction under its own ID with the configured price; 6,500 blueprint health.
+        // Registered in Godzilla's faction under its own ID with the configured price; 6,500 blueprint health.
         [Fact]
         public void L1_RegistersTheLarvaInGodzillasFaction()
         {
@@ -228,7 +228,7 @@ namespace KaijuProject.Tests
             Assert.Contains(blueprint, World.UnitDatabase.GetUnitList());
         }
 
-        // L2: the placed unit becomes the larva body (1.8 x the adult's mass) with 650,000 health, a relayed hit box
+        // The placed unit becomes the larva body (1.8 x the adult's mass) with 650,000 health, a relayed hit box
         // per bone, calls, rush effects and the silk stream.
         [Fact]
         public void L2_SpawnBecomesTheLarvaBody()
@@ -243,7 +243,7 @@ namespace KaijuProject.Tests
             Assert.True(w.Parts);
         }
 
-        // L3: it crawls at the configured speed toward an enemy far ahead, closing in faster than the enemy walks, and
+        // It crawls at the configured speed toward an enemy far ahead, closing in faster than the enemy walks, and
         // stops to spray once the enemy is within silk range.
         [Fact]
         public void L3_CrawlsTowardTheEnemies()
@@ -258,7 +258,7 @@ namespace KaijuProject.Tests
             Assert.InRange(windup.Distance, 190f, LarvaRules.SilkRange + 10f);
         }
 
-        // L4: the spray wraps each unit it reaches: 300 a second on units no bigger than the King, 200 on larger ones,
+        // The spray wraps each unit it reaches: 300 a second on units no bigger than the King, 200 on larger ones,
         // with a slow that shrinks with size; stock units (through their movement force) and the adult Mothra (through
         // her flight settings) really move slower for it.
         [Fact]
@@ -292,7 +292,7 @@ namespace KaijuProject.Tests
             Assert.Contains(cruise, x => x.Time <= wrapped + 0.4f && x.Speed < 23.5f);
         }
 
-        // L5: while silk cools, the body rush hits every enemy in the head's path once per rush, however long it stays
+        // While silk cools, the body rush hits every enemy in the head's path once per rush, however long it stays
         // there, for 3.5-4 x the base damage, never an ally, with a dust burst and the impact sound.
         [Fact]
         public void L5_BodyRushHitsEachEnemyOncePerRush()
@@ -308,7 +308,7 @@ namespace KaijuProject.Tests
             Assert.True(c.Bursts >= 1 && c.Sounds >= 1);
         }
 
-        // L6: while both skills cool down, the mouth bites (0.9-1.35 x the base damage).
+        // While both skills cool down, the mouth bites (0.9-1.35 x the base damage).
         [Fact]
         public void L6_BitesWhileBothSkillsCoolDown()
         {
@@ -324,7 +324,7 @@ namespace KaijuProject.Tests
             }
         }
 
-        // L7: a stock projectile's knockback on the living larva is cut to a tenth.
+        // A stock projectile's knockback on the living larva is cut to a tenth.
         [Fact]
         public void L7_ProjectileKnockbackIsResisted()
         {
@@ -333,7 +333,7 @@ namespace KaijuProject.Tests
             Assert.All(s.Kicks, k => Assert.InRange(k, s.Unresisted * 0.05f, s.Unresisted * 0.15f));
         }
 
-        // L8: the enemies' hits on its hit boxes lower its health; a shot kills it: it stops, its skills end and its silk
+        // The enemies' hits on its hit boxes lower its health; a shot kills it: it stops, its skills end and its silk
         // lets go.
         [Fact]
         public void L8_HitsOnItsBoxesLowerItsHealthUntilDeath()
@@ -348,7 +348,7 @@ namespace KaijuProject.Tests
             Assert.True(s.SlowBeforeDeath < 1f && s.SlowAfterDeath == 1f, s.SlowBeforeDeath + " -> " + s.SlowAfterDeath);
         }
 
-        // L9: in battle it roars every 9 s (none before the battle).
+        // In battle it roars every 9 s (none before the battle).
         [Fact]
         public void L9_BattleRoarsEveryNineSeconds()
         {
@@ -360,7 +360,7 @@ namespace KaijuProject.Tests
             Assert.Contains(w.Unit.GetComponent<LarvaCallAudio>().Source.clip, LarvaCallBank.Clips);
         }
 
-        // L10: selecting its button plays a larva call instead of the stock vocal; another unit's button stops it.
+        // Selecting its button plays a larva call instead of the stock vocal; another unit's button stops it.
         [Fact]
         public void L10_SelectionVoiceReplacesTheStockVocal()
         {
@@ -376,7 +376,7 @@ namespace KaijuProject.Tests
             Assert.Equal(played + 1, LarvaSelectionAudio.PlayCount);
         }
 
-        // L11: its footprint (15 x 13 x 61 m) sizes the cursor and the placed unit box, and refuses a second larva
+        // Its footprint (15 x 13 x 61 m) sizes the cursor and the placed unit box, and refuses a second larva
         // whose footprint would overlap it, while a small unit may still stand beside it.
         [Fact]
         public void L11_PlacementFootprint()

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace KaijuProject.Tests
 {
-    // Mothra 1961 (M1-M12). One battle of the start against stock units, small and large, and a larva that outlasts
+    // Mothra 1961. One battle of the start against stock units, small and large, and a larva that outlasts
     // the wind, watched frame by frame; then the rules the jobs rest on (wind cone, skill choice, cooldowns, dive and
     // wind hits). The battle calls' clock is tested in CallClockTests.
     [Collection("world")]
@@ -53,7 +53,7 @@ namespace KaijuProject.Tests
             public bool AlwaysDynamic = true, Ordered, Free;
             public int WindTicks, Dust, Pulses, Bursts, CallsBeforeBattle;
             MothraSkill lastSkill; int lastCalls; Vector3 start;
-            // A projectile shot after the battle (M8) and her death (M9).
+            // A projectile shot after the battle and her death.
             public float ShotDrop, ShotKick, Unresisted, CorpseStartY, CorpseEndY;
             public int ShotsResisted, CorpseBodies, CorpseJoints, PartsOnGround;
             public FlightState DeadState; public bool JointsLinkParts; public string DeadMainRig;
@@ -93,7 +93,7 @@ namespace KaijuProject.Tests
                     lastSkill = Combat.Skill;
                 }
                 if (Calls.PlaybackCount > lastCalls) { CallTimes.Add(now - BattleStart); lastCalls = Calls.PlaybackCount; }
-                // M5: how fast the wind carries off and lifts the stock units in it (those it kills too).
+                // How fast the wind carries off and lifts the stock units in it (those it kills too).
                 if (Combat.Skill == MothraSkill.Wind)
                     foreach (PlacedUnit u in world.Units.Where(u => u.Team == Team.Blue && u.Blueprint.Name.StartsWith("UNIT_") && u.Unit != null))
                     {
@@ -109,7 +109,7 @@ namespace KaijuProject.Tests
                 Dust = fx.DustEmitted; Pulses = fx.PulseCount; Bursts = Mothra.GetComponent<MothraDiveEffects>().Bursts;
                 if (!MothraFlightController.Alive(Mothra)) return;
 
-                // M8: a heavy projectile strikes one of her hit volumes.
+                // A heavy projectile strikes one of her hit volumes.
                 Collider volume = Mothra.GetComponentsInChildren<MothraDamageRelay>().Select(r => r.GetComponent<Collider>()).First(c => c != null && c.enabled);
                 var shot = new GameObject("Test shot").AddComponent<ProjectileHit>();
                 shot.damage = 1234f; shot.force = 5e6f; shot.lowMassCap = 1f;
@@ -122,7 +122,7 @@ namespace KaijuProject.Tests
                 Unresisted = shot.force / Flight.Body.mass; ShotsResisted = Flight.ResistedProjectiles - resisted;
                 UnityEngine.Object.Destroy(shot.gameObject);
 
-                // M9: a blow on a hit volume kills her; she falls as a jointed corpse (onto the ground: the field is
+                // A blow on a hit volume kills her; she falls as a jointed corpse (onto the ground: the field is
                 // cleared of the others first, so nobody stands under her).
                 foreach (PlacedUnit other in world.Units)
                     if (other.Unit != null && other.Unit != Mothra) UnityEngine.Object.Destroy(other.Unit.gameObject);
@@ -156,7 +156,7 @@ namespace KaijuProject.Tests
 
         static float Number(string line) => float.Parse(line.Substring(line.LastIndexOf(' ') + 1), CultureInfo.InvariantCulture);
 
-        // M1: registered in Godzilla's faction under its own ID, with the configured price and no weapons.
+        // Registered in Godzilla's faction under its own ID, with the configured price and no weapons.
         [Fact]
         public void M1_RegistersMothraInGodzillasFaction()
         {
@@ -171,7 +171,7 @@ namespace KaijuProject.Tests
             Assert.Contains(blueprint, World.UnitDatabase.GetUnitList());
         }
 
-        // M2: the placed unit becomes the flight body (0.55 of Godzilla's mass) with 950,000 health, hit volumes,
+        // The placed unit becomes the flight body (0.55 of Godzilla's mass) with 950,000 health, hit volumes,
         // combat, effects and calls.
         [Fact]
         public void M2_SpawnBecomesTheFlightBody()
@@ -188,7 +188,7 @@ namespace KaijuProject.Tests
             Assert.True(w.Parts);
         }
 
-        // M3: the footprint sizes the cursor and the placed unit box, refuses a unit inside it and refuses a Mothra
+        // The footprint sizes the cursor and the placed unit box, refuses a unit inside it and refuses a Mothra
         // whose footprint would cover a placed unit.
         [Fact]
         public void M3_PlacementFootprint()
@@ -213,7 +213,7 @@ namespace KaijuProject.Tests
             Assert.True(canPlace(MothraPlugin.Blueprint, 300f));
         }
 
-        // M4: at battle start the body takes off (7.2 s), then flies, free or ordered by combat, held up against gravity
+        // At battle start the body takes off (7.2 s), then flies, free or ordered by combat, held up against gravity
         // by its own forces.
         [Fact]
         public void M4_TakesOffAndFlies()
@@ -228,7 +228,7 @@ namespace KaijuProject.Tests
             Assert.True(w.Ordered && w.Free);
         }
 
-        // M5: a 25 s wind hits every enemy in the cone every 0.2 s (at most 594), kills the small units and carries them
+        // A 25 s wind hits every enemy in the cone every 0.2 s (at most 594), kills the small units and carries them
         // off, and raises dust and pressure shells.
         [Fact]
         public void M5_WindBlowsTheConeForTwentyFiveSeconds()
@@ -247,7 +247,7 @@ namespace KaijuProject.Tests
             Assert.True(w.WindCarry > 2.5f && w.WindLift > 0.6f, "carried at " + w.WindCarry + ", lifted at " + w.WindLift);
         }
 
-        // M6: the first skill dives on the large unit: 42,900 to the target, 16,500 to the tall giants in its way, with the
+        // The first skill dives on the large unit: 42,900 to the target, 16,500 to the tall giants in its way, with the
         // burst.
         [Fact]
         public void M6_DiveStrikesTheLargeUnit()
@@ -264,7 +264,7 @@ namespace KaijuProject.Tests
             Assert.True(w.Bursts >= primary.Count);
         }
 
-        // M7: while both skills cool down she bites (3,465 to 5,775) the larva that outlasted the wind.
+        // While both skills cool down she bites (3,465 to 5,775) the larva that outlasted the wind.
         [Fact]
         public void M7_BitesWhileBothSkillsCoolDown()
         {
@@ -275,7 +275,7 @@ namespace KaijuProject.Tests
             Assert.All(w.Casts.Where(c => c.Skill == MothraSkill.Basic), c => Assert.True(c.WindAtStart > 0f && c.DiveAtStart > 0f));
         }
 
-        // M8: stock projectiles hurt her through her volumes; a projectile's push is mostly resisted (<= 2 m/s kept).
+        // Stock projectiles hurt her through her volumes; a projectile's push is mostly resisted (<= 2 m/s kept).
         [Fact]
         public void M8_HitsOnHerVolumesHurtAndKnockbackIsResisted()
         {
@@ -288,7 +288,7 @@ namespace KaijuProject.Tests
             Assert.InRange(w.ShotKick, -6f, 6f);
         }
 
-        // M9: at death the body gives way to a jointed corpse of its parts, which falls to the ground.
+        // At death the body gives way to a jointed corpse of its parts, which falls to the ground.
         [Fact]
         public void M9_DeathLeavesAJointedCorpse()
         {
@@ -302,7 +302,7 @@ namespace KaijuProject.Tests
             Assert.True(w.PartsOnGround > w.CorpseBodies / 2, w.PartsOnGround + " of " + w.CorpseBodies + " parts on the ground");
         }
 
-        // M10: in battle she calls every 9 s (none before the battle).
+        // In battle she calls every 9 s (none before the battle).
         [Fact]
         public void M10_BattleCallsEveryNineSeconds()
         {
@@ -314,7 +314,7 @@ namespace KaijuProject.Tests
             Assert.Contains(w.Calls.Source.clip, MothraCallBank.Clips);
         }
 
-        // M11: selecting her button plays one of her calls instead of the native vocal; another unit's button stops it.
+        // Selecting her button plays one of her calls instead of the native vocal; another unit's button stops it.
         [Fact]
         public void M11_SelectionCallReplacesTheVocal()
         {
@@ -340,7 +340,7 @@ namespace KaijuProject.Tests
             UnityEngine.Object.Destroy(club.gameObject);
         }
 
-        // M12: with the damage-number plugin present, her wind numbers are merged: at most one number a second per
+        // With the damage-number plugin present, her wind numbers are merged: at most one number a second per
         // target, the sum of its ticks; other hits keep their own numbers.
         [Fact]
         public void M12_WindDamageNumbersAreMerged()

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace KaijuProject.Tests
 {
-    // Rodan 1956 (R1-R16). Six battles of the host's world, watched step by step: the start's rows against stock units
+    // Rodan 1956. Six battles of the host's world, watched step by step: the start's rows against stock units
     // and flyers; a flyer and a larva 250 m ahead, which Rodan claws and breathes a heatwave on by its own choice; a
     // larva 600 m ahead, far enough for supersonic passes; a Rodan below 40% health after a blow at the start, whose
     // awakening opens the lava dive; then, with its specials turned off in its config file, a samurai giant 300 m ahead
@@ -28,10 +28,10 @@ namespace KaijuProject.Tests
         readonly WorldFixture fixture;
         public RodanTests(WorldFixture fixture) { this.fixture = fixture; }
 
-        // R1: Rodan registers as unit 54195631 of faction 54195410 once Godzilla is there, its rig loaded with 65 bones
+        // Rodan registers as unit 54195631 of faction 54195410 once Godzilla is there, its rig loaded with 65 bones
         // and its animation with 16 clips; the exact-HP hook of the lava dive matched HealthHandler.TakeDamage.
         [Fact]
-        public void R01_RegistersAsUnit54195631()
+        public void RegistersAsUnit54195631()
         {
             Assert.True(fixture.Started);
             Assert.Equal(65, RodanAssets.Bank.Bones.Length);
@@ -47,9 +47,9 @@ namespace KaijuProject.Tests
             Assert.Equal(65, Get().RigBones);
         }
 
-        // R2: a placed Rodan becomes the flying body: full health, its own model, motor body as main rig, hit volumes.
+        // A placed Rodan becomes the flying body: full health, its own model, motor body as main rig, hit volumes.
         [Fact]
-        public void R02_SpawnConvertsTheUnit()
+        public void SpawnConvertsTheUnit()
         {
             Runs r = Get();
             Assert.Equal(1150000f, r.SpawnHealth);
@@ -60,10 +60,10 @@ namespace KaijuProject.Tests
             Assert.Contains(r.Start.Battle.Lines, l => l.StartsWith("PLACE Red#1 ") && l.EndsWith("health=1150000"));
         }
 
-        // R3: on the ground until the battle, a ground facing turn, takeoff, climb to cruise height and an orbit
+        // On the ground until the battle, a ground facing turn, takeoff, climb to cruise height and an orbit
         // around home once the enemies are dead; Accelerate in the supersonic pass, Dive and PullUp in the lava dive.
         [Fact]
-        public void R03_TakesOffCruisesOrbitsAndDives()
+        public void TakesOffCruisesOrbitsAndDives()
         {
             Runs r = Get();
             var start = r.Start.States;
@@ -82,9 +82,9 @@ namespace KaijuProject.Tests
             Assert.Contains(RodanState.PullUp, r.Lava.States);
         }
 
-        // R4: Rodan's own choice of strike claws the larva: 9000 x 0.9..1.35.
+        // Rodan's own choice of strike claws the larva: 9000 x 0.9..1.35.
         [Fact]
-        public void R04_ClawStrikeLands()
+        public void ClawStrikeLands()
         {
             Runs r = Get();
             Assert.Contains(RodanState.ClawAttack, r.Basic.States);
@@ -94,10 +94,10 @@ namespace KaijuProject.Tests
             Assert.InRange(claw.Amount, 9000f * 0.9f, 9000f * 1.35f);
         }
 
-        // R5: with its specials off, Rodan's own choice flies by the samurai giant at speed: 9000 x 3.6..5, +30% against
+        // With its specials off, Rodan's own choice flies by the samurai giant at speed: 9000 x 3.6..5, +30% against
         // a victim above half health.
         [Fact]
-        public void R05_FlybyStrikesAtSpeed()
+        public void FlybyStrikesAtSpeed()
         {
             Runs r = Get();
             Assert.Contains(RodanState.FlybyAttack, r.Flyby.States);
@@ -107,9 +107,9 @@ namespace KaijuProject.Tests
             Assert.True(r.Flyby.Battle.Dealt("Red#1", DamageType.Flesh) > flyby.Amount * 0.5f);
         }
 
-        // R12: the clawed larva stays exposed, so the next claw on it deals 10% more.
+        // The clawed larva stays exposed, so the next claw on it deals 10% more.
         [Fact]
-        public void R12_ClawExposesTheVictim()
+        public void ClawExposesTheVictim()
         {
             Runs r = Get();
             var claws = r.Basic.Hits.Where(h => h.Victim == Larva && h.Kind == RodanAttackKind.Claw).ToList();
@@ -119,17 +119,17 @@ namespace KaijuProject.Tests
             Assert.InRange(claws[1].Amount, 9000f * 0.9f * 1.1f, 9000f * 1.35f * 1.1f);
         }
 
-        // R6: a blow of more than 1.5% of its health in flight sends Rodan into hit recovery.
+        // A blow of more than 1.5% of its health in flight sends Rodan into hit recovery.
         [Fact]
-        public void R06_HeavyBlowInFlightStartsHitRecovery()
+        public void HeavyBlowInFlightStartsHitRecovery()
         {
             Runs r = Get();
             Assert.True(r.Recovered);
         }
 
-        // R7: from 600 m the supersonic pass lines up, accelerates past the fast speed and bursts the larva.
+        // From 600 m the supersonic pass lines up, accelerates past the fast speed and bursts the larva.
         [Fact]
-        public void R07_SupersonicPassBurstsTheTarget()
+        public void SupersonicPassBurstsTheTarget()
         {
             Runs r = Get();
             Assert.True(r.Passes >= 1);
@@ -137,10 +137,10 @@ namespace KaijuProject.Tests
             Assert.True(r.Far.Battle.Dealt("Red#1", DamageType.Flesh) >= 6 * 9000f * 0.75f);
         }
 
-        // R8: the ground gale opens the start's battle and kills every stock unit in its cone (12 ticks of 0.24 x
+        // The ground gale opens the start's battle and kills every stock unit in its cone (12 ticks of 0.24 x
         // 9000 with falloff); in the air a gale is cast on the far larva.
         [Fact]
-        public void R08_GaleOpensOnTheGroundAndBlowsInTheAir()
+        public void GaleOpensOnTheGroundAndBlowsInTheAir()
         {
             Runs r = Get();
             Assert.True(r.Start.GaleGrounded);
@@ -149,10 +149,10 @@ namespace KaijuProject.Tests
             Assert.True(r.Far.GaleAirborne || r.Basic.GaleAirborne);
         }
 
-        // R9: the heatwave aims and discharges its pulses on the larva; what the larva loses meanwhile is at least one
+        // The heatwave aims and discharges its pulses on the larva; what the larva loses meanwhile is at least one
         // pulse at the range's end (40% of 0.18 x 9000).
         [Fact]
-        public void R09_HeatwaveDischargesPulses()
+        public void HeatwaveDischargesPulses()
         {
             Runs r = Get();
             Assert.True(r.BasicHeatwaves >= 1);
@@ -160,9 +160,9 @@ namespace KaijuProject.Tests
             Assert.InRange(r.BasicHeatLoss, 9000f * 0.18f * 0.4f, r.BasicHeatwavePulses * 9000f * 0.18f * 1.1f * 1.74f);
         }
 
-        // R10: four released specials awaken Rodan (flight x1.2); so does health under 40%.
+        // Four released specials awaken Rodan (flight x1.2); so does health under 40%.
         [Fact]
-        public void R10_AwakensAfterFourSpecialsOrBelow40Percent()
+        public void AwakensAfterFourSpecialsOrBelow40Percent()
         {
             Runs r = Get();
             Assert.True((r.FarCauses & RodanAwakeningTrigger.FourSpecials) != 0);
@@ -171,9 +171,9 @@ namespace KaijuProject.Tests
             Assert.True((r.LavaCauses & RodanAwakeningTrigger.LowHealth) != 0);
         }
 
-        // R11: awakened, Rodan climbs, dives through the larva at speed and sets it burning: 100 HP a second.
+        // Awakened, Rodan climbs, dives through the larva at speed and sets it burning: 100 HP a second.
         [Fact]
-        public void R11_LavaDiveImpactsAndBurns()
+        public void LavaDiveImpactsAndBurns()
         {
             Runs r = Get();
             Assert.True(r.LavaImpacts >= 1 && r.LavaHits >= 1);
@@ -183,10 +183,10 @@ namespace KaijuProject.Tests
             Assert.True(r.Lava.Battle.Dealt("Red#1", DamageType.Kill) >= 500f);
         }
 
-        // R13: selecting Rodan plays its roar instead of the native vocal; in battle it roars every 11.25 s and its
+        // Selecting Rodan plays its roar instead of the native vocal; in battle it roars every 11.25 s and its
         // strikes play their Foley.
         [Fact]
-        public void R13_RoarsAndAttackSounds()
+        public void RoarsAndAttackSounds()
         {
             Runs r = Get();
             Assert.Equal(1, r.SelectionRoars);
@@ -195,10 +195,10 @@ namespace KaijuProject.Tests
             Assert.True(r.BasicAttackSounds >= 3);
         }
 
-        // R14: Rodan's placement box takes its footprint, so a club cannot stand inside it, and Rodan cannot be placed
+        // Rodan's placement box takes its footprint, so a club cannot stand inside it, and Rodan cannot be placed
         // over a unit.
         [Fact]
-        public void R14_PlacementUsesTheFootprint()
+        public void PlacementUsesTheFootprint()
         {
             Runs r = Get();
             Assert.True(Vector3.Distance(r.Footprint.size, r.UnitBox.size) < 0.01f);
@@ -209,18 +209,18 @@ namespace KaijuProject.Tests
             Assert.False(r.RodanOverClub);
         }
 
-        // R15: stock archers' arrows land on its hit volumes and each lowers Rodan's health by an archer's 45.
+        // Stock archers' arrows land on its hit volumes and each lowers Rodan's health by an archer's 45.
         [Fact]
-        public void R15_HitsOnVolumesLowerHealth()
+        public void HitsOnVolumesLowerHealth()
         {
             Runs r = Get();
             Assert.True(r.ArrowHits >= 1);
             Assert.Equal(45f * r.ArrowHits, r.ArrowDrop, 0);
         }
 
-        // R16: killed by an archer's arrow, Rodan's body is let go (rotation free) and falls; combat stops.
+        // Killed by an archer's arrow, Rodan's body is let go (rotation free) and falls; combat stops.
         [Fact]
-        public void R16_DeathLetsTheBodyFall()
+        public void DeathLetsTheBodyFall()
         {
             Runs r = Get();
             Assert.Contains(r.Arrows.Battle.Lines, l => l.Contains("DEATH Red#1 ") && l.Contains(" killed by Blue#") && l.Contains("UNIT_MEDIEVAL_ARCHER"));
@@ -416,15 +416,15 @@ namespace KaijuProject.Tests
         sealed class Runs
         {
             public readonly Watch Start = new Watch(), Basic = new Watch(), Far = new Watch(), Lava = new Watch(), Flyby = new Watch(), Arrows = new Watch();
-            // R1: the spawned unit's rig.
+            // The spawned unit's rig.
             public int RigBones;
-            // R14: the placement footprint; R13: the selection roar.
+            // The placement footprint; the selection roar.
             public Bounds UnitBox, Footprint; public Vector3 CursorScale;
             public bool ClubInsideFootprint, RodanOverClub, ClubBesideFootprint;
             public int SelectionRoars, SuppressedVocals;
-            // R2: the converted unit.
+            // The converted unit.
             public bool NativeRenderersOff, MainRigIsMotorBody, HasParts; public float SpawnHealth; public int HitVolumes;
-            // R6: a blow on a hit volume in flight; R15, R16: archers' arrows, then a lethal one.
+            // A blow on a hit volume in flight; archers' arrows, then a lethal one.
             public bool Recovered; public float ArrowDrop; public int ArrowHits; public RodanState DeadState;
             public RigidbodyConstraints DeadConstraints; public RodanCombatState DeadCombat; public float CorpseDrop;
             // Counters read after each battle.
@@ -471,7 +471,7 @@ namespace KaijuProject.Tests
                 SpawnHealth = rodan.data.maxHealth;
                 RigBones = spawn.Rig.Bones.Distinct().Count();
 
-                // R14: the placement box has Rodan's footprint; the brush refuses spots inside it.
+                // The placement box has Rodan's footprint; the brush refuses spots inside it.
                 BoxCollider box = rodan.GetComponentsInChildren<BoxCollider>(true).First(RodanPlacement.IsPlacementObject);
                 UnitBox = new Bounds(box.transform.TransformPoint(box.center) - rodan.transform.position, Vector3.Scale(box.size, box.transform.lossyScale));
                 Footprint = RodanAssets.Footprint;
@@ -490,7 +490,7 @@ namespace KaijuProject.Tests
                 Start.Battle = Fight(world, Start, mark, 30f);
                 StartRoars = rodan.GetComponent<RodanRoarAudio>().PlaybackCount;
 
-                // R6: a heavy blow on a hit volume while Rodan circles home, no enemy left.
+                // A heavy blow on a hit volume while Rodan circles home, no enemy left.
                 rodan.GetComponentsInChildren<RodanDamageRelay>().First(r => r.GetComponent<Collider>() != null)
                     .TakeDamage(rodan.data.maxHealth * 0.05f, Vector3.down, null, DamageType.Impact);
                 for (int i = 0; i < 10 && !Recovered; i++) { world.RunSeconds(0.02f); Recovered = Start.Combat.State == RodanCombatState.HitRecovery; }
@@ -502,7 +502,7 @@ namespace KaijuProject.Tests
                 int mark = world.Lines.Count;
                 Basic.Attach(PlaceRodan(world));
                 // A flyer off to the side opens the battle with a ground gale after a facing turn; then Rodan claws the
-                // larva twice (R4, R12) and breathes a heatwave on it (R9), each by its own choice.
+                // larva twice and breathes a heatwave on it, each by its own choice.
                 Unit larva = world.Place(Team.Blue, "UNIT_VIKING_VALKYRIE@110:40," + Larva + "@0:250")[1].Unit;
                 float health = larva.data.health;
                 Basic.Battle = Fight(world, Basic, mark, 130f, () =>
@@ -565,7 +565,7 @@ namespace KaijuProject.Tests
                 }
             }
 
-            // R5: a samurai giant 300 m ahead; the battle ends with the first flyby.
+            // A samurai giant 300 m ahead; the battle ends with the first flyby.
             void RunFlyby(World world)
             {
                 world.ClearField();
@@ -575,7 +575,7 @@ namespace KaijuProject.Tests
                 Flyby.Battle = Fight(world, Flyby, mark, 60f, () => Flyby.Hits.Any(h => h.Kind == RodanAttackKind.Flyby));
             }
 
-            // R15, R16: archers in their rows shoot Rodan on the ground and while it climbs. At 45 an arrow its 1.15 M HP
+            // Archers in their rows shoot Rodan on the ground and while it climbs. At 45 an arrow its 1.15 M HP
             // would outlast any battle a test can run, so once 5 m up it is left 1 HP, and an arrow kills it.
             void RunArrows(World world)
             {

@@ -13,7 +13,7 @@ namespace KaijuProject.Tests
         readonly WorldFixture fixture;
         public SharedTests(WorldFixture fixture) { this.fixture = fixture; }
 
-        // S1: SLMAcore first, then Godzilla, then the four plugins that wait for it; each registers.
+        // SLMAcore first, then Godzilla, then the four plugins that wait for it; each registers.
         [Fact]
         public void ChainloaderLoadsGodzillaBeforeTheKaijuThatNeedIt()
         {
@@ -27,7 +27,7 @@ namespace KaijuProject.Tests
                 Assert.Contains(fixture.World.Lines, l => l.Contains(registered));
         }
 
-        // S2: first use unpacks the art into BepInEx/cache/KaijuProject/<tag>/ and checks size and SHA-256;
+        // First use unpacks the art into BepInEx/cache/KaijuProject/<tag>/ and checks size and SHA-256;
         // a damaged cached file is rewritten; a path leaving the cache is refused.
         [Fact]
         public void PackedArtIsUnpackedCheckedAndRepaired()
