@@ -90,7 +90,7 @@ namespace MothraLarva1961
             }
             // retryAt is set even when Take succeeds, so pool requests happen at most every 0.25 s
             // of unscaled time.
-            if (emitting && burstAge < 6f && slot == null && Time.unscaledTime >= retryAt)
+            if (emitting && burstAge < SilkVisualBudget.EmitWindowSeconds && slot == null && Time.unscaledTime >= retryAt)
             {
                 slot = SilkVisualPool.Take(false);
                 retryAt = Time.unscaledTime + 0.25f;
@@ -98,8 +98,8 @@ namespace MothraLarva1961
             }
             // feedDt is the part of this frame still inside the 6 s window; offDt is the rest.
             // Example: burstAge 5.98 and dt 0.05 give feedDt 0.02 and offDt 0.03.
-            float feedDt = emitting ? Mathf.Min(dt, Mathf.Max(0f, 6f - burstAge)) : 0f;
-            bool wasFeeding = emitting && burstAge < 6f;
+            float feedDt = emitting ? Mathf.Min(dt, Mathf.Max(0f, SilkVisualBudget.EmitWindowSeconds - burstAge)) : 0f;
+            bool wasFeeding = emitting && burstAge < SilkVisualBudget.EmitWindowSeconds;
             if (wasFeeding)
             {
                 streamStart = mouth.position;
@@ -107,8 +107,8 @@ namespace MothraLarva1961
                 float length = delta.magnitude;
                 // A hit only counts when the unclamped length is within 200. A clamped end hangs
                 // in the air and must not anchor residue.
-                lastHit = hit && length <= 200f;
-                streamEnd = streamStart + Vector3.ClampMagnitude(delta, 200f);
+                lastHit = hit && length <= SilkVisualBudget.MaxDistance;
+                streamEnd = streamStart + Vector3.ClampMagnitude(delta, SilkVisualBudget.MaxDistance);
                 streamNormal = SilkMath.Normal(normal, Vector3.up);
                 residueCollider = null;
             }
@@ -118,7 +118,7 @@ namespace MothraLarva1961
             feeding = wasFeeding;
             float previousAge = burstAge;
             if (emitting) burstAge += dt;
-            if (feeding && burstAge >= 6f)
+            if (feeding && burstAge >= SilkVisualBudget.EmitWindowSeconds)
             {
                 feeding = false;
                 DetachTail();
@@ -142,9 +142,9 @@ namespace MothraLarva1961
             {
                 // The first 44 fibers are the core: thicker, tighter and undelayed. Only they
                 // decide ReachedEnd.
-                bool core = index < 44;
+                bool core = index < SilkVisualBudget.CoreFibersPerStream;
                 StreamFiber item = new StreamFiber();
-                item.Speed = 140f * SilkMath.Range(ref seed, 0.9f, 1.1f);
+                item.Speed = SilkVisualBudget.DefaultSpeed * SilkMath.Range(ref seed, 0.9f, 1.1f);
                 item.Radius = core ? SilkMath.Range(ref seed, 0.018f, 0.027f) : SilkMath.Range(ref seed, 0.009f, 0.016f);
                 item.Spread = core ? SilkMath.Range(ref seed, 0.07f, 0.32f) : SilkMath.Range(ref seed, 0.38f, 1.05f);
                 item.Phase = SilkMath.Range(ref seed, 0f, Mathf.PI * 2f);
@@ -209,12 +209,12 @@ namespace MothraLarva1961
                 // 0.02.
                 float active = Mathf.Max(0f, previousAge + feedDt - stream.Delay) -
                                Mathf.Max(0f, previousAge - stream.Delay);
-                stream.Front = Mathf.Min(200f, stream.Front + stream.Speed * (active + offDt));
+                stream.Front = Mathf.Min(SilkVisualBudget.MaxDistance, stream.Front + stream.Speed * (active + offDt));
                 // After feeding, front and tail move at the same speed, so the strand slides
                 // forward and shrinks to nothing at the end.
                 stream.Tail += stream.Speed * offDt;
                 slot.Streams[index] = stream;
-                if (index < 44) maxFront = Mathf.Min(maxFront, stream.Front);
+                if (index < SilkVisualBudget.CoreFibersPerStream) maxFront = Mathf.Min(maxFront, stream.Front);
 
                 float front = Mathf.Min(length, stream.Front);
                 float tail = Mathf.Min(length, stream.Tail);
@@ -241,7 +241,7 @@ namespace MothraLarva1961
             slot.Commit();
             // The stream reaches the end only when every core fiber's front covers the full length
             // and at least 44 fibers were drawn.
-            reached = feeding && lastHit && maxFront >= length && slot.Visible >= 44;
+            reached = feeding && lastHit && maxFront >= length && slot.Visible >= SilkVisualBudget.CoreFibersPerStream;
             if (!feeding && (slot.Visible == 0 || residueAge >= 2.1f)) ReleaseSlot();
         }
 

@@ -1,8 +1,7 @@
 namespace MothraLarva1961
 {
     /// <summary>
-    /// The stream and wrap code use the literals 200, 140, 6, 44 and 128 directly, so these
-    /// constants must be kept in step with them by hand.
+    /// Limits of the silk stream and wrap visuals.
     /// </summary>
     public static class SilkVisualBudget
     {

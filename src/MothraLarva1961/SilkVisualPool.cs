@@ -52,7 +52,7 @@ namespace MothraLarva1961
             Pool = pool;
             IsWrap = wrap;
             PointsPerFiber = wrap ? 17 : 25;
-            int fibers = wrap ? 128 : 64;
+            int fibers = wrap ? SilkVisualBudget.MaxFibersPerWrap : SilkVisualBudget.MaxFibersPerStream;
             Work = new Vector3[PointsPerFiber];
             // There are three vertices per point, one per tube side, laid out fiber by fiber.
             // Vertex (fiber * PointsPerFiber + point) * 3 + side; for example, stream fiber 2,
@@ -66,8 +66,8 @@ namespace MothraLarva1961
                 LocalPoints = new Vector3[fibers * PointsPerFiber];
                 LocalNormals = new Vector3[LocalPoints.Length];
                 SurfaceLifts = new float[LocalPoints.Length];
-                Colliders = new Collider[96];
-                Impacts = new SurfaceImpact[12];
+                Colliders = new Collider[SilkVisualBudget.MaxCachedCollidersPerWrap];
+                Impacts = new SurfaceImpact[SilkVisualBudget.MaxQueuedImpacts];
                 scanStack = new Transform[128];
                 colliderScratch = new List<Collider>(8);
             }
@@ -265,8 +265,8 @@ namespace MothraLarva1961
         /// instance.
         /// </summary>
         private static bool quitting;
-        private readonly SilkMeshSlot[] streams = new SilkMeshSlot[8];
-        private readonly SilkMeshSlot[] wraps = new SilkMeshSlot[24];
+        private readonly SilkMeshSlot[] streams = new SilkMeshSlot[SilkVisualBudget.MaxStreams];
+        private readonly SilkMeshSlot[] wraps = new SilkMeshSlot[SilkVisualBudget.MaxWraps];
         private readonly Collider[] endpointCandidates = new Collider[32];
         private Material material;
         private int activeStreams, activeWraps, activeFibers, peakFibers, meshCount, misses;
@@ -361,7 +361,7 @@ namespace MothraLarva1961
             // The counter resets on the first call of each frame and is shared by all slots, so at
             // most 512 surface rays run per frame.
             if (rayFrame != Time.frameCount) { rayFrame = Time.frameCount; rayCount = 0; }
-            return rayCount < 512;
+            return rayCount < SilkVisualBudget.MaxSurfaceRaycastsPerFrame;
         }
         internal bool SurfaceRaycast(Collider surface, Ray ray, out RaycastHit hit, float distance)
         {

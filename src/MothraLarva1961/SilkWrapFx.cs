@@ -132,7 +132,7 @@ namespace MothraLarva1961
             // Display coverage moves at 0.4 per second, so going from 0 to full takes 2.5 s.
             // Example: 0.5 gives 64 target strands.
             visualCoverage = Mathf.MoveTowards(visualCoverage, coverage, dt * 0.40f);
-            float targetCount = visualCoverage * 128f;
+            float targetCount = visualCoverage * SilkVisualBudget.MaxFibersPerWrap;
             // Credit builds at 34 per second and is capped at 3, with at most 3 new strands per
             // frame filling the lowest empty indices.
             spawnCredit = Mathf.Min(3f, spawnCredit + dt * 34f);

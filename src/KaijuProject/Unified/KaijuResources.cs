@@ -53,7 +53,7 @@ namespace KaijuProject.Unified
         public static string RodanAssetFolder{get{
             // Rodan assets use their own tag and folder and are prepared on first use under the
             // same lock.
-            lock(Gate){if(rodanRoot==null)rodanRoot=PrepareCache("0.3.0-rodan-d94e441745a38806",RodanResourceManifest.Assets);return Path.Combine(rodanRoot,"Rodan");}
+            lock(Gate){if(rodanRoot==null)rodanRoot=PrepareCache(RodanResourceManifest.CacheTag,RodanResourceManifest.Assets);return Path.Combine(rodanRoot,"Rodan");}
         }}
         public static string AnguirusAssetFolder{get{
             // Anguirus assets, like Rodan's, use their own tag and folder and are prepared on

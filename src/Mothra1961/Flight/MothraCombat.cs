@@ -73,7 +73,7 @@ namespace Mothra1961.Flight
             // is 66+350+2 = 418 and the vertical limit is 120+150+2 = 272. Distances assume a unit
             // forward vector.
             return lateral <= 66f + Mathf.Max(0f, distance) * 0.35f + radius
-                && Mathf.Abs(value.y) <= 120f + Mathf.Max(0f, distance) * MothraCombat.WindDamageRatio + radius;
+                && Mathf.Abs(value.y) <= 120f + Mathf.Max(0f, distance) * 0.15f + radius;
         }
         public static float WindFalloff(float distance)
         {
@@ -85,7 +85,7 @@ namespace Mothra1961.Flight
         {
             // At point blank this is 3300*0.15 = 495 per tick, or 594 for large units. At 1000
             // units it is 247.5.
-            return MothraCombat.BaseDamage * 0.15f * WindFalloff(distance) * (large ? WindLargeMultiplier : 1f);
+            return MothraCombat.BaseDamage * WindDamageRatio * WindFalloff(distance) * (large ? WindLargeMultiplier : 1f);
         }
         public static float SweepDistance(Vector3 a, Vector3 b, Vector3 p)
         {
