@@ -129,7 +129,7 @@ namespace MothraLarva1961
             LastClipIndex = -1;
 
             // Collected before the new source is added, so the scan never finds that source.
-            AudioSource[] unit = Flight.Owner.GetComponentsInChildren<AudioSource>(true);
+            AudioSource[] unitSources = Flight.Owner.GetComponentsInChildren<AudioSource>(true);
             Source = Flight.Bone("DEF.Head").gameObject.AddComponent<AudioSource>();
             Source.playOnAwake = false;
             Source.loop = false;
@@ -145,7 +145,7 @@ namespace MothraLarva1961
 
             // Takes the mixer group of the first unit source that has one; if none has a group,
             // output stays at the default.
-            foreach (AudioSource other in unit)
+            foreach (AudioSource other in unitSources)
                 if (other != null && other.outputAudioMixerGroup != null)
                 {
                     Source.outputAudioMixerGroup = other.outputAudioMixerGroup;

@@ -99,8 +99,8 @@ namespace MothraLarva1961
             // feedDt is the part of this frame still inside the 6 s window; offDt is the rest.
             // Example: burstAge 5.98 and dt 0.05 give feedDt 0.02 and offDt 0.03.
             float feedDt = emitting ? Mathf.Min(dt, Mathf.Max(0f, SilkVisualBudget.EmitWindowSeconds - burstAge)) : 0f;
-            bool wasFeeding = emitting && burstAge < SilkVisualBudget.EmitWindowSeconds;
-            if (wasFeeding)
+            bool feedingNow = emitting && burstAge < SilkVisualBudget.EmitWindowSeconds;
+            if (feedingNow)
             {
                 streamStart = mouth.position;
                 Vector3 delta = end - streamStart;
@@ -114,8 +114,8 @@ namespace MothraLarva1961
             }
             // The tail detaches on the frame feeding stops, whether the input was released or the
             // window ran out.
-            if (feeding && !wasFeeding) DetachTail();
-            feeding = wasFeeding;
+            if (feeding && !feedingNow) DetachTail();
+            feeding = feedingNow;
             float previousAge = burstAge;
             if (emitting) burstAge += dt;
             if (feeding && burstAge >= SilkVisualBudget.EmitWindowSeconds)

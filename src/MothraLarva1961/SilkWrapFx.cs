@@ -243,7 +243,7 @@ namespace MothraLarva1961
             int start = index * slot.PointsPerFiber;
             Transform anchor = surface.transform;
             Matrix4x4 worldToLocal = anchor.worldToLocalMatrix;
-            Matrix4x4 localNormalToWorld = anchor.localToWorldMatrix.transpose;
+            Matrix4x4 worldNormalToLocal = anchor.localToWorldMatrix.transpose;
             for (int point = 0; point < slot.PointsPerFiber; point++)
             {
                 float ratio = point / (float)(slot.PointsPerFiber - 1);
@@ -262,7 +262,7 @@ namespace MothraLarva1961
                 slot.Work[point] = value;
                 slot.SurfaceNormals[point] = normal;
                 slot.LocalPoints[start + point] = worldToLocal.MultiplyPoint3x4(value);
-                slot.LocalNormals[start + point] = SilkMath.Normal(localNormalToWorld.MultiplyVector(normal), preferred);
+                slot.LocalNormals[start + point] = SilkMath.Normal(worldNormalToLocal.MultiplyVector(normal), preferred);
             }
             for (int point = 0; point < slot.PointsPerFiber; point++)
             {

@@ -210,9 +210,9 @@ namespace Mothra1961.Flight
                 if(!this.Automatic||silenced){this.Flight.Order.Active=false;return;} if(!this.Enemy(this.Focus)||Time.time>=this.chooseAt){this.chooseAt=Time.time+.25f;this.SelectPlan();} if(!this.Enemy(this.Focus)){this.Flight.Order.Active=false;return;} this.Defaults(); this.PlanMovement(); if(this.Skill==MothraSkill.None)return;
             }
             this.Age+=dt;this.Defaults();
-            MothraFlightOrder active=this.Flight.Order;bool locked=this.Enemy(this.Locked);
+            MothraFlightOrder order=this.Flight.Order;bool locked=this.Enemy(this.Locked);
             Vector3 targetPosition=locked?MothraFlightController.Position(this.Locked):this.Flight.Body.position+this.transform.forward*80f;
-            Vector3 toTarget=Vector3.ProjectOnPlane(targetPosition-this.Flight.Body.position,Vector3.up);active.Facing=toTarget;
+            Vector3 toTarget=Vector3.ProjectOnPlane(targetPosition-this.Flight.Body.position,Vector3.up);order.Facing=toTarget;
             if(this.Skill==MothraSkill.Wind)
             {
                 if(Time.time>=this.windScan)
@@ -239,9 +239,9 @@ namespace Mothra1961.Flight
                     // degree is counted as a re-aim.
                     if(exact.sqrMagnitude>.01f){Vector3 direct=exact.normalized;if(Vector3.Angle(this.windAim,direct)>1f)++this.WindReaims;this.windAim=direct;}
                 }
-                active.Facing=this.windAim;
-                active.TurnSpeed=35f;
-                this.windForward=this.transform.forward;active.Altitude=Mathf.Max(this.Flight.GroundHeight+35.75f,this.Enemy(this.Locked)?MothraFlightController.Position(this.Locked).y-this.Flight.Settings.BodyCenter:this.Flight.Body.position.y);active.AnimationRate=1f;active.Pitch=-1.5f*MothraWindBeat.Sample(this.Age).Envelope;
+                order.Facing=this.windAim;
+                order.TurnSpeed=35f;
+                this.windForward=this.transform.forward;order.Altitude=Mathf.Max(this.Flight.GroundHeight+35.75f,this.Enemy(this.Locked)?MothraFlightController.Position(this.Locked).y-this.Flight.Settings.BodyCenter:this.Flight.Body.position.y);order.AnimationRate=1f;order.Pitch=-1.5f*MothraWindBeat.Sample(this.Age).Envelope;
                 this.fx.Wind(true,this.Flight.Body.position+Vector3.up*this.Flight.Settings.BodyCenter,this.windForward,this.Age);this.tick+=dt;
                 // Fires one wind tick per 0.2 s. The 0.19999 threshold absorbs float drift, and
                 // the loop catches up when a step exceeds 0.2 s. The cap of 125 ticks equals 25 s
@@ -255,12 +255,12 @@ namespace Mothra1961.Flight
                 // Dive altitude is 38.5 above the target, at least ground+52.25, and capped at the
                 // maximum altitude.
                 float diveAltitude=Mathf.Min(this.Flight.GroundHeight+this.Flight.Settings.MaximumAltitude,Mathf.Max(this.Flight.GroundHeight+35.75f+16.5f,targetPosition.y+38.5f));
-                active.Altitude=diveAltitude;this.lastDiveVelocity=this.Flight.Body.velocity;
+                order.Altitude=diveAltitude;this.lastDiveVelocity=this.Flight.Body.velocity;
                 float distance=toTarget.magnitude;
                 // Under 41.25 the body backs off at 12; over 93.5 it closes at up to 24; in
                 // between it holds.
-                active.Velocity=distance<41.25f?-toTarget.normalized*12f:distance>93.5f?this.HeadingVelocity(toTarget,24f):Vector3.zero;
-                active.Pitch=this.DivePosePitch(8f*Mathf.SmoothStep(0f,1f,this.Age/2f));
+                order.Velocity=distance<41.25f?-toTarget.normalized*12f:distance>93.5f?this.HeadingVelocity(toTarget,24f):Vector3.zero;
+                order.Pitch=this.DivePosePitch(8f*Mathf.SmoothStep(0f,1f,this.Age/2f));
                 // A strike needs at least 2.4 s of alignment, altitude within 12, heading within
                 // 18 degrees and distance under 300. Otherwise the dive gives up after 12 s.
                 if(this.Age>=2.4f&&Mathf.Abs(this.Flight.Body.position.y-diveAltitude)<12f&&Vector3.Angle(this.transform.forward,toTarget)<18f&&distance<300f)
@@ -278,11 +278,11 @@ namespace Mothra1961.Flight
                 // Leads the target by its velocity, clamped to 100, over distance/180 seconds
                 // clamped to 0.05–0.3 s. At 90 units away, 0.5 clamps to 0.3.
                 Vector3 targetVelocity=rb!=null?Vector3.ClampMagnitude(rb.velocity,100f):Vector3.zero;targetPosition+=targetVelocity*Mathf.Clamp(Vector3.Distance(this.HeadPoint(),targetPosition)/180f,.05f,.3f);
-                Vector3 vector=targetPosition-this.HeadPoint(); toTarget=Vector3.ProjectOnPlane(vector,Vector3.up);active.Facing=toTarget;active.FloorMargin=2.2f;active.Acceleration=200f*.95f;active.ClimbSpeed=110f;active.TurnSpeed=120f;active.DirectVelocity=true;
+                Vector3 vector=targetPosition-this.HeadPoint(); toTarget=Vector3.ProjectOnPlane(vector,Vector3.up);order.Facing=toTarget;order.FloorMargin=2.2f;order.Acceleration=200f*.95f;order.ClimbSpeed=110f;order.TurnSpeed=120f;order.DirectVelocity=true;
                 // Dive speed ramps 32 units/s per second from the starting 16 up to 120, which
                 // takes about 3.25 s.
-                this.diveSpeed=Mathf.Min(120f,this.diveSpeed+32f*dt);active.Velocity=vector.normalized*this.diveSpeed;active.Altitude=Mathf.Max(this.Flight.GroundHeight+active.FloorMargin,this.Flight.Body.position.y+vector.y);active.Pitch=this.DivePosePitch(Mathf.Clamp(Mathf.Atan2(-active.Velocity.y,Mathf.Max(1f,toTarget.magnitude))*Mathf.Rad2Deg+6f*Mathf.InverseLerp(16f,110f,this.diveSpeed),-15f,50f));
-                active.AnimationRate=1f;this.lastDiveVelocity=this.Flight.Body.velocity;
+                this.diveSpeed=Mathf.Min(120f,this.diveSpeed+32f*dt);order.Velocity=vector.normalized*this.diveSpeed;order.Altitude=Mathf.Max(this.Flight.GroundHeight+order.FloorMargin,this.Flight.Body.position.y+vector.y);order.Pitch=this.DivePosePitch(Mathf.Clamp(Mathf.Atan2(-order.Velocity.y,Mathf.Max(1f,toTarget.magnitude))*Mathf.Rad2Deg+6f*Mathf.InverseLerp(16f,110f,this.diveSpeed),-15f,50f));
+                order.AnimationRate=1f;this.lastDiveVelocity=this.Flight.Body.velocity;
                 // SweepDive can switch the skill to DiveRecover, which is why the skill is checked
                 // again below.
                 this.SweepDive(this.previousHead,this.HeadPoint());this.previousHead=this.HeadPoint();
@@ -296,11 +296,11 @@ namespace Mothra1961.Flight
             }
             else if(this.Skill==MothraSkill.DiveRecover)
             {
-                active.Altitude=Mathf.Max(this.recoveryAltitude,this.Flight.GroundHeight+this.Flight.Settings.MinimumAltitude+10f);active.Acceleration=85f;active.ClimbSpeed=65f;active.Facing=this.diveDirection;
+                order.Altitude=Mathf.Max(this.recoveryAltitude,this.Flight.GroundHeight+this.Flight.Settings.MinimumAltitude+10f);order.Acceleration=85f;order.ClimbSpeed=65f;order.Facing=this.diveDirection;
                 // Exit speed eases from max(24, 0.55*diveSpeed) down to 18 over 3 s; at diveSpeed
                 // 120 that is 66 to 18.
-                active.Velocity=this.diveDirection*Mathf.Lerp(Mathf.Max(24f,this.diveSpeed*.55f),18f,Mathf.Clamp01(this.Age/3f));
-                active.Pitch=this.DivePosePitch(-14f*(1f-Mathf.Clamp01(this.Age/4f))+8f*Mathf.Sin(Mathf.Clamp01(this.Age/.45f)*Mathf.PI));active.FloorMargin=2.2f;
+                order.Velocity=this.diveDirection*Mathf.Lerp(Mathf.Max(24f,this.diveSpeed*.55f),18f,Mathf.Clamp01(this.Age/3f));
+                order.Pitch=this.DivePosePitch(-14f*(1f-Mathf.Clamp01(this.Age/4f))+8f*Mathf.Sin(Mathf.Clamp01(this.Age/.45f)*Mathf.PI));order.FloorMargin=2.2f;
                 // && binds tighter than ||, so recovery ends when Age is at least 4 and the body
                 // is high enough, or at 7 seconds whatever the height.
                 if(this.Age>=4f&&this.Flight.Body.position.y>=this.Flight.GroundHeight+this.Flight.Settings.MinimumAltitude+8f||this.Age>=7f)this.Finish();
@@ -309,7 +309,7 @@ namespace Mothra1961.Flight
             {
                 if(!locked){this.Finish();return;}
                 this.FollowContact(this.Locked);
-                active.Pitch+=4f*Mathf.Sin(Mathf.Clamp01(this.Age/2f)*Mathf.PI);
+                order.Pitch+=4f*Mathf.Sin(Mathf.Clamp01(this.Age/2f)*Mathf.PI);
                 this.BasicContact();this.previousHead=this.HeadPoint();
                 if(this.Age>=2f)this.Finish();
             }

@@ -21,8 +21,8 @@ namespace Mothra1961.Flight
             blend=Mathf.MoveTowards(blend,target?1:0,Time.fixedDeltaTime/.45f);if(blend<=0)return;
             // Strike goes from .35 to 1 over speeds 16 to 110. Align eases to .35 in 2 s. Recover
             // releases over 1.8 s.
-            float target1=skill==MothraSkill.DiveStrike?Mathf.Lerp(.35f,1,Mathf.InverseLerp(16,110,speed)):skill==MothraSkill.DiveAlign?.35f*Mathf.SmoothStep(0,1,age/2):skill==MothraSkill.DiveRecover?Mathf.Lerp(1,0,Mathf.SmoothStep(0,1,age/1.8f)):0;
-            compact=Mathf.MoveTowards(compact,target1,Time.fixedDeltaTime*1.5f);
+            float compactTarget=skill==MothraSkill.DiveStrike?Mathf.Lerp(.35f,1,Mathf.InverseLerp(16,110,speed)):skill==MothraSkill.DiveAlign?.35f*Mathf.SmoothStep(0,1,age/2):skill==MothraSkill.DiveRecover?Mathf.Lerp(1,0,Mathf.SmoothStep(0,1,age/1.8f)):0;
+            compact=Mathf.MoveTowards(compact,compactTarget,Time.fixedDeltaTime*1.5f);
             // Even rows are the left wings, with side -1. Root bones fold 24° on fore wings and
             // 32° on hind wings; outer bones fold 7°.
             for(int w=0;w<4;w++){float side=w%2==0?-1:1;for(int j=0;j<3;j++){Transform t=wings[w,j];Quaternion parent=t.parent.rotation*restWings[w,j];float lag=(1.6f-(j+1)*.22f)*Mathf.Sin(age*10-(j+1)*.5f);float fold=compact*(j==0?(w<2?24:32):7);float lift=compact*(j==0?18:4)+lag*compact;Quaternion goal=Quaternion.AngleAxis(side*lift,flight.transform.forward)*Quaternion.AngleAxis(side*fold,flight.transform.up)*parent;t.rotation=Quaternion.Slerp(t.rotation,goal,blend*compact);} }

@@ -266,11 +266,11 @@ namespace Mothra1961.Flight
             {
                 // This speed would reach zero exactly at the hold distance. Example: braking 10
                 // and 45 m beyond hold give sqrt(900) = 30, then capped at MaximumSpeed.
-                float target=Mathf.Min(Settings.MaximumSpeed,Mathf.Sqrt(2*Settings.Braking*Mathf.Max(0,horizontalDistance-hold)));
+                float approachSpeed=Mathf.Min(Settings.MaximumSpeed,Mathf.Sqrt(2*Settings.Braking*Mathf.Max(0,horizontalDistance-hold)));
                 // Approach is scaled by facing. It is full when facing the target and drops to
                 // zero once the dot product falls to -0.2, so the unit turns before it closes.
-                target*=Mathf.Clamp01((Vector3.Dot(transform.forward,toTarget.normalized)+.2f)/1.2f);
-                goal=toTarget.normalized*target;
+                approachSpeed*=Mathf.Clamp01((Vector3.Dot(transform.forward,toTarget.normalized)+.2f)/1.2f);
+                goal=toTarget.normalized*approachSpeed;
             }
             if(State==FlightState.Attacking) goal*=.15f;
             if(!GroundAvailable) { Vector3 back=lastSafe-Body.position; back.y=0; if(back.magnitude>10) goal=back.normalized*Mathf.Min(10,Settings.MaximumSpeed); DesiredAltitude=Mathf.Max(DesiredAltitude,Body.position.y); }
