@@ -391,7 +391,7 @@ namespace ShowaAnguirus1955
             {
                 Vector3 p = transform.position + transform.rotation * new Vector3(paw.x, 0, paw.z) * scale;
                 int hits = Physics.RaycastNonAlloc(p + Vector3.up * (scale * 5f), Vector3.down,
-                    groundRays, scale * 7f, ~(1 << 23 | 1 << 24), QueryTriggerInteraction.Ignore);
+                    groundRays, scale * 7f, AnguirusCombat.PhysicalLayers, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < hits; i++)
                     if (groundRays[i].normal.y >= .55f
                         && groundRays[i].collider.GetComponentInParent<Unit>() == null
@@ -528,8 +528,7 @@ namespace ShowaAnguirus1955
             // The animation player is ticked here only outside battle and while not dead.
             if (!battle && Movement.State != AnguirusState.Dead)
             {
-                float delta = Time.deltaTime;
-                Player.Tick(delta);
+                Player.Tick(Time.deltaTime);
             }
             SyncNativeData();
             // Native renderers are hidden again every frame, so anything that re-enables them is

@@ -71,17 +71,17 @@ internal sealed class AnguirusCombat
         for (int index = 0; index < specials.Length; index++)
             specials[index] = new(specialProfiles[index], actor.Rig);
         bellyRoll = Array.Find(specials, attack => attack.Profile.Rolls);
-        BoxCollider capsule = (BoxCollider)actor.Colliders[0];
-        Vector3 halfExtent = capsule.size * 0.5f;
-        Vector3 capsuleCenter = capsule.transform.localPosition + capsule.center;
+        BoxCollider torso = (BoxCollider)actor.Colliders[0];
+        Vector3 halfExtent = torso.size * 0.5f;
+        Vector3 torsoCenter = torso.transform.localPosition + torso.center;
         // The belly box runs from 0.05 above the root up to the bottom of collider 0. With
-        // capsuleCenter.y 1.0 and half height 0.4, the bottom is 0.6, so half height is (0.6 -
+        // torsoCenter.y 1.0 and half height 0.4, the bottom is 0.6, so half height is (0.6 -
         // 0.05) / 2 = 0.275 and the centre sits at 0.05 + 0.275 = 0.325, both times scale.
         // Collider 0 must be a BoxCollider or the cast throws.
-        bellyExtents = new Vector3(halfExtent.x, (capsuleCenter.y - halfExtent.y - 0.05f) * 0.5f,
+        bellyExtents = new Vector3(halfExtent.x, (torsoCenter.y - halfExtent.y - 0.05f) * 0.5f,
             halfExtent.z) * scale;
-        bellyCenter = new Vector3(capsuleCenter.x * scale, 0.05f * scale + bellyExtents.y,
-            capsuleCenter.z * scale);
+        bellyCenter = new Vector3(torsoCenter.x * scale, 0.05f * scale + bellyExtents.y,
+            torsoCenter.z * scale);
     }
 
     internal bool TryStartBellyRoll(AnguirusGroundGuide guide, float time)
@@ -364,8 +364,8 @@ internal sealed class AnguirusCombat
         float vertical = profile.Radius * scale;
         float attackStart = (profile.Radius + balance.AttackStartPadding) * scale;
         float attackStartSqr = attackStart * attackStart;
-        float body_ = vertical * 0.88f;
-        float bodySqr = body_ * body_;
+        float strictReach = vertical * 0.88f;
+        float strictReachSqr = strictReach * strictReach;
         foreach (Vector3 sample in profile.PlanningPoints)
         {
             Vector3 origin = root + rotation * (sample * scale);
@@ -382,7 +382,7 @@ internal sealed class AnguirusCombat
                 if (Flat(closest).sqrMagnitude > attackStartSqr) continue;
                 // A strict test also needs the surface within 0.88 of the radius in 3D and inside
                 // the aim cone.
-                if (reposition && (closest.sqrMagnitude > bodySqr
+                if (reposition && (closest.sqrMagnitude > strictReachSqr
                     || Vector3.Angle(Flat(surface - root), Flat(origin - root))
                         > profile.AimTolerance)) continue;
                 point = surface;
@@ -931,7 +931,7 @@ internal sealed class AnguirusCombat
         }
         if (motionTravel == 0f || rollBraking) desiredRoot = currentRoot;
         Vector3 actualVelocity = Flat(body.velocity);
-        float walkSpeed = 24f * scale;
+        float brakeDeceleration = 24f * scale;
         if (motionTravel > 0f && !motionStopped && (!rollBraking || actualVelocity.sqrMagnitude > 0.01f)
             && time >= nextSafetyCheck)
         {
@@ -939,7 +939,7 @@ internal sealed class AnguirusCombat
             // Stop time assumes deceleration of 24 units times scale per second squared. At a
             // speed of 12 times scale that is 0.5 s, so a braking probe reaches 12 × (0.25 +
             // 0.065) = 3.78 times scale ahead.
-            float stopTime = actualVelocity.magnitude / walkSpeed;
+            float stopTime = actualVelocity.magnitude / brakeDeceleration;
             Vector3 position = currentRoot + actualVelocity
                 * (stopTime * 0.5f + 0.065f);
             Quaternion segmentRotation = desiredRotation;
@@ -996,7 +996,7 @@ internal sealed class AnguirusCombat
             desiredRotation = rootRotation;
         }
         motionVelocity = Vector3.MoveTowards(actualVelocity, target,
-            dt * (motionStopped || rollBraking ? walkSpeed
+            dt * (motionStopped || rollBraking ? brakeDeceleration
                 : 13f * scale));
         body.velocity = new Vector3(motionVelocity.x, bodyVelocity.y, motionVelocity.z);
         body.MoveRotation(desiredRotation);
@@ -1174,8 +1174,8 @@ internal sealed class AnguirusCombat
                 Bones[index] = rig.Bone(profile.Bones[index]);
                 // Rest points in Visual space become bone-local offsets, so anchors follow the
                 // animated bones.
-                Vector3 maximum = rig.Visual.transform.TransformPoint(profile.RestPoints[index]);
-                Offsets[index] = Bones[index].InverseTransformPoint(maximum);
+                Vector3 restPoint = rig.Visual.transform.TransformPoint(profile.RestPoints[index]);
+                Offsets[index] = Bones[index].InverseTransformPoint(restPoint);
             }
         }
     }

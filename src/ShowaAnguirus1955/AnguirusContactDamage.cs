@@ -163,9 +163,9 @@ namespace ShowaAnguirus1955
             {
                 count = box
                     ? Physics.OverlapBoxNonAlloc(center, boxExtent, overlaps, transform.rotation,
-                        -25165825, QueryTriggerInteraction.Ignore)
+                        AnguirusCombat.PhysicalLayers, QueryTriggerInteraction.Ignore)
                     : Physics.OverlapCapsuleNonAlloc(center - axis * half, center + axis * half, radius + skin,
-                        overlaps, -25165825, QueryTriggerInteraction.Ignore);
+                        overlaps, AnguirusCombat.PhysicalLayers, QueryTriggerInteraction.Ignore);
                 // A full buffer may have dropped colliders, so the query repeats with double the
                 // room until it fits or reaches 768.
                 if (count < overlaps.Length || overlaps.Length >= 768) break;

@@ -12,7 +12,7 @@ namespace ShowaAnguirus1955
     /// </summary>
     internal sealed class AnguirusGroundGuide
     {
-        private const int PhysicalLayers = -25165825;
+        private const int PhysicalLayers = AnguirusCombat.PhysicalLayers;
         /// <summary>
         /// Scale multiple at which a detour corner counts as reached. It is also the largest gap to
         /// the floor that still counts as grounded.

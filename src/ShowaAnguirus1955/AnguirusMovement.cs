@@ -251,11 +251,11 @@ public sealed class AnguirusMovement : MonoBehaviour {
 		// The threshold widens once settling, so small drift does not flip it back.
 		settling = distance <= scale * (useBasicApproach ?
 			(settling ? .2f : .115f) : (settling ? .49f : .18f));
-		float travelSpeed = Mathf.Max(flatVelocity.sqrMagnitude, runSpeed * runSpeed);
-		// travelSpeed holds a squared speed and is never below runSpeed squared. The reserve is
+		float travelSpeedSqr = Mathf.Max(flatVelocity.sqrMagnitude, runSpeed * runSpeed);
+		// travelSpeedSqr is never below runSpeed squared. The reserve is
 		// v²/(2·1.1·scale) plus 0.48·scale; with scale 1 and runSpeed 4 it is 0.48 + 16/2.2 ≈
 		// 7.75.
-		float stopReserve = scale * .48f + travelSpeed / (2.2f * scale);
+		float stopReserve = scale * .48f + travelSpeedSqr / (2.2f * scale);
 
 		Vector3 intended = useBasicApproach ? approach.Position :
 			position + direct.normalized * Mathf.Max(0f, distance);

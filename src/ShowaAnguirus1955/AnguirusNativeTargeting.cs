@@ -247,7 +247,7 @@ static class AnguirusNativeTargeting {
     // The ray stops 2 cm short of the point, skips layers 23 and 24 (placement markers) and
     // ignores triggers.
     var count = Physics.RaycastNonAlloc(from, span / metres, sightHits, metres - 0.02f,
-      ~((1 << 23) | (1 << 24)), QueryTriggerInteraction.Ignore);
+      AnguirusCombat.PhysicalLayers, QueryTriggerInteraction.Ignore);
     // A full buffer may have dropped hits, so the path is treated as blocked.
     var clear = count < sightHits.Length;
     for(var i = 0; i < count && clear; ++i) {
