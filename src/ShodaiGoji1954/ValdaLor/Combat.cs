@@ -117,7 +117,7 @@ internal static class ShodaiCombatTargets {
                 if (!float.IsNegativeInfinity(landing)) {
                     hasGround = true;
                     height = Mathf.Max(0, point.y - landing);
-                    airborne = height >= 10;
+                    airborne = height >= AirTargets.MinimumAirHeight;
                     // A tall unit still counts as grounded if any collider reaches the band from
                     // 0.2 below to 0.65 above the landing height. With landing 2, a collider whose
                     // min.y is 2.5 is within 2.65, so the unit is grounded.

@@ -265,8 +265,8 @@ public sealed class ShodaiCreature : MonoBehaviour
         {
             if (!Hostile(enemy) || !AirTargets.IsFlying(enemy))
                 return false;
-            float heading = AirFacingError(enemy);
-            if (heading > AirAttackFacingAngle)
+            float facingError = AirFacingError(enemy);
+            if (facingError > AirAttackFacingAngle)
             {
                 TurnToAirTarget(enemy);
                 return true;
@@ -613,8 +613,8 @@ public sealed class ShodaiCreature : MonoBehaviour
             float recoil = Ease(time, start - 1.05f, start - .2f);
             float strike = Ease(time, start - .18f, start + .1f);
             float swing = Ease(time, start + .18f, start + .92f);
-            var shoulder = bones[side == 0 ? "Hand.L" : "Hand.R"];
-            var root0 = BindAirBone(root, shoulder, rest);
+            var hand = bones[side == 0 ? "Hand.L" : "Hand.R"];
+            var root0 = BindAirBone(root, hand, rest);
             var inverse = root0.inverse;
             var palmBase = inverse.MultiplyPoint3x4(root.TransformPoint(new Vector3(direction * 1.18f, 3.78f, .73f)));
             var fingersBase = inverse.MultiplyVector(root.TransformDirection(new Vector3(0, -.3f, .45f))).normalized;
@@ -630,8 +630,8 @@ public sealed class ShodaiCreature : MonoBehaviour
             if (strike > 0) wantedPalm = strike <= midStrike ? Vector3.Lerp(outPoint, aim, strike / midStrike)
                 : Vector3.Lerp(aim, arcPoint, (strike - midStrike) / (1 - midStrike));
             wantedPalm = Vector3.Lerp(wantedPalm, shoulderPoint, swing);
-            wantedPalm = Vector3.Lerp(shoulder.TransformPoint(palmBase), wantedPalm, active);
-            AimAirArm(root, upper, lower, shoulder, wantedPalm, direction, palmBase, fingersBase,
+            wantedPalm = Vector3.Lerp(hand.TransformPoint(palmBase), wantedPalm, active);
+            AimAirArm(root, upper, lower, hand, wantedPalm, direction, palmBase, fingersBase,
                 root0.rotation, active * (1f - swing), direction * 22f * Mathf.Sin(strike * Mathf.PI) * active * (1f - swing));
         }
     }
@@ -785,7 +785,7 @@ public sealed class ShodaiCreature : MonoBehaviour
                 delta = LiveContact(unit, surface, Visual.transform.lossyScale.x * .09f) - Body.position;
             }
             bool flying = AirTargets.IsFlying(unit);
-            int priority = flying ? (delta.sqrMagnitude <= WhiteHeatRange ? 0 : 2) : 1;
+            int priority = flying ? (delta.sqrMagnitude <= AirPriorityRange * AirPriorityRange ? 0 : 2) : 1;
             var planar = Vector3.ProjectOnPlane(delta, Vector3.up);
             // Height counts far more for flyers (0.42 per unit) than for ground units (0.13), and
             // each degree off the facing adds 0.17.
@@ -989,9 +989,9 @@ public sealed class ShodaiCreature : MonoBehaviour
         float time = index % 2 == 0 ? 2.45f : 1.75f;
         if (index >= ground)
         {
-            var army = new[] { -.92f, -.72f, .72f, .92f };
+            var sideOffsets = new[] { -.92f, -.72f, .72f, .92f };
             int grid = index - ground;
-            x = army[grid % 4];
+            x = sideOffsets[grid % 4];
             z = .15f + grid / 4 % 3 * .3f;
             height = .38f;
             time = grid < 12 ? 2.95f : 1.75f;
@@ -2710,7 +2710,7 @@ public sealed class ShodaiCreature : MonoBehaviour
         if (!Hostile(target)) return false;
         aim = WhiteAim(target, origin);
         var delta = aim - origin;
-        if (delta.sqrMagnitude > 1e8f) return false;
+        if (delta.sqrMagnitude > WhiteHeatRange * WhiteHeatRange) return false;
         float pitch = -Mathf.Atan2(delta.y, Vector3.ProjectOnPlane(delta, Vector3.up).magnitude) * Mathf.Rad2Deg;
         return pitch >= -24f && pitch <= 62f && ContactClear(origin, aim);
     }
