@@ -169,7 +169,7 @@ namespace ShowaRodan1956.Motion
         /// Skips triggers, the motor's own hierarchy and layers 23 and 24. Without TerrainFilter,
         /// anything with a rigidbody is not terrain.
         /// </summary>
-        bool Map(Collider c)=>c!=null&&!c.isTrigger&&!c.transform.IsChildOf(transform)&&c.transform!=transform&&c.gameObject.layer!=23&&c.gameObject.layer!=24&&(TerrainFilter?.Invoke(c)??c.attachedRigidbody==null);
+        bool IsTerrain(Collider c)=>c!=null&&!c.isTrigger&&!c.transform.IsChildOf(transform)&&c.transform!=transform&&c.gameObject.layer!=23&&c.gameObject.layer!=24&&(TerrainFilter?.Invoke(c)??c.attachedRigidbody==null);
         bool TerrainAt(Vector3 p,out float height)
         {
             height=float.MinValue;
@@ -178,7 +178,7 @@ namespace ShowaRodan1956.Motion
             int n=Physics.RaycastNonAlloc(p+Vector3.up*700,Vector3.down,hits,2200,~0,QueryTriggerInteraction.Ignore);
             // The highest walkable hit (normal.y>.55) wins, so rooftops and ledges count as
             // ground.
-            for(int i=0;i<n;i++)if(Map(hits[i].collider)&&hits[i].normal.y>.55f)height=Mathf.Max(height,hits[i].point.y);
+            for(int i=0;i<n;i++)if(IsTerrain(hits[i].collider)&&hits[i].normal.y>.55f)height=Mathf.Max(height,hits[i].point.y);
             return height>float.MinValue;
         }
         public bool TryGroundHeight(Vector3 point,out float height)=>TerrainAt(point,out height);
@@ -188,7 +188,7 @@ namespace ShowaRodan1956.Motion
             // Stops 0.35 short so a surface at the target point itself does not count. Spans under
             // 0.5 are never tested.
             int n=Physics.RaycastNonAlloc(from,delta/distance,hits,distance-.35f,~0,QueryTriggerInteraction.Ignore);
-            for(int i=0;i<n;i++)if(Map(hits[i].collider))return true;
+            for(int i=0;i<n;i++)if(IsTerrain(hits[i].collider))return true;
             return false;
         }
         void Probe()
@@ -208,7 +208,7 @@ namespace ShowaRodan1956.Motion
                 float best=float.MaxValue;
                 // Only steep faces (normal.y<0.6) count as obstructions, nearest first. Flatter
                 // hits are left to the terrain height.
-                for(int i=0;i<n;i++)if(Map(hits[i].collider)&&hits[i].normal.y<0.6f&&hits[i].distance<best){best=hits[i].distance;obstruction=hits[i];obstructed=true;}
+                for(int i=0;i<n;i++)if(IsTerrain(hits[i].collider)&&hits[i].normal.y<0.6f&&hits[i].distance<best){best=hits[i].distance;obstruction=hits[i];obstructed=true;}
             }
         }
         void FixedUpdate()
@@ -442,8 +442,8 @@ namespace ShowaRodan1956.Motion
                 // Stopping distance v²/(2a) plus two steps of travel. For vy=-20, a=10 and dt=0.02
                 // that is 20+0.8=20.8. If clearance above the margin is under 23.8, full upward
                 // acceleration overrides the altitude controller.
-                float deltaSpeed=preVelocity.y<0?preVelocity.y*preVelocity.y/(2*verticalAcceleration)+Mathf.Abs(preVelocity.y)*dt*2:0;
-                if(preVelocity.y<0&&Body.position.y-GroundHeight-desiredMargin<deltaSpeed+3)vy=verticalAcceleration;
+                float stoppingDistance=preVelocity.y<0?preVelocity.y*preVelocity.y/(2*verticalAcceleration)+Mathf.Abs(preVelocity.y)*dt*2:0;
+                if(preVelocity.y<0&&Body.position.y-GroundHeight-desiredMargin<stoppingDistance+3)vy=verticalAcceleration;
                 if(preVelocity.y>0&&GroundHeight+Settings.MaximumAltitude-Body.position.y<preVelocity.y*preVelocity.y/(2*verticalAcceleration)+3)vy=-verticalAcceleration;
             }
             // useGravity stays on, so subtracting Physics.gravity cancels it. The horizontal and
@@ -478,9 +478,9 @@ namespace ShowaRodan1956.Motion
             if(State==RodanState.Landing)attitude=Mathf.SmoothStep(0,1,Mathf.Clamp01((Body.position.y-GroundHeight)/Mathf.Max(1,landHeight)));
             // Flight-path angle; speed is floored at 1 to avoid a near-vertical reading when
             // hovering.
-            float measuredBehavior=Mathf.Atan2(preVelocity.y,Mathf.Max(1,preSpeed))*Mathf.Rad2Deg;
+            float flightPathPitch=Mathf.Atan2(preVelocity.y,Mathf.Max(1,preSpeed))*Mathf.Rad2Deg;
             Player.Posture.SetDivePose(dive?Order.DivePose:0);
-            Player.Posture.SetTarget(attitude,measuredBehavior);
+            Player.Posture.SetTarget(attitude,flightPathPitch);
             // Hand the live attack state to the posture.
             Player.Posture.Attack.Kind=AttackKind;
             Player.Posture.Attack.Age=Age;

@@ -203,7 +203,7 @@ namespace ShowaRodan1956.Motion
             for(int i=0;i<oldBodies.Length;i++)if(oldBodies[i]){oldBodies[i].isKinematic=true;if(oldBodies[i].transform!=transform){oldBodies[i].transform.localPosition=oldLocalPositions[i];oldBodies[i].transform.localRotation=oldLocalRotations[i];}oldBodies[i].isKinematic=oldKinematic[i];oldBodies[i].useGravity=oldGravity[i];}
             for(int i=0;i<oldColliders.Length;i++)if(oldColliders[i])oldColliders[i].enabled=oldColliderEnabled[i];
             for(int i=0;i<oldRenderers.Length;i++)if(oldRenderers[i])oldRenderers[i].enabled=oldRendererEnabled[i];
-            for(int i=0;i<oldBehaviours.Length;i++)if(oldBehaviours[i] && oldBehaviours[i]!=(MonoBehaviour)this)oldBehaviours[i].enabled=oldBehaviourEnabled[i];
+            for(int i=0;i<oldBehaviours.Length;i++)if(oldBehaviours[i] && oldBehaviours[i]!=this)oldBehaviours[i].enabled=oldBehaviourEnabled[i];
             Owner.data.mainRig=oldMain;Owner.data.takeFallDamage=oldFall;Owner.data.canFall=oldCanFall;
             if(holder!=null)foreach(var e in holderValues) e.Key.SetValue(holder,e.Value);
             // Clearing exportedMain makes Cache write the old main rig back into the team entry.

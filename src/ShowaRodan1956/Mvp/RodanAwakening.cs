@@ -22,23 +22,23 @@ namespace ShowaRodan1956.Mvp {
         internal RodanAwakeningTrigger Evaluate(float now, float health, float maximum) {
             var status = (BelowThreshold(health, maximum)
                 ? RodanAwakeningTrigger.LowHealth : RodanAwakeningTrigger.None)
-                | (Casts >= 4 ? RodanAwakeningTrigger.FourSpecials : RodanAwakeningTrigger.None);
+                | (Casts >= RodanAwakening.RequiredSpecials ? RodanAwakeningTrigger.FourSpecials : RodanAwakeningTrigger.None);
             // Removes causes already spent, so each opens the window once until Reset; Casts past
             // four then change nothing.
             status &= ~Consumed;
             if (status == RodanAwakeningTrigger.None) return status;
             // A new single cause confers 120 seconds and the joint window 240
             // seconds.
-            int seconds = status == (RodanAwakeningTrigger.LowHealth
+            int causes = status == (RodanAwakeningTrigger.LowHealth
                 | RodanAwakeningTrigger.FourSpecials) ? 2 : 1;
             Consumed |= status;
             Latest = status;
             // Counts causes, adding 2 when both arrive together.
-            Activations += seconds;
+            Activations += causes;
             StartedAt = now;
             // Extends from the later of the current end and now, so time stacks. A window ending
             // at 150 that gains a second cause at 100 now ends at 270.
-            EndsAt = Math.Max(EndsAt, now) + seconds * RodanAwakening.Duration;
+            EndsAt = Math.Max(EndsAt, now) + causes * RodanAwakening.Duration;
             return status;
         }
         internal void Reset() { Consumed = Latest = RodanAwakeningTrigger.None; Casts = Activations = 0; StartedAt = EndsAt = 0f; }

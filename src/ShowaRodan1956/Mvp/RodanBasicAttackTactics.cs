@@ -73,15 +73,15 @@ namespace ShowaRodan1956.Mvp
             float forwardTarget, float minimumAirSpeed, bool fast, float headingError)
         {
             // This is the time in seconds needed to lose the height at maxDescent.
-            float requiredDescent = Mathf.Max(0f, heightAboveStrike) / maxDescent;
+            float descentTime = Mathf.Max(0f, heightAboveStrike) / maxDescent;
             float currentSpeed = fast
                 ? Mathf.Clamp(forwardTarget + 9f, 16f, 31f) : 15f;
             // Keeps the clamp's lower bound at or below minimumAirSpeed.
             currentSpeed = Mathf.Min(currentSpeed, minimumAirSpeed);
-            // Example: distance 157, requiredDescent 2 and forwardTarget 10 give 100/4.2 + 6.5 ≈
+            // Example: distance 157, descentTime 2 and forwardTarget 10 give 100/4.2 + 6.5 ≈
             // 30.3.
             float comfortableSpeed = Mathf.Clamp(
-                (distance - 57f) / (requiredDescent + 2.2f) +
+                (distance - 57f) / (descentTime + 2.2f) +
                     Mathf.Max(0f, forwardTarget) * 0.65f,
                 currentSpeed, minimumAirSpeed);
             return headingError <= 45f ? comfortableSpeed

@@ -60,7 +60,7 @@ namespace ShowaRodan1956.Mvp {
    victim.data.healthHandler.TakeDamage(amount,direction,attacker,DamageType.Flesh);return amount;
   }
   internal static float LavaScale(float flybyAmount,bool awakened)
-      =>flybyAmount*1.6f*(awakened?1.74f:1f);
+      =>flybyAmount*RodanLavaSettings.HitMultiplier*(awakened?1.74f:1f);
   internal static float ApplyLava(RodanCombatSettings settings,Unit attacker,Unit victim,Vector3 direction,float sample){
    var roll=Resolve(settings,RodanAttackKind.Flyby,victim,sample);
    float amount=LavaScale(roll.Amount,RodanAwakening.IsEnhanced(attacker));

@@ -923,14 +923,14 @@ namespace ShowaRodan1956.Mvp
             wave.HotWind = true; wave.Width = range;
             wave.Angle = halfAngle * Mathf.Deg2Rad;
             AnimateHotWind(wave, 0);
-            // left and up span the plane perpendicular to the axis.
-            var left = Vector3.Cross(Vector3.up, axis).normalized;
-            var up = Vector3.Cross(axis, left);
+            // right and up span the plane perpendicular to the axis.
+            var right = Vector3.Cross(Vector3.up, axis).normalized;
+            var up = Vector3.Cross(axis, right);
             // Stops early once either budget runs out.
             for (int i = 0; i < 15 && Budget() > 0; i++)
             {
                 float bearing = i * 2.399963f + HeatwaveBursts * .7f;
-                var radial = left * Mathf.Cos(bearing) + up * Mathf.Sin(bearing);
+                var radial = right * Mathf.Cos(bearing) + up * Mathf.Sin(bearing);
                 float crossSection = .16f + (i % 5) * .066f;
                 var velocity = (axis + radial * crossSection) * range * (.48f + .065f * (i % 7));
                 // Every fourth particle is a small bright cinder; the rest are large smoke puffs.

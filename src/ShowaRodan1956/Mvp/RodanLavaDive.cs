@@ -487,7 +487,7 @@ public sealed class RodanLavaSettings {
 		return new RodanLavaSettings {
 			Enabled = config.Bind("LavaDive", "Enabled", true, "Use the highest priority special during volcanic awakening, on a safe flight route.").Value,
 			Cooldown = Number(config, "Cooldown", DefaultCooldown, 1f, 90f, "Nominal seconds after recovery. Half this value before the basic-hit passive."),
-			Radius = Number(config, "ImpactRadius", 72f, VerticalAcceleration, 96f, "Metres around the actual swept impact point; solid terrain blocks the hit."),
+			Radius = Number(config, "ImpactRadius", 72f, 54f, 96f, "Metres around the actual swept impact point; solid terrain blocks the hit."),
 			PeakSpeed = Number(config, "MaximumSpeed", 220f, 158f, 310f, "Maximum ordered flight speed before awakening's bonus and route limits.")
 		};
 	}

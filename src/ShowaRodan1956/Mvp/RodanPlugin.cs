@@ -174,7 +174,7 @@ namespace ShowaRodan1956.Mvp
                         var spawn = typeof(UnitBlueprint).GetMethods().Single(m => m.Name == "Spawn" && m.GetParameters().Length > 3 && m.GetParameters()[3].ParameterType == typeof(Unit).MakeByRefType());
 
                         // Postfix, so the spawned unit already exists when Spawned runs.
-                        hooks.Patch((MethodBase)spawn, null, new HarmonyMethod(typeof(RodanPlugin), "Spawned"));
+                        hooks.Patch(spawn, null, new HarmonyMethod(typeof(RodanPlugin), "Spawned"));
 
                         RodanPlacement.Install(hooks);
                         RodanAwakening.InstallDefense(hooks);

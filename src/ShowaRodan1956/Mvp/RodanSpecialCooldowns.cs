@@ -26,7 +26,7 @@ namespace ShowaRodan1956.Mvp
         {
             // With the default 35 s the stored duration is 35 * 0.225 = 7.875 s. Dictionary.Add
             // throws if a skill is registered twice.
-            clocks.Add(skill, new Clock(duration * 0.225f));
+            clocks.Add(skill, new Clock(duration * RodanSpecialSettings.EffectiveCooldownScale));
         }
 
         internal void RegisterFixed(RodanSpecialKind skill, float duration)
@@ -55,7 +55,7 @@ namespace ShowaRodan1956.Mvp
                     // Each basic hit takes 5% of the stored duration, 7.875 * 0.05 = 0.39375 s,
                     // and never pushes ReadyAt below now. Clocks that are already ready are left
                     // alone.
-                    clock.ReadyAt = Mathf.Max(now, clock.ReadyAt - clock.Duration * 0.05f);
+                    clock.ReadyAt = Mathf.Max(now, clock.ReadyAt - clock.Duration * RodanSpecialSettings.BasicHitReduction);
                 }
             }
         }

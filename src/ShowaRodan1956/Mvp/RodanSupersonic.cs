@@ -616,7 +616,7 @@ public sealed class RodanSupersonic
         bursts.Add(new Burst {
             Victim = victim,
             Direction = heading,
-            Total = UnityEngine.Random.Range(6, 9),
+            Total = UnityEngine.Random.Range(RodanSpecialSettings.MinimumPulses, RodanSpecialSettings.MaximumPulses + 1),
             NextTick = now
         });
     }
@@ -634,7 +634,7 @@ public sealed class RodanSupersonic
             }
             float final = RodanDamage.ApplySpecial(
                 combat.Settings, combat.Bridge.Owner,
-                burst.Victim, burst.Direction, 0.75f
+                burst.Victim, burst.Direction, RodanSpecialSettings.PulseMultiplier
             );
             burst.Delivered++;
             // The knockback is applied only on the first tick, and only if that tick left the
@@ -662,14 +662,14 @@ public sealed class RodanSupersonic
             1f - Mathf.Pow(info.Mass / Mathf.Max(1f, RodanReferences.RodanMass), 0.28f)
         );
         // Scales the horizontal push from 0.72 at hit speed to 1 at maximum speed.
-        float speed = Mathf.Lerp(
+        float speedScale = Mathf.Lerp(
             0.72f, 1f, Mathf.InverseLerp(
                 HitSpeed(), settings.MaximumSpeed, Motor.Speed
             )
         );
         Vector3 impulse = heading * (Mathf.Lerp(
             2.5f, settings.KnockbackSpeed, relative
-        ) * speed) + Vector3.up * Mathf.Lerp(0.8f, 8f, relative);
+        ) * speedScale) + Vector3.up * Mathf.Lerp(0.8f, 8f, relative);
         RodanDamage.ApplyImpulse(info, impulse, 34f);
         Impulses++;
     }
