@@ -136,7 +136,7 @@ namespace MothraLarva1961
             foreach (Collider c in v.Shapes)
             {
                 if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
-                Vector3 p = c is MeshCollider m && !m.convex ? c.bounds.ClosestPoint(origin) : c.ClosestPoint(origin);
+                Vector3 p = ShowaAnguirus1955.AnguirusCombat.ClosestPoint(c, origin);
                 float d = (p - origin).sqrMagnitude;
                 if (d < closest) { closest = d; surface = p; }
             }

@@ -389,7 +389,7 @@ namespace Mothra1961.Flight
             Vector3 result=MothraFlightController.Position(u);float best=float.MaxValue;
             // Uses the nearest solid enabled collider and falls back to the unit position when
             // there is none.
-            foreach(Collider c in MothraRoster.Info(u).Shapes)if(c!=null&&c.enabled&&!c.isTrigger){Vector3 point=c is MeshCollider m&&!m.convex?c.bounds.ClosestPoint(from):c.ClosestPoint(from);float sqr=(point-from).sqrMagnitude;if(sqr<best){best=sqr;result=point;}}
+            foreach(Collider c in MothraRoster.Info(u).Shapes)if(c!=null&&c.enabled&&!c.isTrigger){Vector3 point=ShowaAnguirus1955.AnguirusCombat.ClosestPoint(c,from);float sqr=(point-from).sqrMagnitude;if(sqr<best){best=sqr;result=point;}}
             return result;
         }
         private bool Contact(Vector3 a,Vector3 b,Unit u,float radius)
@@ -398,7 +398,7 @@ namespace Mothra1961.Flight
             MothraUnitInfo info=MothraRoster.Info(u);if(info.Shapes.Length==0)return MothraCombat.SweepDistance(a,b,MothraFlightController.Position(u))<=radius;
             foreach(Collider c in info.Shapes)if(c!=null&&c.enabled&&!c.isTrigger)
             {
-                Vector3 point=c is MeshCollider m&&!m.convex?c.bounds.ClosestPoint((a+b)*.5f):c.ClosestPoint((a+b)*.5f);
+                Vector3 point=ShowaAnguirus1955.AnguirusCombat.ClosestPoint(c,(a+b)*.5f);
                 if(MothraCombat.SweepDistance(a,b,point)<=radius)return true;
             }
             return false;
