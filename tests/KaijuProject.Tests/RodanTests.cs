@@ -271,12 +271,12 @@ namespace KaijuProject.Tests
             Assert.Throws<KeyNotFoundException>(() => clocks.Remaining(RodanSpecialKind.Supersonic, 0f));
         }
 
-        // Lava route: reachable speed over a runway, the lead distance of the dive (167..615 m), the gale falloff.
+        // Lava route: reachable speed over a runway (none keeps the initial speed), the lead distance of the dive (167..615 m), the gale falloff.
         [Fact]
         public void LavaRouteSpeedsAndLeadDistance()
         {
-            Assert.Equal(138.66f, RodanLavaFlight.SpeedAtDistance(100f, 300f, 20f, 0.5f), 2);
-            Assert.Equal(90.5f, RodanLavaFlight.SpeedAtDistance(100f, -50f, 20f, 0.5f), 2);
+            Assert.Equal(145.24f, RodanLavaFlight.SpeedAtDistance(100f, 300f, 20f, 0.5f), 2);
+            Assert.Equal(100f, RodanLavaFlight.SpeedAtDistance(100f, -50f, 20f, 0.5f), 2);
             Assert.Equal(167f, RodanLavaFlight.LeadDistance(0f, 0f, 0f, 0.65f));
             Assert.Equal(615f, RodanLavaFlight.LeadDistance(420f, 300f, 300f, 0.65f));
             float shallow = RodanLavaFlight.LeadDistance(60f, 42f, 220f, 0.65f), steep = RodanLavaFlight.LeadDistance(150f, 42f, 220f, 0.65f);
