@@ -271,7 +271,7 @@ namespace KaijuProject.Tests
             Assert.Throws<KeyNotFoundException>(() => clocks.Remaining(RodanSpecialKind.Supersonic, 0f));
         }
 
-        // Lava route: reachable speed over a runway (none keeps the initial speed), the lead distance of the dive (167..615 m), the gale falloff.
+        // Lava route: reachable speed over a runway (a zero runway keeps the initial speed), the lead distance of the dive (167..615 m), the gale falloff.
         [Fact]
         public void LavaRouteSpeedsAndLeadDistance()
         {

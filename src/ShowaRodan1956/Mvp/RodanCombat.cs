@@ -455,7 +455,7 @@ namespace ShowaRodan1956.Mvp
                 // Speed is chosen so braking reaches the slow speed at the ingress edge: √(v² +
                 // 2·brake·d). For example, 30, brake 10 and d = 100 give 53.9. Turns sharper than
                 // 60° cap it at 24.
-                if(angle<40){float brake=Motor.Settings.Braking;float multiplier=Motor.FlightSpeedMultiplier;if(multiplier>1){float v=speed*multiplier;float delta=brake*Motor.Settings.Response;speed=Mathf.Clamp((Mathf.Sqrt((v+delta)*(v+delta)+2*brake*(distance-ingressStop))-delta)/multiplier,speed,Motor.Settings.FastSpeed);}else speed=Mathf.Min(Motor.Settings.FastSpeed,Mathf.Sqrt(speed*speed+2*brake*(distance-ingressStop)));}if(angle>60)speed=Mathf.Min(speed,24);
+                if(angle<40){float brake=Motor.Settings.Braking;float multiplier=Motor.FlightSpeedMultiplier;if(multiplier>1){float v=speed*multiplier;speed=Mathf.Clamp(RodanLavaFlight.SpeedAtDistance(v,distance-ingressStop,brake,Motor.Settings.Response)/multiplier,speed,Motor.Settings.FastSpeed);}else speed=Mathf.Min(Motor.Settings.FastSpeed,Mathf.Sqrt(speed*speed+2*brake*(distance-ingressStop)));}if(angle>60)speed=Mathf.Min(speed,24);
                 Change(RodanCombatState.Approach);
                 // Repeat autonomous passes over level ground approach low, 9 above the target,
                 // with a root floor of 12.
